@@ -1,0 +1,573 @@
+using System;
+using System.Configuration;
+using System.Data;
+using System.Data.Common;
+using System.Text;
+using System.Text.RegularExpressions;
+
+using BravaLia.Pub;
+using Newtonsoft.Json;
+ 
+
+namespace BravaLia.CrmWeb.Prom.WebIF
+{
+    public class  CrmWebIF_WXSendMessage
+    {
+
+        /// <summary>
+        /// Read once when the type loads; if the setting is missing Convert.ToBoolean(null) gives
+        /// false. It is passed to every DbUtils.GetString call that decodes text columns.
+        /// </summary>
+        static bool V_CrmDbCharSetIsNotChinese = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["CrmDbCharSetIsNotChinese"]);
+
+        /// <summary>
+        /// Adds a line to the daily "datalog" file in the folder set by log.messagejson; a null
+        /// message is written as an empty string.
+        /// </summary>
+        public static void writedatalog(string sb)
+        {
+            String dirPath = System.Configuration.ConfigurationManager.AppSettings["log.messagejson"];
+             
+            DateTime nowTime = System.DateTime.Now;
+                DailyLogFileWriter writer = new DailyLogFileWriter(dirPath, "datalog");
+                writer.Write(nowTime.ToString("yyyy-MM-dd"), sb == null ? "" : sb);
+                writer.Close();
+        }
+
+        /// <summary>
+        /// Returns true only when neither the database step nor the send step sets respMsg; errors
+        /// are caught and reported through respMsg, never thrown to the caller.
+        /// </summary>
+        public static bool SendMessage_WX(out string respMsg, out string serverMsgID
+            , SendWXMsgData msgData, bool saveMsg)
+        {
+            respMsg = string.Empty;
+            serverMsgID = string.Empty;
+            String storeName = string.Empty;
+            try
+            {
+                DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
+                DbCommand cmd = conn.CreateCommand();
+                DbDataReader reader = null;
+                StringBuilder sql = new StringBuilder();
+                try
+                {
+                    conn.Open();
+                }
+                catch (Exception e)
+                {
+                    throw new MyDbException(e.Message, true);
+                }
+                try
+                {
+                    DbUtils.GetDbServerTime(cmd);
+                    // Purchase details are loaded from the database only when isSearch is false;
+                    // otherwise the values already in msgData are used as they are.
+                    if (!msgData.isSearch)
+                    {
+                        sql.Length = 0;
+                        sql.Append("select XFSJ,JF,DJLX,HYID,JE,MDID from HYK_XFJL ");
+                        DbUtils.SpellSqlParameter(conn, sql, " where ", "XFJLID", " = ");
+                        cmd.CommandText = sql.ToString();
+                        DbUtils.AddIntInputParameterAndValue(cmd, "XFJLID", msgData.ServerBillId);
+                        reader = cmd.ExecuteReader();
+                        // If the purchase record is missing, msgData keeps its incoming values,
+                        // and later lookups use whatever StoreId and MemberId it already held.
+                        if (reader.Read())
+                        {
+                            msgData.TimeShopping = FormatUtils.DatetimeToString(DbUtils.GetDateTime(reader, 0));
+                            msgData.Cent = DbUtils.GetDouble(reader, 1).ToString();
+                            int billType = DbUtils.GetInt(reader, 2);
+                            msgData.MemberId =
+                            DbUtils.GetInt(reader, 3).ToString();
+                            msgData.Sale = DbUtils.GetDouble(reader, 4).ToString();
+                            msgData.StoreId = DbUtils.GetInt(reader, 5).ToString();
+                        }
+                        reader.Close();
+                        cmd.Parameters.Clear();
+
+                        sql.Length = 0;
+                        sql.Append("select MDMC from MDDY ");
+                        DbUtils.SpellSqlParameter(conn, sql, " where ", "MDID", " = ");
+                        cmd.CommandText = sql.ToString();
+                        DbUtils.AddIntInputParameterAndValue(cmd, "MDID", msgData.StoreId);
+                        reader = cmd.ExecuteReader();
+                        if (reader.Read())
+                        {
+                            msgData.StoreName = DbUtils.GetString(reader, 0, V_CrmDbCharSetIsNotChinese, 50);
+                        }
+                        reader.Close();
+                        cmd.Parameters.Clear();
+
+                        sql.Length = 0;
+                        // The HY_NAME column (member name) goes into storeName, which is used as
+                        // the greeting name in the message; the store's own name comes from MDDY
+                        // above.
+                        sql.Append("select a.HYKNAME , b.HY_NAME from HYKDEF a,HYK_HYXX b where a.HYKTYPE=b.HYKTYPE");
+                        DbUtils.SpellSqlParameter(conn, sql, " and ", "b.HYID", " = ", "HYID");
+                        cmd.CommandText = sql.ToString();
+                        DbUtils.AddIntInputParameterAndValue(cmd, "HYID", msgData.MemberId);
+                        reader = cmd.ExecuteReader();
+                        if (reader.Read())
+                        {
+                            storeName = DbUtils.GetString(reader, 1, V_CrmDbCharSetIsNotChinese, 50);
+                            msgData.vipType = DbUtils.GetString(reader, 0, V_CrmDbCharSetIsNotChinese, 50);
+                        }
+                        reader.Close();
+                        cmd.Parameters.Clear();
+
+                        sql.Length = 0;
+                        // Only transactions with JYZT = 2 are summed for this bill and member;
+                        // when a row is read this value replaces the JE taken from the purchase
+                        // record.
+                        sql.Append("select sum(b.JE) as JE from HYK_JYCL a,HYK_JYCLITEM_CZK b where a.JYID = b.JYID and a.JYZT = 2");
+                        DbUtils.SpellSqlParameter(conn, sql, " and ", "a.XFJLID", " = ", "XFJLID");
+                        DbUtils.SpellSqlParameter(conn, sql, " and ", "b.HYID", " = ", "HYID");
+                        cmd.CommandText = sql.ToString();
+                        DbUtils.AddIntInputParameterAndValue(cmd, "XFJLID", msgData.ServerBillId);
+                        DbUtils.AddIntInputParameterAndValue(cmd, "HYID", msgData.MemberId);
+
+                        reader = cmd.ExecuteReader();
+                        if (reader.Read())
+                        {
+                            msgData.Sale = DbUtils.GetDouble(reader, 0).ToString();
+                        }
+                        reader.Close();
+                        cmd.Parameters.Clear();
+
+                        sql.Length = 0;
+                        // The balance is rounded to 4 decimals in SQL before it becomes message
+                        // text.
+                        sql.Append("select round(WCLJF,4) from HYK_JFZH ");
+                        DbUtils.SpellSqlParameter(conn, sql, " where ", "HYID", " = ");
+                        cmd.CommandText = sql.ToString();
+                        DbUtils.AddIntInputParameterAndValue(cmd, "HYID", msgData.MemberId);
+                        reader = cmd.ExecuteReader();
+                        if (reader.Read())
+                        {
+                            msgData.ValidCent = DbUtils.GetDouble(reader, 0).ToString();
+                        }
+                        reader.Close();
+                        cmd.Parameters.Clear();
+
+                        sql.Length = 0;
+                        sql.Append("select YE from HYK_JEZH ");
+                        DbUtils.SpellSqlParameter(conn, sql, " where ", "HYID", " = ");
+                        cmd.CommandText = sql.ToString();
+                        DbUtils.AddIntInputParameterAndValue(cmd, "HYID", msgData.MemberId);
+
+                        reader = cmd.ExecuteReader();
+                        if (reader.Read())
+                        {
+                            msgData.Balance = DbUtils.GetDouble(reader, 0).ToString();
+                        }
+                        reader.Close();
+                        cmd.Parameters.Clear();
+
+                    }
+                }
+                catch (Exception e)
+                {
+                    // The inner handler throws MyDbException carrying the failing SQL; the outer
+                    // catch turns any exception into respMsg, so database errors are never thrown
+                    // out of this method.
+                    if (e is MyDbException)
+                    {
+                        throw e;
+                    }
+                    throw new MyDbException(e.Message, cmd.CommandText);
+                }
+                finally
+                {
+                    conn.Close();
+                }
+            }
+            catch (Exception e)
+            {
+                respMsg = "微信平台处理出错 " + e.Message.ToString();
+            }
+            // The notice is sent only when the database step raised no error.
+            if (respMsg.Length == 0)
+            {
+                try
+                {
+                    SendSellMessage sms = new SendSellMessage();
+                    sms.touser = msgData.OpenId;
+                    sms.template_id = "YOUR_SELL_TEMPLATE_ID";
+                    if (sms.data == null)
+                    {
+                        sms.data = new Sendsell();
+                    }
+                    Sendsell vFirst = new Sendsell();
+                    if (vFirst.first == null)
+                    {
+                        vFirst.first = new SendSellMessageDetail();
+                    }
+                    SendSellMessageDetail d2 = new SendSellMessageDetail();
+                    // Uses the last 4 characters of CardCode; a card code shorter than 4
+                    // characters or null throws here, and the outer catch reports it through
+                    // respMsg.
+                    d2.value = "尊敬的" + storeName + "您好！您的尾号为" + (msgData.CardCode.Substring(msgData.CardCode.Length - 4, 4)) + "的" + msgData.vipType + "卡累计积分为" + msgData.ValidCent + "积分，可至会员中心兑换精美礼品或者电子券（抵现金使用），以下为最新交易信息";
+                    vFirst.first = d2;
+
+                    if (vFirst.time == null)
+                    {
+                        vFirst.time = new SendSellMessageDetail();
+                    }
+                    SendSellMessageDetail d8 = new SendSellMessageDetail();
+                    d8.value = msgData.TimeShopping;
+                    vFirst.time = d8;
+
+
+                    if (vFirst.type == null)
+                    {
+                        vFirst.type = new SendSellMessageDetail();
+                    }
+                    SendSellMessageDetail d3 = new SendSellMessageDetail();
+                    d3.value = "增加";
+                    vFirst.type = d3;
+
+                    if (vFirst.Point == null)
+                    {
+                        vFirst.Point = new SendSellMessageDetail();
+                    }
+                    SendSellMessageDetail d5 = new SendSellMessageDetail();
+                    d5.value = msgData.Cent + "分";
+                    vFirst.Point = d5;
+
+                    if (vFirst.From == null)
+                    {
+                        vFirst.From = new SendSellMessageDetail();
+                    }
+                    SendSellMessageDetail d7 = new SendSellMessageDetail();
+                    d7.value = msgData.StoreName;
+                    vFirst.From = d7;
+
+                    string sphone = System.Configuration.ConfigurationManager.AppSettings["phone"];
+                    string sshop = System.Configuration.ConfigurationManager.AppSettings["shop"];
+                    if (vFirst.remark == null)
+                    {
+                        vFirst.remark = new SendSellMessageDetail();
+                    }
+                    SendSellMessageDetail d88 = new SendSellMessageDetail();
+                    d88.value = "兑换积分请咨询4001234567";
+                    vFirst.remark = d88;
+
+                    sms.data = vFirst;
+                    string response_content = "";
+                    //序列化
+                    string postJsonStr = JsonConvert.SerializeObject(sms);
+                    // Removes properties that were serialized as null, so template fields left
+                    // unset are not sent. A null value in the first property has no leading comma
+                    // and is not removed.
+                    postJsonStr = System.Text.RegularExpressions.Regex.Replace(postJsonStr, ",\"[^\"]+\":null", "");
+                    // Un-escapes inner quotes and strips the quotes around embedded objects, so
+                    // nested JSON held as strings is sent as objects. This also changes any value
+                    // text that contains \" or the pairs "{ and }".
+                    postJsonStr = postJsonStr.Replace("\\\"", "\"").Replace("\"{", "{").Replace("}\"", "}");  //字符转义
+                    writedatalog("\r\n send" + postJsonStr + "----------" + System.DateTime.Now + "---------\r\n");
+
+                    //发送信息 
+                    string url = "https://api.weixin.qq.com/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
+
+                    WX_BaseToken dwt = new WX_BaseToken();
+                    // The WeChat reply is only logged and never checked, so success only means the
+                    // request did not throw.
+                    string respMsg1 = dwt.WXRequestString(out response_content, url, true, postJsonStr);
+                    writedatalog("\r\n end" + respMsg1 + "----------" + System.DateTime.Now + "---------\r\n");
+                }
+                catch (Exception e)
+                {
+                    respMsg = "微信平台处理出错 " + e.Message.ToString();
+                }
+            }
+            return respMsg.Length == 0;
+        }
+
+        /// <summary>
+        /// 发送兑换礼品提醒
+        /// </summary>
+        /// <param name="respMsg"></param>
+        /// <param name="openid"></param>
+        /// <param name="ExchangeTime"></param>
+        /// <param name="point"></param>
+        /// <param name="giftId"></param>
+        /// <param name="GiftNumber"></param>
+        /// <returns></returns>
+        public static bool SendMessage_Gift(out string respMsg, string openid, DateTime ExchangeTime, double point, int giftId, int GiftNumber)
+        {
+            String openId = String.Empty;
+            respMsg = string.Empty;
+            String giftName = string.Empty;
+            try
+            {
+                DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
+                DbCommand cmd = conn.CreateCommand();
+                DbDataReader reader = null;
+                StringBuilder sql = new StringBuilder();
+                try
+                {
+                    conn.Open();
+                }
+                catch (Exception e)
+                {
+                    throw new MyDbException(e.Message, true);
+                }
+
+                try
+                {
+                    DateTime curTime = DbUtils.GetDbServerTime(cmd);
+
+                    sql.Length = 0;
+                    cmd.Parameters.Clear();
+
+                    // giftId is an int, so building it into the SQL text only ever adds digits. If
+                    // no gift matches, giftName stays empty and is still stored and sent.
+                    sql.Append("select LPMC from HYK_JFFHLPXX where LPID=").Append(giftId);
+                    cmd.CommandText = sql.ToString();
+                    reader = cmd.ExecuteReader();
+                    if (reader.Read())
+                    {
+                        giftName = DbUtils.GetString(reader, 0, V_CrmDbCharSetIsNotChinese, 100);
+                    }
+                    reader.Close();
+
+                    // Only the log insert runs in a transaction; the gift name read above happens
+                    // outside it.
+                    DbTransaction trans = conn.BeginTransaction();
+                    try
+                    {
+                        cmd.Transaction = trans;
+                        sql.Length = 0;
+                        sql.Append("insert into WXSENDJL_Gift(OPENID,LPMC,DHJF,LPSL,DHSJ,TSSJ)");
+                        sql.Append(" values( '");
+                        // Openid and gift name are quoted by doubling single quotes, and point and
+                        // GiftNumber are appended as numbers; the two times are bound as
+                        // parameters.
+                        sql.Append((openid ?? "").Replace("'", "''"));
+                        sql.Append("','").Append((giftName ?? "").Replace("'", "''"));
+                        // The double is appended using the current culture, so a culture with a
+                        // decimal comma would add an extra value to the insert.
+                        sql.Append("',").Append(point);
+                        sql.Append(",").Append(GiftNumber);
+                        DbUtils.SpellSqlParameter(conn, sql, ",", "DHSJ", "");
+                        DbUtils.SpellSqlParameter(conn, sql, ",", "TSSJ", "");
+                        sql.Append(")");
+                        cmd.CommandText = sql.ToString();
+                        DbUtils.AddDatetimeInputParameterAndValue(cmd, "DHSJ", ExchangeTime);
+                        DbUtils.AddDatetimeInputParameterAndValue(cmd, "TSSJ", curTime);
+                        cmd.ExecuteNonQuery();
+                        trans.Commit();
+                    }
+                    catch (Exception e)
+                    {
+                        trans.Rollback();
+                        throw e;
+                    }
+                }
+                catch (Exception e)
+                {
+                    if (e is MyDbException)
+                    {
+                        throw e;
+                    }
+                    throw new MyDbException(e.Message, cmd.CommandText);
+                }
+                finally
+                {
+                    conn.Close();
+                }
+            }
+            catch (Exception e)
+            {
+                respMsg = "微信平台处理出错 " + e.Message.ToString();
+            }
+            // The record is saved before the notice is sent, so a failed send still leaves a row
+            // in WXSENDJL_Gift.
+            if (respMsg.Length == 0)
+            {
+                try
+                {
+                    SendSellMessage sms = new SendSellMessage();
+                    sms.touser = openid;
+                    sms.template_id = "YOUR_GIFT_TEMPLATE_ID";
+
+                    if (sms.data == null)
+                    {
+                        sms.data = new Sendsell();
+                    }
+                    Sendsell vFirst = new Sendsell();
+
+                    if (vFirst.first == null)
+                    {
+                        vFirst.first = new SendSellMessageDetail();
+                    }
+                    SendSellMessageDetail d1 = new SendSellMessageDetail();
+                    d1.value = "您好，您在积分商城有一笔交易，具体信息如下：";
+                    vFirst.first = d1;
+
+                    if (vFirst.keyword1 == null)
+                    {
+                        vFirst.keyword1 = new SendSellMessageDetail();
+                    }
+                    SendSellMessageDetail d2 = new SendSellMessageDetail();
+                    d2.value = (GiftNumber + "个" + giftName);
+                    vFirst.keyword1 = d2;
+
+                    if (vFirst.keyword2 == null)
+                    {
+                        vFirst.keyword2 = new SendSellMessageDetail();
+                    }
+                    SendSellMessageDetail d3 = new SendSellMessageDetail();
+                    d3.value = (point + "积分");
+                    vFirst.keyword2 = d3;
+
+                    if (vFirst.keyword3 == null)
+                    {
+                        vFirst.keyword3 = new SendSellMessageDetail();
+                    }
+                    SendSellMessageDetail d5 = new SendSellMessageDetail();
+                    // ExchangeTime.ToString() follows the server's culture, so the date format in
+                    // the message depends on the server's settings.
+                    d5.value = ExchangeTime.ToString();
+                    vFirst.keyword3 = d5;
+
+                    string sphone = System.Configuration.ConfigurationManager.AppSettings["phone"];
+                    string sshop = System.Configuration.ConfigurationManager.AppSettings["shop"];
+                    if (vFirst.remark == null)
+                    {
+                        vFirst.remark = new SendSellMessageDetail();
+                    }
+                    SendSellMessageDetail d4 = new SendSellMessageDetail();
+                    d4.value = ("如有疑问请致电海川全国统一客服电话400-123-4567进行咨询");
+                    vFirst.remark = d4;
+
+                    sms.data = vFirst;
+                    string response_content = "";
+                    //序列化
+                    string postJsonStr = JsonConvert.SerializeObject(sms);
+                    postJsonStr = System.Text.RegularExpressions.Regex.Replace(postJsonStr, ",\"[^\"]+\":null", "");
+                    postJsonStr = postJsonStr.Replace("\\\"", "\"").Replace("\"{", "{").Replace("}\"", "}");  //字符转义
+                    writedatalog("\r\n send" + postJsonStr + "----------" + System.DateTime.Now + "---------\r\n");
+
+                    //发送信息 
+                    string url = "https://api.weixin.qq.com/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
+                    WX_BaseToken dwt = new WX_BaseToken();
+                    string respMsg1 = dwt.WXRequestString(out response_content, url, true, postJsonStr);
+
+                    writedatalog("\r\n end" + respMsg1 + "----------" + System.DateTime.Now + "---------\r\n");
+                }
+                catch (Exception e)
+                {
+                    respMsg = "微信平台处理出错 " + e.Message.ToString();
+                }
+
+            }
+            return respMsg.Length == 0;
+        }
+
+        /// <summary>
+        /// 发送加入会员提醒
+        /// </summary>
+        /// <param name="msgData"></param>
+        public static void SendJoinVIP(SendJoinVipMessageData msgData)
+        {
+            // Unlike the other senders, nothing here is caught, so serialization or request errors
+            // go straight to the caller.
+            SendJoinVipMessage sms = new SendJoinVipMessage();
+            sms.touser = msgData.OpenId;
+            sms.template_id = "YOUR_JOINVIP_TEMPLATE_ID";
+
+            if (sms.data == null)
+            {
+                sms.data = new SendJoinVip();
+            }
+
+            SendJoinVip vFirst = new SendJoinVip();
+
+            if (vFirst.first == null)
+            {
+                vFirst.first = new SendJoinVipMessageDetail();
+            }
+            SendJoinVipMessageDetail d1 = new SendJoinVipMessageDetail();
+            d1.value = ("您好，您已成为" + msgData.StoreName + "店微信会员");
+            vFirst.first = d1;
+
+            if (vFirst.cardNumber == null)
+            {
+                vFirst.cardNumber = new SendJoinVipMessageDetail();
+            }
+            SendJoinVipMessageDetail d2 = new SendJoinVipMessageDetail();
+            d2.value = msgData.HYKNumber;
+            vFirst.cardNumber = d2;
+
+            // This checks cardNumber again, which was set just above, so the check never runs; the
+            // value below is set on type.
+            if (vFirst.cardNumber == null)
+            {
+                vFirst.cardNumber = new SendJoinVipMessageDetail();
+            }
+            SendJoinVipMessageDetail d3 = new SendJoinVipMessageDetail();
+            d3.value = (msgData.StoreName);
+            vFirst.type = d3;
+
+            if (vFirst.address == null)
+            {
+                vFirst.address = new SendJoinVipMessageDetail();
+            }
+            SendJoinVipMessageDetail d4 = new SendJoinVipMessageDetail();
+            d4.value = (msgData.address);
+            vFirst.address = d4;
+
+            if (vFirst.VIPName == null)
+            {
+                vFirst.VIPName = new SendJoinVipMessageDetail();
+            }
+            SendJoinVipMessageDetail d5 = new SendJoinVipMessageDetail();
+            d5.value = msgData.HYName;
+            vFirst.VIPName = d5;
+
+            if (vFirst.VIPPhone == null)
+            {
+                vFirst.VIPPhone = new SendJoinVipMessageDetail();
+            }
+            SendJoinVipMessageDetail d6 = new SendJoinVipMessageDetail();
+            d6.value = (msgData.Phone);
+            vFirst.VIPPhone = d6;
+
+            if (vFirst.expDate == null)
+            {
+                vFirst.expDate = new SendJoinVipMessageDetail();
+            }
+            SendJoinVipMessageDetail d7 = new SendJoinVipMessageDetail();
+            d7.value = (msgData.Date);
+            vFirst.expDate = d7;
+
+            if (vFirst.remark == null)
+            {
+                vFirst.remark = new SendJoinVipMessageDetail();
+            }
+            SendJoinVipMessageDetail d8 = new SendJoinVipMessageDetail();
+            d8.value = ("如有疑问,请咨询4001234567");
+            vFirst.remark = d8;
+
+            sms.data = vFirst;
+            string response_content = "";
+            //序列化
+            string postJsonStr = JsonConvert.SerializeObject(sms);
+            // The same null stripping and unescaping as the other senders is applied, with the
+            // same limits.
+            postJsonStr = System.Text.RegularExpressions.Regex.Replace(postJsonStr, ",\"[^\"]+\":null", "");
+            postJsonStr = postJsonStr.Replace("\\\"", "\"").Replace("\"{", "{").Replace("}\"", "}");  //字符转义
+            writedatalog("\r\n send" + postJsonStr + "----------" + System.DateTime.Now + "---------\r\n");
+
+            //发送信息 
+            string url = "https://api.weixin.qq.com/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
+
+
+            WX_BaseToken dwt = new WX_BaseToken();
+            string respMsg1 = dwt.WXRequestString(out response_content, url, true, postJsonStr);
+            writedatalog("\r\n end" + respMsg1 + "----------" + System.DateTime.Now + "---------\r\n");
+        }
+    }
+}
