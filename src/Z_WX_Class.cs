@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using BravaLia.Pub;
 using System.Data.Common;
 
-using 
-    CrmWebApp.BravaLia.Pub.Tools;
 using System.Web.UI.HtmlControls;
 using System.Web;
 using Newtonsoft.Json;

@@ -444,7 +444,7 @@ namespace BravaLia.CrmWeb.Prom
             // UserList.next_openid. When the first request fails, false is returned and UserList
             // stays empty.
             String access_token = Access_token.IsExistAccess_Token();
-            String url = " https://api.weixin.qq.com/cgi-bin/user/get?access_token=";
+            String url = WX_BaseToken.ApiUrl + "/cgi-bin/user/get?access_token=";
             url = url + access_token + "&next_openid=" + next_openid;
             HYK_WX_GRXX WX_GR = new HYK_WX_GRXX();
             String outstr = this.SendHttpGetRequest(out msg,url);
@@ -459,7 +459,7 @@ namespace BravaLia.CrmWeb.Prom
                 for (int i = 0; i < UserList.data.openid.Length; i++)
                 {
                     String url1 = "";
-                    url1 = "https://api.weixin.qq.com/cgi-bin/user/info?access_token=" + access_token + "&openid=" + UserList.data.openid[i] + "&lang=zh_CN";
+                    url1 = WX_BaseToken.ApiUrl + "/cgi-bin/user/info?access_token=" + access_token + "&openid=" + UserList.data.openid[i] + "&lang=zh_CN";
                     // msg is overwritten by each user-info request, so the result reflects only
                     // the last request.
                     String outstr1 = this.SendHttpGetRequest(out msg,url1);

@@ -8,7 +8,6 @@ using System.Data.OleDb;
 using System.Data.Common;
 using System.Data.SqlClient;
 using Newtonsoft.Json;
-using WxPayAPI;
 
 namespace BravaLia.CrmWeb.Prom.WXWEB
 {

@@ -4,7 +4,6 @@ using System.Data.OleDb;
 using System.Data.Common;
 using System.Data.SqlClient;
 using Newtonsoft.Json;
-using WxPayAPI;
 
 namespace BravaLia.CrmWeb.Prom.WXWEB
 {

@@ -8,7 +8,6 @@ using System.Data;
 using System.Web;
 using BravaLia.CrmWeb.Prom;
 using BravaLia.CrmWeb.Prom.WeXin;
-using SeqGenerator;
 using BravaLia.CrmWeb.Prom.WXWEB;
 using System.Xml.Serialization;
 using BravaLia.CrmWeb.Prom.WebIF;

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Data.Common;
 using System.Security.Cryptography;
-using BravaLia.CrmWeb.Base.BLL;
 
 namespace BravaLia.CrmWeb.Prom.WebIF
 {

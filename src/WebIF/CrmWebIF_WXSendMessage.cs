@@ -268,7 +268,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     writedatalog("\r\n send" + postJsonStr + "----------" + System.DateTime.Now + "---------\r\n");
 
                     //发送信息 
-                    string url = "https://api.weixin.qq.com/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
+                    string url = WX_BaseToken.ApiUrl + "/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
 
                     WX_BaseToken dwt = new WX_BaseToken();
                     // The WeChat reply is only logged and never checked, so success only means the
@@ -451,7 +451,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     writedatalog("\r\n send" + postJsonStr + "----------" + System.DateTime.Now + "---------\r\n");
 
                     //发送信息 
-                    string url = "https://api.weixin.qq.com/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
+                    string url = WX_BaseToken.ApiUrl + "/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
                     WX_BaseToken dwt = new WX_BaseToken();
                     string respMsg1 = dwt.WXRequestString(out response_content, url, true, postJsonStr);
 
@@ -562,7 +562,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
             writedatalog("\r\n send" + postJsonStr + "----------" + System.DateTime.Now + "---------\r\n");
 
             //发送信息 
-            string url = "https://api.weixin.qq.com/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
+            string url = WX_BaseToken.ApiUrl + "/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
 
 
             WX_BaseToken dwt = new WX_BaseToken();

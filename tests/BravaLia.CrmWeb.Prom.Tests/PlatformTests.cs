@@ -1,0 +1,29 @@
+using System.Data;
+using Xunit;
+
+namespace BravaLia.CrmWeb.Prom.Tests
+{
+    [Collection("db")]
+    public class PlatformTests
+    {
+        [Fact]
+        public void GetSeqCountsUpFromOneUnderTheDatabaseId()
+        {
+            Db.Exec("delete from BHZT where TBLNAME='T_SEQ'");
+            Assert.Equal(700000001, SeqGenerator.GetSeq("T_SEQ"));
+            Assert.Equal(700000002, SeqGenerator.GetSeq("T_SEQ"));
+        }
+
+        [Fact]
+        public void LabelsAndDropdowns()
+        {
+            Global_Variables g = new Global_Variables();
+            Assert.Equal("消费", g.typeCZK_CLLX_JK(Global_Variables.CZK_CLLX_XF));
+            Assert.Equal("无效卡", g.typeHYK_STATUSStatName(Global_Variables.HYXX_STATUS_KX));
+            Assert.Equal("", g.typeHYK_STATUSStatName(11));
+            DataTable status = g.Get_CBL_HYK_STATUS_DATE();
+            Assert.Equal("-4", status.Rows[0]["id"]);
+            Assert.Equal("0", g.Get_CBL_CZK_CLLX_DATE().Rows[0]["id"]);
+        }
+    }
+}
