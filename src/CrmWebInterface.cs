@@ -404,7 +404,7 @@ namespace BravaLia.CrmWeb.Prom
             if (jsonobject.method == "out-updateUser")
             {
                 CrmWebIF_4 cw4 = new CrmWebIF_4();
-
+                cw4.InterFace_4_Post(JsonConvert.DeserializeObject<CrmWebIF_4.IF4_In>(jsonobject.args.ToString()));
 
                 return cleanString(cw4.Get_InterFace_4()).Replace("\"", "");
 

@@ -242,7 +242,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
             mode.operateKwN = System.Uri.UnescapeDataString(if4in.OPERATEKWN);
             mode.support = System.Uri.UnescapeDataString(if4in.SUPPORT);
             param.Add("TEMPLATE_ID_PLACEHOLDER", mode);
-            return "";
+            return JsonConvert.SerializeObject(param);
         }
         /// <summary>
         /// Seconds since 1970-01-01 local time; for example, 00:00:10 local on that day gives 10.
