@@ -152,7 +152,7 @@ namespace BravaLia.CrmWeb.Prom
                     WriteToLog("begin2:bindCard");
 
                     CrmWebIF_2.IF2_In jsonin = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmWebIF_2.IF2_In>(jsonobject.args.ToString());
-                    CrmWebIF_2 addUser = new CrmWebIF_2();
+                    CrmWebIF_2 addUser = new CrmWebIF_2(jsonin);
 
                     if (checksig == "Yes" && jsonobject.sig != Encrypt(addUser.Get_InterFace_2_Cardid(), jsonobject.ts, skey))
                     {
@@ -162,6 +162,7 @@ namespace BravaLia.CrmWeb.Prom
                     else if (addUser.Check_Class(out msg, out ErrCode))
                     {
                         WriteToLog("begin2:bindCard->check:ok");
+                        addUser.InterFace_2(out ErrCode, jsonin, out msg, hyktype, userid, username, Convert.ToInt32(mdid), not_allow_klxs);
                     }
                     WriteToLog("begin2:bindCard->check:ok"+ErrCode + msg);
                     if (ErrCode != "")
@@ -187,7 +188,7 @@ namespace BravaLia.CrmWeb.Prom
                 {
                    
                     WriteToLog("begin3:UpdateUserInfo");
-                    CrmWebIF_3 addUser = new CrmWebIF_3(Content);
+                    CrmWebIF_3 addUser = new CrmWebIF_3(jsonobject.args.ToString());
                     if (jsonobject.sig != Encrypt(addUser.Get_InterFace_3_Cardid(), jsonobject.ts, skey))
                     {
                         ErrCode = "1000";

@@ -29,8 +29,9 @@ namespace BravaLia.CrmWeb.Prom.WebIF
             rspLogWriter.Close();
         }
 
-        public CrmWebIF_2()
+        public CrmWebIF_2(IF2_In content)
         {
+            if2_in = content;
         }
 
         public class IF2_In

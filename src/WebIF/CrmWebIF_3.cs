@@ -307,7 +307,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     }
                     if (if3_in.phone != "")
                     {
-                        query.SQL.AddLine(" , PHONE=:pPHONE ");
+                        query.SQL.AddLine(" , SJHM=:pPHONE ");
                     }
                     if (if3_in.email != "")
                     {
