@@ -10,25 +10,26 @@ namespace BravaLia.CrmWeb.Prom.Tests
     [Collection("db")]
     public class CardTests
     {
-        // A member of card type 'type' (HYKDEF row named name), card number 77+hyid, with points and balance.
-        static void Member(int hyid, int type, string name, string openid, string cdnr)
+        // A member (also for the gateway tests) with card 77+hyid of type 'type' (HYKDEF name "T"+type),
+        // its personal row, points account and stored-value balance.
+        internal static void Member(int hyid, int type, string openid, string webid = null, string cdnr = null, decimal jf = 120.5m)
         {
             foreach (string t in new[] { "HYK_HYXX", "HYK_GRXX", "HYK_JFZH", "HYK_JEZH", "HYK_YHQZH", "HYK_MDJF", "HYK_XFJL", "HYXFJL" })
                 Db.Exec("delete from " + t + " where HYID=:p0", hyid);
             Db.Exec("delete from HYK_HYXX where OPENID=:p0", openid);
             Db.Exec("delete from HYKDEF where HYKTYPE=:p0", type);
-            Db.Exec("insert into HYKDEF (HYKTYPE,HYKNAME,HMCD,YXQCD,BJ_CDNRJM) values (:p0,:p1,12,12,1)", type, name);
-            Db.Exec("insert into HYK_HYXX (HYID,HYKTYPE,HYK_NO,CDNR,HY_NAME,OPENID,STATUS,YXQ) values (:p0,:p1,:p2,:p3,'Zhao',:p4,0,:p5)",
-                hyid, type, "77" + hyid, cdnr, openid, new DateTime(2030, 1, 31));
+            Db.Exec("insert into HYKDEF (HYKTYPE,HYKNAME,HMCD,YXQCD,BJ_CDNRJM) values (:p0,:p1,12,12,1)", type, "T" + type);
+            Db.Exec("insert into HYK_HYXX (HYID,HYKTYPE,HYK_NO,CDNR,HY_NAME,OPENID,WEBID,STATUS,YXQ) values (:p0,:p1,:p2,:p3,'Zhao%20Yi',:p4,:p5,0,:p6)",
+                hyid, type, "77" + hyid, cdnr, openid, webid, new DateTime(2030, 1, 31));
             Db.Exec("insert into HYK_GRXX (HYID,SJHM,SFZBH) values (:p0,:p1,:p2)", hyid, "137" + hyid.ToString("D8"), "11010119850607" + hyid.ToString("D4"));
-            Db.Exec("insert into HYK_JFZH (HYID,WCLJF,BQJF,LJJF,BNLJJF) values (:p0,120.5,20,300,80)", hyid);
+            Db.Exec("insert into HYK_JFZH (HYID,WCLJF,BQJF,LJJF,BNLJJF) values (:p0,:p1,20,300,80)", hyid, jf);
             Db.Exec("insert into HYK_JEZH (HYID,QCYE,YE) values (:p0,100,60)", hyid);
         }
 
         [Fact]
         public void C1_BoundOpenidGivesItsCard()
         {
-            Member(6101, 61, "Gold", "h5-c1", null);
+            Member(6101, 61, "h5-c1");
             CrmWebIF_0000.IF0000_Out o = new CrmWebIF_0000().InterFace_0000(out string code, out string msg, "h5-c1");
             Assert.True(o.ishyid);
             Assert.Equal("776101", o.hykno);
@@ -76,23 +77,23 @@ namespace BravaLia.CrmWeb.Prom.Tests
         [Fact]
         public void C3_CardSummary()
         {
-            Member(6301, 63, "Silver", "h5-c3", EncryptUtils.DesEncryptCardTrackSecondly("776301", new byte[8]));
+            Member(6301, 63, "h5-c3", cdnr: EncryptUtils.DesEncryptCardTrackSecondly("776301", new byte[8]));
             DataRow r = new CrmWebIF_0001().InterFace_FindHyxx("h5-c3").Rows[0];
-            Assert.Equal("Zhao", r["HY_NAME"]);
-            Assert.Equal("Silver", r["HYKNAME"]);
+            Assert.Equal("Zhao%20Yi", r["HY_NAME"]);
+            Assert.Equal("T63", r["HYKNAME"]);
             Assert.Equal("776301", r["CDNR"]);
             Assert.Equal("60.00", r["YE"]);
             Assert.Equal("40.00", r["CJJE"]);
             Assert.Equal("120.50", r["WCLJF"]);
             CrmWebIF_1 old = new CrmWebIF_1();
-            Assert.Equal("Silver", old.InterFace_FindHyxx("h5-c3").Rows[0]["HYKNAME"]);
+            Assert.Equal("T63", old.InterFace_FindHyxx("h5-c3").Rows[0]["HYKNAME"]);
             Assert.Equal("776301", old.InterFace_FindHyid("h5-c3"));
         }
 
         [Fact]
         public void C4_BindExistingCard()
         {
-            Member(6401, 64, "Blue", null, "T6401");
+            Member(6401, 64, null, cdnr: "T6401");
             Db.Exec("delete from HYK_HYXX where OPENID='h5-c4'");
             CrmWebIF_0002.IF2_In i = new CrmWebIF_0002.IF2_In { openid = "h5-c4", idno = "110101198506076401", phone = "13700006401", cardno = "776401" };
             CrmWebIF_0002 c = new CrmWebIF_0002();
@@ -100,8 +101,8 @@ namespace BravaLia.CrmWeb.Prom.Tests
             c.InterFace_2(i, out msg, "1", "1", "WX", 1, "99", "WX");
             CrmWebIF_0002.IF2_Out o = c.Get_InterFace_2();
             Assert.Equal("h5-c4", o.openid);
-            Assert.Equal("Zhao", o.card.name);
-            Assert.Equal("Blue", o.card.viplx);
+            Assert.Equal("Zhao%20Yi", o.card.name);
+            Assert.Equal("T64", o.card.viplx);
             Assert.Equal("T6401", o.card.cdnr);
             Assert.Equal(2m, Convert.ToDecimal(Db.Scalar("select BJ_BD from HYK_HYXX where HYID=6401")));
         }
@@ -109,7 +110,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
         [Fact]
         public void C5_MemberIdAndTrack()
         {
-            Member(6501, 65, "Gold", "h5-c5", "T6501");
+            Member(6501, 65, "h5-c5", cdnr: "T6501");
             CrmWebIF_0003 c = new CrmWebIF_0003();
             Assert.Equal(6501m, c.Get_HYID(out string msg, "h5-c5"));
             Assert.Equal("T6501", c.Get_CDNR(out msg, 6501));
@@ -118,7 +119,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
         [Fact]
         public void C5_PointsAccount()
         {
-            Member(6502, 65, "Gold", "h5-c5j", null);
+            Member(6502, 65, "h5-c5j");
             CrmWebIF_0003 c = new CrmWebIF_0003();
             Assert.Equal("120.50", c.Get_JFZH(out string msg, "h5-c5j").Rows[0]["WCLJF"]);
             DataRow r = c.Get_JFZH(out msg, 6502m).Rows[0];
@@ -129,7 +130,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
         [Fact]
         public void C5_PointsByStoreKind()
         {
-            Member(6503, 65, "Gold", "h5-c5m", null);
+            Member(6503, 65, "h5-c5m");
             Db.Exec("delete from MDDY where MDID in (6591,6592,6593)");
             Db.Exec("insert into MDDY (MDID,SHDM) values (6591,'BH'),(6592,'BH'),(6593,'CC')");
             Db.Exec("insert into HYK_MDJF (HYID,MDID,WCLJF) values (6503,6591,10),(6503,6592,5.5),(6503,6593,7)");
@@ -141,7 +142,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
         [Fact]
         public void C5_Coupons()
         {
-            Member(6504, 65, "Gold", "h5-c5y", null);
+            Member(6504, 65, "h5-c5y");
             Db.Exec("delete from YHQDEF where YHQID in (6591,6592)");
             Db.Exec("insert into YHQDEF (YHQID,YHQMC) values (6591,'Tea'),(6592,'Old')");
             Db.Exec("insert into HYK_YHQZH (HYID,YHQID,JE,JSRQ) values (6504,6591,25,:p0),(6504,6592,5,:p1)", DateTime.Today.AddDays(3), DateTime.Today.AddDays(-3));
@@ -156,7 +157,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
         [Fact]
         public void C5_PurchaseLines()
         {
-            Member(6505, 65, "Gold", "h5-c5x", null);
+            Member(6505, 65, "h5-c5x");
             Db.Exec("delete from MDDY where MDID=6594");
             Db.Exec("delete from SHBM where BMDM='B6594'");
             Db.Exec("delete from SHSPXX where SHSPID=6594");
@@ -183,18 +184,18 @@ namespace BravaLia.CrmWeb.Prom.Tests
         [Fact]
         public void C5_StoredValueBalance()
         {
-            Member(6506, 65, "Gold", "h5-c5t", "T6506");
+            Member(6506, 65, "h5-c5t", cdnr: "T6506");
             Assert.Equal("60.00", new CrmWebIF_0003().Get_TCZHYE(out string msg, 6506m));
         }
 
         [Fact]
         public void C5_AccountReply()
         {
-            Member(6507, 65, "Gold", "h5-c5z", null);
+            Member(6507, 65, "h5-c5z");
             Db.Exec("delete from YHQDEF where YHQID=6595");
             Db.Exec("insert into YHQDEF (YHQID,YHQMC) values (6595,'Cake')");
             Db.Exec("insert into HYK_YHQZH (HYID,YHQID,JE,JSRQ) values (6507,6595,30,:p0)", new DateTime(2030, 6, 1));
-            Assert.Equal("亲爱的：会员Zhao欢迎进行账户查询！\n您的积分账户：\n未处理积分120.50\n本期积分\n累计积分\n本年累计积分"
+            Assert.Equal("亲爱的：会员Zhao%20Yi欢迎进行账户查询！\n您的积分账户：\n未处理积分120.50\n本期积分\n累计积分\n本年累计积分"
                 + "\n您的优惠券账户：\n第1张:<Cake>有效期至2030-06-01金额30.00", new CrmWebIF_0003().Get_CYCRM_Z003("h5-c5z"));
         }
     }
