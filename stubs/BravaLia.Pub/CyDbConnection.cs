@@ -2,6 +2,7 @@
 // project's Oracle SQL to MariaDB (sql_mode=ORACLE) through MySqlConnector. Readers are read to
 // the end at once, so several stay open on one connection and outlive their transaction, and each
 // statement runs in the connection's open transaction; OracleSql rewrites what MariaDB lacks.
+// Decimals lose their trailing zeros, as Oracle's NUMBER keeps no scale (30.0000 reads as 30).
 using System;
 using System.Data;
 using System.Data.Common;
@@ -134,6 +135,9 @@ namespace BravaLia.Pub
                 while (reader.Read())
                 {
                     reader.GetValues(values);
+                    for (int i = 0; i < values.Length; i++)
+                        if (values[i] is decimal)
+                            values[i] = (decimal)values[i] / 1.000000000000000000000000000000000m;
                     table.Rows.Add(values);
                 }
             }

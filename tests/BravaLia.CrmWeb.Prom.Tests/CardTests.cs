@@ -150,7 +150,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             DataTable valid = c.Get_YHQZH(out string msg, "h5-c5y");
             Assert.Single(valid.Rows);
             Assert.Equal("Tea", valid.Rows[0]["YHQMC"]);
-            Assert.Equal("25.00", valid.Rows[0]["JE"]);
+            Assert.Equal("25", valid.Rows[0]["JE"]);
             Assert.Equal(2, c.Get_YHQZH(out msg, 6504m).Rows.Count);
         }
 
@@ -175,7 +175,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal(2, t.Rows.Count);
             Assert.Equal("X3", t.Rows[0]["SKTNO"]);
             Assert.Equal("2026-03-02", t.Rows[1]["XFSJ"]);
-            Assert.Equal("199.00", t.Rows[1]["XSJE"]);
+            Assert.Equal("199", t.Rows[1]["XSJE"]);
             DataTable byOpenid = c.Get_HYXFMX(out msg, "h5-c5x", new DateTime(2026, 3, 1), new DateTime(2026, 3, 31));
             Assert.Equal("Boot", byOpenid.Rows[0]["SPMC"]);
             Assert.Single(byOpenid.Rows);
@@ -185,7 +185,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
         public void C5_StoredValueBalance()
         {
             Member(6506, 65, "h5-c5t", cdnr: "T6506");
-            Assert.Equal("60.00", new CrmWebIF_0003().Get_TCZHYE(out string msg, 6506m));
+            Assert.Equal("60", new CrmWebIF_0003().Get_TCZHYE(out string msg, 6506m));
         }
 
         [Fact]
@@ -196,7 +196,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Db.Exec("insert into YHQDEF (YHQID,YHQMC) values (6595,'Cake')");
             Db.Exec("insert into HYK_YHQZH (HYID,YHQID,JE,JSRQ) values (6507,6595,30,:p0)", new DateTime(2030, 6, 1));
             Assert.Equal("亲爱的：会员Zhao%20Yi欢迎进行账户查询！\n您的积分账户：\n未处理积分120.50\n本期积分\n累计积分\n本年累计积分"
-                + "\n您的优惠券账户：\n第1张:<Cake>有效期至2030-06-01金额30.00", new CrmWebIF_0003().Get_CYCRM_Z003("h5-c5z"));
+                + "\n您的优惠券账户：\n第1张:<Cake>有效期至2030-06-01金额30", new CrmWebIF_0003().Get_CYCRM_Z003("h5-c5z"));
         }
     }
 }

@@ -95,7 +95,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal("h5-b2", (string)r["result"]["openid"]);
             Assert.Equal("1", (string)r["result"]["card"]["level"]);
             Assert.Equal("775201", (string)r["result"]["card"]["no"]);
-            Assert.Equal("30.0000", (string)r["result"]["card"]["credit"]);
+            Assert.Equal("30", (string)r["result"]["card"]["credit"]);
             Assert.Equal("13800005201", Db.Scalar("select SJHM from HYK_GRXX where HYID=5201"));
             Assert.Equal(51m, Convert.ToDecimal(Db.Scalar("select OLD_HYKTYPE from HYK_KZTBDJL where HYID=5201 order by JLBH desc")));
         }
