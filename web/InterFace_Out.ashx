@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="BravaLia.CrmWeb.Prom.InterFace_OutHandler" %>
