@@ -131,9 +131,10 @@ namespace  BravaLia.CrmWeb.Prom.WXWEB
          * 参加活动成功之后，更新参与活动的人数，创建预发礼品或表的记录
          * 
          */
-        private static bool conformLimit(out string msg,DbCommand cmd,string openId,int VipId,DateTime serverTime,WeiXinOpenCardRuleBill wxRulePromBill)
+        private static bool conformLimit(out string msg,out DateTime couponValidDate,DbCommand cmd,string openId,int VipId,DateTime serverTime,WeiXinOpenCardRuleBill wxRulePromBill)
         {
             msg = string.Empty;
+            couponValidDate = wxRulePromBill.item[0].CouponValidDate;
             StringBuilder sb = new StringBuilder();
             // A LimitNumber of 0 or less skips counting, and the grant record is still written.
             if (wxRulePromBill.LimitNumber > 0)
@@ -178,9 +179,9 @@ namespace  BravaLia.CrmWeb.Prom.WXWEB
             }
 
             //如果券的有效期年份小于100,就表明使用的是活动中设定的时间
-            if (wxRulePromBill.item[0].CouponValidDate.Year < 100)
+            if (couponValidDate.Year < 100)
             {
-                wxRulePromBill.item[0].CouponValidDate = serverTime;
+                couponValidDate = serverTime;
             }
 
             int JsSj = 0;
@@ -217,7 +218,7 @@ namespace  BravaLia.CrmWeb.Prom.WXWEB
             cmd.CommandText = sb.ToString();
 
             DbUtils.AddDatetimeInputParameterAndValue(cmd, "DJSJ", serverTime);
-            DbUtils.AddDatetimeInputParameterAndValue(cmd, "JSRQ",wxRulePromBill.item[0].CouponValidDate);
+            DbUtils.AddDatetimeInputParameterAndValue(cmd, "JSRQ",couponValidDate);
             DbUtils.AddDatetimeInputParameterAndValue(cmd, "LJYXQ", wxRulePromBill.PrizeValidDate);
             if (wxRulePromBill.item[0].GiftType > 0)
             {
@@ -497,7 +498,8 @@ namespace  BravaLia.CrmWeb.Prom.WXWEB
                                         // conformLimit runs only when checkLimit passed. If the
                                         // cap fills in between, the gift is skipped but the bind
                                         // still commits.
-                                        if (mayPromOpenCard && conformLimit(out ErrInfo, Cmd, if_in.openid, vipId, serverTime, wxRulePromBill))
+                                        DateTime couponValidDate;
+                                        if (mayPromOpenCard && conformLimit(out ErrInfo, out couponValidDate, Cmd, if_in.openid, vipId, serverTime, wxRulePromBill))
                                         {
                                             //送优惠券-绑卡
                                             if (wxRulePromBill.item[0].GiftType == 1)
@@ -506,7 +508,7 @@ namespace  BravaLia.CrmWeb.Prom.WXWEB
                                                 // Cmd, using the sequence numbers reserved earlier.
                                                 WeiXinBase_Proc.ProcSetCoupon(out msg, "微信绑卡送券", 4, vipId, wxRulePromBill.item[0].GiftId, billIdG1,
                                                     wxRulePromBill.BillId,
-                                                   mdId, mdId, serverTime, wxRulePromBill.item[0].CouponValidDate, wxRulePromBill.item[0].CouponMoney, Cmd);
+                                                   mdId, mdId, serverTime, couponValidDate, wxRulePromBill.item[0].CouponMoney, Cmd);
                                             }
                                            
                                             if (wxRulePromBill.item[0].GiftType == 2)

@@ -17,6 +17,11 @@ namespace BravaLia.CrmWeb.Prom.Tests
             "HYXFJL", "HYK_XFJL", "HYK_JFBDD", "HYK_JFBDJLMX", "WX_CARD_LPFFJL", "WX_BINDCARDJL", "WX_CANCELHYXX",
             "WX_SIGN", "WX_SIGNXX", "WX_TSJL", "WX_YDFWJL" };
 
+        static double N(string sql)
+        {
+            return Convert.ToDouble(Db.Scalar(sql));
+        }
+
         static DateTime Today { get { return (DateTime)Db.Scalar("select trunc(sysdate) from dual"); } }
 
         static void Member(int hyid, int type, string openid, string sjhm = "13812345678", string sfzbh = "110101199001011234")
@@ -105,6 +110,90 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal("G8区", qy.Single(q => q.projectId == 88201).name);
             Assert.True(WXPromInformation.ProFindBlockMessage(out msg, out err, out qk), err);
             Assert.Equal("G8块", qk.Single(b => b.BlockId == 88201).BlockName);
+        }
+
+        static void BindRule(int jlbh, int type, int giftType, int giftId, double je, int limit)
+        {
+            Db.Exec("delete from WX_CARD_LPFFGZ where JLBH=:p0", jlbh);
+            Db.Exec("delete from WX_CARD_LPFFGZITEM where JLBH=:p0", jlbh);
+            Db.Exec("delete from WX_CARDZX where JLBH=:p0", jlbh);
+            Db.Exec("insert into WX_CARD_LPFFGZ (JLBH,LX,HYKTYPE,STATUS,KSRQ,JSRQ,WXZY,XZSL,LJYXQ) values (:p0,2,:p1,2,:p2,:p3,'G8绑卡礼',:p4,:p3)",
+                jlbh, type, Today.AddDays(-1), Today.AddDays(30), limit);
+            Db.Exec("insert into WX_CARD_LPFFGZITEM (JLBH,LPLX,LPID,JE) values (:p0,:p1,:p2,:p3)", jlbh, giftType, giftId, je);
+        }
+
+        static WXPromBindCardProc.BindCard Bind(string openid, int hyid, int type)
+        {
+            return new WXPromBindCardProc.BindCard { openid = openid, idno = "110101199001011234", phone = "13812345678", cardno = hyid.ToString(), qdm = type.ToString() };
+        }
+
+        [Fact]
+        public void G3_BindGivesTheRulesCouponOnce()
+        {
+            Member(88301, 883, null);
+            Member(88302, 883, null);
+            Db.Exec("delete from YHQDEF where YHQID=88301");
+            Db.Exec("insert into YHQDEF (YHQID,YHQMC,FS_YQMDFW) values (88301,'G8绑卡券',1)");
+            BindRule(88301, 883, 1, 88301, 10, 5);
+            string msg, wxms;
+            Assert.True(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3a", 88301, 883)), msg);
+            Assert.Equal("G8绑卡礼", wxms);
+            Assert.Equal("g8-g3a|2", Db.Scalar("select OPENID||'|'||BJ_BD from HYK_HYXX where HYID=88301"));
+            Assert.Equal(1, N("select count(*) from WX_BINDCARDJL where HYID=88301 and LX=2"));
+            Assert.Equal(10, N("select JE from HYK_YHQZH where HYID=88301 and YHQID=88301"));
+            Assert.Equal(1, N("select YFFSL from WX_CARDZX where JLBH=88301"));
+
+            // Unbound and bound again: the bind goes through, the gift is not given a second time.
+            Db.Exec("update HYK_HYXX set OPENID=null where HYID=88301");
+            Assert.True(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3a", 88301, 883)), msg);
+            Assert.Equal("微信绑卡成功！", wxms);
+            Assert.Equal(10, N("select sum(JE) from HYK_YHQZH where HYID=88301"));
+
+            // A later member's coupon runs to his own bind time, not the first bind's.
+            System.Threading.Thread.Sleep(1100);
+            Assert.True(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3b", 88302, 883)), msg);
+            Assert.Equal(Db.Scalar("select DJSJ from WX_CARD_LPFFJL where HYID=88302"), Db.Scalar("select JSRQ from HYK_YHQZH where HYID=88302"));
+        }
+
+        [Fact]
+        public void G3_BindGivesPointsWithinTheRulesLimit()
+        {
+            Member(88401, 884, null);
+            Member(88402, 884, null);
+            BindRule(88401, 884, 2, 0, 50, 1);
+            string msg, wxms;
+            Assert.True(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3c", 88401, 884)), msg);
+            Assert.Equal(50, N("select WCLJF from HYK_JFZH where HYID=88401"));
+            Assert.Equal(50, N("select WCLJFBD from HYK_JFBDJLMX where HYID=88401"));
+            Assert.True(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3d", 88402, 884)), msg);
+            Assert.Equal("微信绑卡成功！", wxms);
+            Assert.Null(Db.Scalar("select WCLJF from HYK_JFZH where HYID=88402"));
+        }
+
+        [Fact]
+        public void G3_BindRefusals()
+        {
+            Member(88501, 883, null);
+            Member(88502, 99, null);
+            Member(88503, 883, "g8-g3bound");
+            string msg, wxms;
+            WXPromBindCardProc.BindCard b = Bind("g8-g3e", 88501, 883);
+            b.idno = "110101199001019999";
+            Assert.False(WXPromBindCardProc.PromOpenCard(out msg, out wxms, b));
+            Assert.StartsWith("代码003.", msg);
+            b = Bind("g8-g3e", 88501, 883);
+            b.phone = "13900000000";
+            Assert.False(WXPromBindCardProc.PromOpenCard(out msg, out wxms, b));
+            Assert.StartsWith("代码004.", msg);
+            Assert.False(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3e", 88502, 99)));
+            Assert.StartsWith("代码005.", msg);
+            Assert.False(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3e", 88503, 883)));
+            Assert.StartsWith("代码002.", msg);
+            Assert.False(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3bound", 88501, 883)));
+            Assert.StartsWith("代码001.", msg);
+            Assert.False(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3e", 88599, 883)));
+            Assert.Equal("无此会员!", msg);
+            Assert.Equal(DBNull.Value, Db.Scalar("select OPENID from HYK_HYXX where HYID=88501"));
         }
     }
 }
