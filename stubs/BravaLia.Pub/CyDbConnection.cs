@@ -33,6 +33,14 @@ namespace BravaLia.Pub
             Inner.Close();
         }
 
+        // Disposing closes, as ADO.NET connections do (the tests' Db helper relies on it).
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                Close();
+            base.Dispose(disposing);
+        }
+
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
             OpenTransaction = Inner.BeginTransaction(isolationLevel);

@@ -195,5 +195,211 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal("无此会员!", msg);
             Assert.Equal(DBNull.Value, Db.Scalar("select OPENID from HYK_HYXX where HYID=88501"));
         }
+
+        [Fact]
+        public void G4_BothUnbindFormsClearOpenidAndLogTheCancel()
+        {
+            Member(88601, 883, "g8-g4a");
+            Member(88602, 883, "g8-g4b");
+            string msg, err;
+            Assert.True(WeiXinBase_Proc.CancelBind_ByOpenid(out msg, out err, "g8-g4a"), msg + err);
+            Assert.True(new HYK_Proc().CancelBind_ByOpenid(out msg, "g8-g4b"), msg);
+            Assert.Equal(0, N("select count(*) from HYK_HYXX where OPENID in ('g8-g4a','g8-g4b')"));
+            Assert.Equal("88601|G888601|883", Db.Scalar("select HYID||'|'||HYK_NO||'|'||HYKTYPE from WX_CANCELHYXX where OPENID='g8-g4a'"));
+            Assert.Equal("88602|G888602|883", Db.Scalar("select HYID||'|'||HYK_NO||'|'||HYKTYPE from WX_CANCELHYXX where OPENID='g8-g4b'"));
+
+            Assert.False(WeiXinBase_Proc.CancelBind_ByOpenid(out msg, out err, "g8-g4a"));
+            Assert.Equal("您的微信号不是会员！解除绑定失败！", msg);
+            Assert.False(new HYK_Proc().CancelBind_ByOpenid(out msg, "g8-g4b"));
+        }
+
+        [Fact]
+        public void G5_SignInOncePerDayGivesTheDaysPoints()
+        {
+            Member(88701, 887, "g8-g5");
+            Db.Exec("delete from WX_SIGN_GZ where JLBH=887001");
+            Db.Exec("delete from WX_SIGN_GZMX where JLBH=887001");
+            Db.Exec("delete from WX_SIGN_GZITEM where JLBH=887001");
+            Db.Exec("insert into WX_SIGN_GZ (JLBH,LX,STATUS,KSRQ,JSRQ) values (887001,0,2,:p0,:p1)", Today.AddDays(-1), Today.AddDays(1));
+            Db.Exec("insert into WX_SIGN_GZMX (JLBH,HYKTYPE,ZSJF) values (887001,887,5)");
+            Db.Exec("insert into WX_SIGN_GZITEM (JLBH,HYKTYPE,COUNTS,ZSJF) values (887001,887,1,2)");
+            string msg, err, note;
+            SignUserInformation info;
+            WeiXinSignRule rule;
+            Assert.True(WXSignProc.GetWX_EveryDaySign(out msg, out err, out info, "g8-g5"), msg + err);
+            Assert.Equal(5, info.WillPoint);
+            Assert.True(WXSignProc.GetWX_EveryDaySign(out msg, out err, "g8-g5", out rule), msg + err);
+            Assert.Equal(887001, rule.BillId);
+
+            Assert.True(WXSignProc.SetWX_EveryDaySign(out msg, out err, "g8-g5", out note), msg + err);
+            Assert.Equal("恭喜您签到成功获得积分：7", note);
+            Assert.Equal(Today, Db.Scalar("select RQ from WX_SIGN where HYID=88701"));
+            Assert.Equal("1|1|7", Db.Scalar("select COUNTS||'|'||LJ_COUNTS||'|'||round(WCLJF) from WX_SIGNXX where HYID=88701"));
+            Assert.Equal(7, N("select WCLJF from HYK_JFZH where HYID=88701"));
+
+            Assert.False(WXSignProc.SetWX_EveryDaySign(out msg, out err, "g8-g5", out note));
+            Assert.StartsWith("亲。每天只能签到一次哦。", msg);
+            Assert.Equal(1, N("select count(*) from WX_SIGN where HYID=88701"));
+        }
+
+        [Fact]
+        public void G6_PurchasesAndPointChangesForADateRange()
+        {
+            Member(88801, 883, "g8-g6");
+            Db.Exec("delete from MDDY where MDID=88801");
+            Db.Exec("insert into MDDY (MDID,MDMC) values (88801,'G8店')");
+            Db.Exec("delete from SHZFFS where SHZFFSID in (88801,88802)");
+            Db.Exec("insert into SHZFFS (SHZFFSID,ZFFSMC,TYPE) values (88801,'现金',1)");
+            Db.Exec("insert into SHZFFS (SHZFFSID,ZFFSMC,TYPE) values (88802,'银行卡',1)");
+            Db.Exec("delete from SHSPXX where SHSPID=88801");
+            Db.Exec("insert into SHSPXX (SHSPID,SPMC) values (88801,'G8茶')");
+            foreach (string t in new[] { "HYK_XFJL_ZFFS", "HYK_XFJL_SP", "HYXFJL_ZFFS", "HYXFJL_SP" })
+                Db.Exec("delete from " + t + " where XFJLID in (88801,88802)");
+            Db.Exec("insert into HYK_XFJL (XFJLID,HYID,MDID,STATUS,SKTNO,JLBH,XFSJ,JE,JF) values (88801,88801,88801,1,'01',1,:p0,30,3)", Today.AddHours(-2));
+            Db.Exec("insert into HYK_XFJL_ZFFS (XFJLID,ZFFSID,JE) values (88801,88801,10)");
+            Db.Exec("insert into HYK_XFJL_ZFFS (XFJLID,ZFFSID,JE) values (88801,88802,20)");
+            Db.Exec("insert into HYK_XFJL_SP (XFJLID,SHSPID,XSJE,JF,XSSL) values (88801,88801,30,3,2)");
+            Db.Exec("insert into HYXFJL (XFJLID,HYID,MDID,SKTNO,JLBH,XFSJ,JE,JF) values (88802,88801,88801,'02',2,:p0,15,1)", Today.AddDays(-3));
+            Db.Exec("insert into HYXFJL_ZFFS (XFJLID,ZFFSID) values (88802,88801)");
+            Db.Exec("insert into HYXFJL_SP (XFJLID,SHSPID,XSJE,JF,XSSL) values (88802,88801,15,1,1)");
+            Db.Exec("insert into HYK_JFBDJLMX (HYID,CZMD,CLSJ,WCLJFBD,ZY,CLLX) values (88801,88801,:p0,10,'A',1)", Today.AddDays(-1).AddHours(9));
+            Db.Exec("insert into HYK_JFBDJLMX (HYID,CZMD,CLSJ,WCLJFBD,ZY,CLLX) values (88801,88801,:p0,-3,'B',1)", Today.AddDays(-1).AddHours(18));
+            Db.Exec("insert into HYK_JFBDJLMX (HYID,CZMD,CLSJ,WCLJFBD,ZY,CLLX) values (88801,88801,:p0,4,'C',1)", Today.AddHours(1));
+            Db.Exec("insert into HYK_JFBDJLMX (HYID,CZMD,CLSJ,WCLJFBD,ZY,CLLX) values (88801,88801,:p0,99,'D',1)", Today.AddDays(-20));
+            string msg, err;
+            List<Sells> sells;
+            Assert.True(WXPromSellsProc.ProcFindVipSells(out msg, out err, "g8-g6", out sells, Today.AddDays(-7), Today.AddDays(1)), msg + err);
+            Assert.Equal(new[] { "88801|G8店|30|现金+银行卡|G8茶x2", "88802|G8店|15|现金|G8茶x1" },
+                sells.Select(x => x.SellBillId + "|" + x.StoreName + "|" + x.SellMoney + "|" + x.skfs + "|" + x.item.Single().ProductName + "x" + x.item[0].ProductNumber));
+
+            List<WXWEB.Point> points;
+            Assert.True(WXPromSellsProc.ProcFindVipPointExchange(out msg, out err, "g8-g6", out points, Today.AddDays(-7), Today.AddDays(1)), msg + err);
+            Assert.Equal("C4 B-3 A10", string.Join(" ", points.Select(x => x.ExchangeNote + x.ExchangePoint)));
+
+            List<PointDay> days;
+            Assert.True(WXPromSellsProc.ProcFindVipPointExchangeByRQ(out msg, out err, "g8-g6", out days, Today.AddDays(-7), Today.AddDays(1)), msg + err);
+            Assert.Equal(new[] { Today + " 4 C", Today.AddDays(-1) + " 7 BA" },
+                days.Select(d => d.Day + " " + d.ZJFBD + " " + string.Concat(d.item.Select(x => x.ExchangeNote))));
+
+            Assert.False(WXPromSellsProc.ProcFindVipSells(out msg, out err, "g8-nobody", out sells, Today.AddDays(-7), Today));
+            Assert.Equal("只有会员才能享受此功能！请绑定微信会员卡！p", msg);
+        }
+
+        [Fact]
+        public void G7_ComplaintsStoredOncePerOpenType()
+        {
+            Member(88901, 883, "g8-g7");
+            Db.Exec("delete from WX_MDDY where WX_MDID=88901");
+            Db.Exec("insert into WX_MDDY (WX_MDID,MDMC,IMG) values (88901,'G8店','g8.png')");
+            Db.Exec("delete from WX_TSLXDEF where LXID=88901");
+            Db.Exec("insert into WX_TSLXDEF (LXID,LXMC,BZ) values (88901,'G8类','说明')");
+            string msg, err;
+            List<MDList> mds;
+            List<TSList> types;
+            Assert.True(WXPromTSProc.GetMDlist(out msg, out err, out mds), err);
+            Assert.Equal("G8店", mds.Single(m => m.mdid == 88901).mdmc);
+            Assert.True(WXPromTSProc.GetWX_TXLX(out msg, out err, out types), err);
+            Assert.Equal("G8类", types.Single(t => t.TSLXID == 88901).LXMC);
+
+            Assert.True(WXPromTSProc.SetTsxx(out msg, out err, "g8-g7", "太慢", 88901, 1, "张三", "13812345678"), msg + err);
+            Assert.False(WXPromTSProc.SetTsxx(out msg, out err, "g8-g7", "又慢", 88901, 1, "张三", "13812345678"));
+            Assert.Equal("您已经提交投诉，请查询投诉记录处理完成后再次提交！", msg);
+            Assert.True(WXPromTSProc.SetTsxxNew(out msg, out err, "g8-g7", "建议", 88901, 6, "张三", "13812345678"), msg + err);
+            Assert.True(WXPromTSProc.SetWX_TXJL(out msg, out err, "g8-g7", 3, "物流"), msg + err);
+            Assert.False(WXPromTSProc.SetWX_TXJL(out msg, out err, "g8-g7", 3, "物流"));
+            Assert.Equal("对不起！此类型您已投诉过了，请选择其他类型！", msg);
+
+            List<TSNR12> list;
+            Assert.True(WXPromTSProc.GetTSnr(out msg, out err, out list, "g8-g7"), err);
+            Assert.Equal("1太慢 3物流 6建议", string.Join(" ", list.OrderBy(t => t.iTSLX).Select(t => t.iTSLX + t.tsnr)));
+            Assert.Equal("张三|13812345678|88901|0", Db.Scalar("select GKXM||'|'||LXDH||'|'||MDID||'|'||STATUS from WX_TSJL where OPENID='g8-g7' and TSLX=1"));
+
+            Assert.False(WXPromTSProc.SetTsxx(out msg, out err, "g8-nobody", "x", 88901, 1, "", ""));
+            Assert.Equal("只有会员才能享受此功能！请绑定微信会员卡！p", msg);
+        }
+
+        [Fact]
+        public void G8_BookCancelAndBookAgainMoveOneRow()
+        {
+            Member(89001, 883, "g8-g8");
+            Db.Exec("delete from WX_YDFWDEF where ID=89001");
+            Db.Exec("delete from WX_YDFWJL where ID=89001");
+            Db.Exec("insert into WX_YDFWDEF (ID,MC,TYPE,INX,YYTM,ADDRESS,MDID) values (89001,'G8体验',1,1,'周六','一楼',88901)");
+            string msg, err;
+            yylist detail;
+            yyjl book = new yyjl { id = 89001, cjrs = 3, mdid = 88901 };
+            Assert.True(WXPromYYProc.SetWX_YY(out msg, out err, out detail, "g8-g8", book), msg + err);
+            Assert.Equal("0|3|G8|13812345678", Db.Scalar("select STATUS||'|'||CJRS||'|'||GKXM||'|'||LXDH from WX_YDFWJL where ID=89001"));
+            Assert.True(WXPromYYProc.SetWX_YY(out msg, out err, out detail, "g8-g8", book), msg + err);
+            Assert.Equal(1, detail.iStatus);
+            book.cjrs = 2;
+            Assert.True(WXPromYYProc.SetWX_YY(out msg, out err, out detail, "g8-g8", book), msg + err);
+            Assert.Equal("0|2|1", Db.Scalar("select STATUS||'|'||CJRS||'|'||count(*) over () from WX_YDFWJL where ID=89001"));
+
+            List<yylist> list;
+            Assert.True(WXPromYYProc.GetWX_YYList(out msg, out err, out list), err);
+            Assert.Equal("G8体验 2", list.Where(y => y.iID == 89001).Select(y => y.name + " " + y.zrs).Single());
+            Assert.True(WXPromYYProc.GetWX_YYDetail(out msg, out err, out detail, 89001, "g8-g8"), msg + err);
+            Assert.Equal("周六 0 2", detail.sTime + " " + detail.iStatus + " " + detail.cjrs);
+
+            Db.Exec("update WX_YDFWJL set BJ_CJ=1 where ID=89001");
+            Assert.False(WXPromYYProc.SetWX_YY(out msg, out err, out detail, "g8-g8", book));
+            Assert.Equal("已接受预约，不可取消", msg);
+        }
+
+        [Fact]
+        public void G9_CardLookups()
+        {
+            CardType(889, "G8卡");
+            Member(89101, 889, "g8-g9");
+            HYK_Proc p = new HYK_Proc();
+            string msg;
+            Db.Exec("delete from MDDY where MDID=89101");
+            Db.Exec("insert into MDDY (MDID,MDMC) values (89101,'G8九店')");
+            Assert.Equal("G8九店", p.FindTable_MDDY(out msg).Select("MDID='89101'").Single()["MDMC"]);
+
+            Db.Exec("delete from WX_MENU where DM='g8-m'");
+            Db.Exec("delete from WX_ZLOG where OPENID='g8-g9'");
+            Db.Exec("insert into WX_MENU (DM,NBDM) values ('g8-m','G8NB')");
+            Assert.False(p.Find_WX_ZLOG(out msg, "g8-g9", "g8-m"));
+            p.Set_WX_ZLOG(out msg, "g8-g9", "g8-m");
+            Assert.True(p.Find_WX_ZLOG(out msg, "g8-g9", "g8-m"));
+            p.Set_WX_ZLOG(out msg, "g8-g9", "g8-m");
+            Assert.False(p.Find_WX_ZLOG(out msg, "g8-g9", "g8-m"));
+
+            Assert.Equal(89101, p.Find_HYID(out msg, "g8-g9"));
+            Assert.Equal(-1, p.Find_HYID(out msg, "g8-nobody"));
+            Db.Exec("delete from WX_USER where OPENID='g8-g9'");
+            Db.Exec("insert into WX_USER (OPENID,WX_NO) values ('g8-g9','wx-g8')");
+            Assert.Equal("wx-g8", p.FindWX_no("g8-g9"));
+            Assert.Equal(Today, p.Find_SeverDate(out msg).Date);
+            Assert.Equal("Q8", p.Find_HykNoQdm(out msg, "889"));
+            Assert.Equal("H8", p.Find_HykNoHZM(out msg, "889"));
+
+            Db.Exec("delete from SHZFFS where SHZFFSID=89101");
+            Db.Exec("delete from HYK_XFJL_ZFFS where XFJLID=89101");
+            Db.Exec("insert into SHZFFS (SHZFFSID,ZFFSMC,TYPE) values (89101,'储值',11)");
+            Db.Exec("insert into HYK_XFJL (XFJLID,HYID,STATUS,XFSJ,JE) values (89101,89101,1,sysdate,40)");
+            Db.Exec("insert into HYK_XFJL_ZFFS (XFJLID,ZFFSID,JE) values (89101,89101,25)");
+            Assert.Equal(25m, p.Find_XFJE_Today(out msg, "89101"));
+
+            Db.Exec("delete from WX_NBDMDEF where NBDM='G8NB'");
+            Db.Exec("insert into WX_NBDMDEF (NBDM,MC) values ('G8NB','G8名')");
+            Assert.Equal("G8名", p.Find_NBDM("G8NB"));
+            Assert.Equal("未定义此内部代码", p.Find_NBDM("G8-none"));
+
+            Db.Exec("delete from HYK_DJSQGZ where HYKTYPE=889");
+            Db.Exec("insert into HYK_DJSQGZ (HYKTYPE,HYKTYPE_NEW,SJQDJE,SJYJJE) values (889,881,1000,500)");
+            DataTable up = p.FindTable_SJCJJE(out msg, "889", 300m);
+            Assert.Equal(700m, Convert.ToDecimal(up.Rows[0]["SJCJJE"]));
+            Assert.Equal("G8卡", Convert.ToString(Db.Scalar("select HYKNAME from HYKDEF where HYKTYPE=889")));
+
+            Db.Exec("delete from HYK_JFYEAR where HYID=89101");
+            Db.Exec("insert into HYK_JFYEAR (HYID,ND,CLJF,CLJF_JS,CLJF_JS_LS,XFJE) values (89101,2026,100,20,5,800)");
+            DataRow y = p.FindTable_YEAR_JF(out msg, "89101", "2026").Rows[0];
+            Assert.Equal(new object[] { (25m).ToString("N"), (120m).ToString("N"), (800m).ToString("N") }, y.ItemArray);
+
+            Assert.Equal("1381***5678", p.ChangeStrToPw("13812345678"));
+        }
     }
 }
