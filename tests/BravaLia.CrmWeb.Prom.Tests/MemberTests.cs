@@ -388,11 +388,11 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal("G8名", p.Find_NBDM("G8NB"));
             Assert.Equal("未定义此内部代码", p.Find_NBDM("G8-none"));
 
+            CardType(888, "G8升卡");
             Db.Exec("delete from HYK_DJSQGZ where HYKTYPE=889");
-            Db.Exec("insert into HYK_DJSQGZ (HYKTYPE,HYKTYPE_NEW,SJQDJE,SJYJJE) values (889,881,1000,500)");
-            DataTable up = p.FindTable_SJCJJE(out msg, "889", 300m);
-            Assert.Equal(700m, Convert.ToDecimal(up.Rows[0]["SJCJJE"]));
-            Assert.Equal("G8卡", Convert.ToString(Db.Scalar("select HYKNAME from HYKDEF where HYKTYPE=889")));
+            Db.Exec("insert into HYK_DJSQGZ (HYKTYPE,HYKTYPE_NEW,SJQDJE,SJYJJE) values (889,888,1000,500)");
+            DataRow up = p.FindTable_SJCJJE(out msg, "889", 300m).Rows[0];
+            Assert.Equal("700 G8升卡", Convert.ToDecimal(up["SJCJJE"]).ToString("0") + " " + up["HYKNAME"]);
 
             Db.Exec("delete from HYK_JFYEAR where HYID=89101");
             Db.Exec("insert into HYK_JFYEAR (HYID,ND,CLJF,CLJF_JS,CLJF_JS_LS,XFJE) values (89101,2026,100,20,5,800)");
