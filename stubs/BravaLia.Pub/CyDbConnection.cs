@@ -33,6 +33,13 @@ namespace BravaLia.Pub
             Inner.Close();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                Close();
+            base.Dispose(disposing);
+        }
+
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
             OpenTransaction = Inner.BeginTransaction(isolationLevel);
