@@ -407,6 +407,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         if (!query.IsEmpty)
                         {
                             couponMoney = query.FieldByName("FLJE").AsDecimal;
+                            sumMoney = couponMoney;
                         }
                     break;
                 case 3:
@@ -425,10 +426,8 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             Ratio = query.FieldByName("FLBL").AsDecimal;
 
                             // Method 3 walks bands from the highest lower bound down and subtracts
-                            // that lower bound repeatedly. A band with lower bound 0 adds nothing
-                            // and stops the loop only when the remainder reaches 0, so a zero
-                            // bound with positive remainder never ends.
-                            while (restPoint >= nowPoint && restPoint > 0)
+                            // that lower bound repeatedly. A band with lower bound 0 adds nothing.
+                            while (restPoint >= nowPoint && nowPoint > 0)
                             {
                                 sumMoney = sumMoney + (nowPoint * Ratio);
                                 restPoint = restPoint - nowPoint;
@@ -444,7 +443,6 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             query.Close();
 
             // The check uses couponMoney, the last band's FLJE, while the coupon carries sumMoney.
-            // For method 2 sumMoney stays 0, and the caller then rejects it.
             if (couponMoney > 0)
             {
                 // Except for method 2, the unused remainder is taken off so only points that
