@@ -61,23 +61,28 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Db.Exec("insert into WX_JFFLGZITEM (JLBH,JFXX,JFSX,FLBL) values (9302,0,1000,0.1)");
             Db.Exec("insert into WX_JFFLGZITEM (JLBH,JFXX,JFSX,FLBL) values (9303,100,200,0.1)");
             Db.Exec("insert into WX_JFFLGZITEM (JLBH,JFXX,JFSX,FLBL) values (9303,0,100,0.1)");
-            // H5: prize game 9501 (DJLX 95): one prize group of a 5-yuan coupon, one play per member.
-            Reset("WX_LPFFGZDYD", "JLBH", 9501);
-            Reset("WX_LPFFDYDITEM", "JLBH", 9501);
-            Reset("WX_LPFFGZ", "GZID", 9501);
-            Reset("WX_LPFFGZ_LP", "GZID", 9501);
+            // H5: prize game 9501 (DJLX 95): one prize group of a 5-yuan coupon, one play per member;
+            // game 9502 (DJLX 94) has one prize in all.
+            Reset("WX_LPFFGZDYD", "JLBH", 9501, 9502);
+            Reset("WX_LPFFDYDITEM", "JLBH", 9501, 9502);
+            Reset("WX_LPFFGZ", "GZID", 9501, 9502);
+            Reset("WX_LPFFGZ_LP", "GZID", 9501, 9502);
             Reset("WX_LPZDEF_YHQ", "ID", 9501);
             Reset("WX_LPZDEF_YHQ_ITEM", "ID", 9501);
             Reset("WX_CXHDDEF", "CXID", 9501, 9601);
             Reset("WX_JCDEF", "JC", 1);
             foreach (string t in new[] { "WX_LPFFZX", "WX_LPFFZX_DAY", "WX_LPFFZX_HY", "WX_LPFFZX_HY_DAY", "WX_LPFFZX_JC" })
             {
-                Reset(t, "CXID", 9501);
+                Reset(t, "CXID", 9501, 9502);
             }
             Db.Exec("insert into WX_LPFFGZDYD (JLBH,GZID,CXID,DJLX,MDID,STATUS,KSRQ,JSRQ,LJYXQ) values (9501,9501,9501,95,1,2,:p0,:p1,:p1)", from, to);
             Db.Exec("insert into WX_LPFFDYDITEM (JLBH,RQ,XZSL,WXTS) values (9501,:p0,100,'今日已抢光')", TodayNum);
             Db.Exec("insert into WX_LPFFGZ (GZID,GZMC,XZCS,XZCS_HY,XZCS_DAY_HY,XZTS,XZTS_HY) values (9501,'抽奖',100,1,0,'活动已满','您已参加过')");
             Db.Exec("insert into WX_LPFFGZ_LP (GZID,XH,LPID,LPSL,FFZSL,WXZY) values (9501,1,9501,1,50,'一等奖')");
+            Db.Exec("insert into WX_LPFFGZDYD (JLBH,GZID,CXID,DJLX,MDID,STATUS,KSRQ,JSRQ,LJYXQ) values (9502,9502,9502,94,1,2,:p0,:p1,:p1)", from, to);
+            Db.Exec("insert into WX_LPFFDYDITEM (JLBH,RQ,XZSL,WXTS) values (9502,:p0,100,'今日已抢光')", TodayNum);
+            Db.Exec("insert into WX_LPFFGZ (GZID,GZMC,XZCS,XZCS_HY,XZCS_DAY_HY) values (9502,'抽奖',0,0,0)");
+            Db.Exec("insert into WX_LPFFGZ_LP (GZID,XH,LPID,LPSL,FFZSL,WXZY) values (9502,1,9501,1,1,'一等奖')");
             Db.Exec("insert into WX_LPZDEF_YHQ (ID,MC) values (9501,'5元券')");
             Db.Exec("insert into WX_LPZDEF_YHQ_ITEM (ID,LPID,LPLX,JSRQ,JE) values (9501,9501,1,:p0,5)", to);
             Db.Exec("insert into WX_CXHDDEF (CXID,CXZT,CXNR) values (9501,'幸运抽奖','')");
@@ -93,15 +98,18 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Db.Exec("insert into WX_SQGZITEM (CXID,MDID,HYKTYPE) values (9601,1,96)");
             Db.Exec("insert into WX_SQGZITEM_YHQ (CXID,MDID,HYKTYPE,YHQID,SYJSRQ,JE,WXZY,XZCS) values (9601,1,96,9601,:p0,15,'',10)", to);
             Db.Exec("insert into WX_SQGZITEM_YHQ (CXID,MDID,HYKTYPE,YHQID,SYJSRQ,JE,WXZY,XZCS) values (9601,1,96,9602,:p0,20,'',1)", to);
-            // H7: the running survey 9701 with one question; its reward is 20 points.
-            Db.Exec("delete from WX_DCDYD where STATUS=2 or JLBH=9701");
-            Reset("WX_DCDYDITEM_LP", "JLBH", 9701);
+            // H7: the running survey 9701 with one question; its reward is 20 points. Survey 9700
+            // takes one answer in all.
+            Db.Exec("delete from WX_DCDYD where STATUS=2 or JLBH in (9700,9701)");
+            Reset("WX_DCDYDITEM_LP", "JLBH", 9700, 9701);
             Reset("WX_DCDYDITEM", "JLBH", 9701);
             Reset("WX_DCDYDITEM_TM", "JLBH", 9701);
             Reset("WX_DCNRDEF", "ID", 9701);
             Reset("WX_DCNRDEF_ITEM", "ID", 9701);
-            Reset("WX_DCZX", "JLBH", 9701);
-            Reset("WX_DCJL", "DJJLBH", 9701);
+            Reset("WX_DCZX", "JLBH", 9700, 9701);
+            Reset("WX_DCJL", "DJJLBH", 9700, 9701);
+            Db.Exec("insert into WX_DCDYD (JLBH,KSRQ,JSRQ,DCZT,WXZY,XZSL,MDID,BJ_ZSLP,LJYXQ,STATUS) values (9700,:p0,:p1,'快问','谢谢',1,1,3,:p1,2)", from, to);
+            Db.Exec("insert into WX_DCDYDITEM_LP (JLBH,LPLX,LPID,JSRQ,JE) values (9700,3,0,:p0,1)", to);
             Db.Exec("insert into WX_DCDYD (JLBH,KSRQ,JSRQ,DCZT,WXZY,XZSL,MDID,BJ_ZSLP,LJYXQ,STATUS) values (9701,:p0,:p1,'满意度','谢谢参与',100,1,3,:p1,2)", from, to);
             Db.Exec("insert into WX_DCDYDITEM_LP (JLBH,LPLX,LPID,JSRQ,JE) values (9701,3,0,:p0,20)", to);
             Db.Exec("insert into WX_DCDYDITEM (JLBH,PAGE_ID,PAGE_NAME) values (9701,1,'第一页')");
@@ -133,7 +141,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
         public static void Member(int hyid, int vipType, double points)
         {
             string openId = OpenId(hyid);
-            foreach (string t in new[] { "HYK_HYXX", "HYK_JFZH", "HYK_MDJF", "HYK_YHQZH", "HYK_JFBDJLMX", "WX_JFFLJL_LP" })
+            foreach (string t in new[] { "HYK_HYXX", "HYK_JFZH", "HYK_MDJF", "HYK_YHQZH", "HYK_YHQCLJL", "HYK_JFBDJLMX", "WX_JFFLJL_LP" })
             {
                 Reset(t, "HYID", hyid);
             }
@@ -332,6 +340,18 @@ namespace BravaLia.CrmWeb.Prom.Tests
         }
 
         [Fact]
+        public void H5_PlayAfterThePrizesAreGoneIsRefused()
+        {
+            RewardRules.Member(9500004, 95, 0);
+            RewardRules.Member(9500005, 95, 0);
+            WXPrize prize;
+            Assert.True(PromProc.WXPromProc(out msg, out err, out prize, 9502, RewardRules.OpenId(9500004), 94), msg + err);
+            Assert.False(PromProc.WXPromProc(out msg, out err, out prize, 9502, RewardRules.OpenId(9500005), 94));
+            Assert.Equal("奖品已抢光，感谢您的参与！", msg);
+            Assert.Equal(0, RewardRules.Coupon(9500005, 9501));
+        }
+
+        [Fact]
         public void H5_ProcPrizeClaimsAnOpenCouponOnce()
         {
             RewardRules.Member(9500003, 95, 0);
@@ -402,6 +422,19 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.False(WXPromDCProc.Set_WXPromDCProc(out msg, out err, openId, answers, out wxzy));
             Assert.Equal("本次活动您已经完成！敬请期待下次活动！", msg);
             Assert.Equal(25, RewardRules.Points(9700001));
+        }
+
+        [Fact]
+        public void H7_SurveyBeyondItsCapIsRefused()
+        {
+            RewardRules.Member(9700002, 97, 0);
+            RewardRules.Member(9700003, 97, 0);
+            WeiXinSetDCJL answers = new WeiXinSetDCJL { jlbh = 9700, item = new List<WeiXinSetDCJLitem>() };
+            string wxzy;
+            Assert.True(WXPromDCProc.Set_WXPromDCProc(out msg, out err, RewardRules.OpenId(9700002), answers, out wxzy), msg + err);
+            Assert.False(WXPromDCProc.Set_WXPromDCProc(out msg, out err, RewardRules.OpenId(9700003), answers, out wxzy));
+            Assert.Equal("本次活动参与人数已达上限，敬请期待下次活动！", msg);
+            Assert.Equal(0, RewardRules.Points(9700003));
         }
 
         [Fact]
