@@ -436,8 +436,8 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             //记录优惠券发放记录
             cmd.Parameters.Clear();
             sql.Length = 0;
-            sql.Append("insert into HYK_YHQCLJL(HYID,CLSJ,JZRQ,CLLX,YHQID,JSRQ,MDFWDM,JLBH,MDID,SKTNO,ZY,JFJE,DFJE,YE,BJ_WX)");
-            sql.Append("  values(").Append(vipId);
+            sql.Append("insert into HYK_YHQCLJL(JYBH,HYID,CLSJ,JZRQ,CLLX,YHQID,JSRQ,MDFWDM,JLBH,MDID,SKTNO,ZY,JFJE,DFJE,YE,BJ_WX)");
+            sql.Append("  values(").Append(procSeq).Append(",").Append(vipId);
             DbUtils.SpellSqlParameter(cmd.Connection, sql, ",", "CLSJ", "");
             DbUtils.SpellSqlParameter(cmd.Connection, sql, ",", "JZRQ", "");
             sql.Append(",1");

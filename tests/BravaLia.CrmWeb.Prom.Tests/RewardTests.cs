@@ -381,6 +381,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             CouonInformaition claim = new CouonInformaition { BillId = 9601, StoreID = 1, CouponID = 9601 };
             Assert.True(WXPromCouponProc.SetPromCouponProc(out msg, out err, openId, claim, out wxzy), msg + err);
             Assert.Equal(15, RewardRules.Coupon(9600001, 9601));
+            Assert.Equal(1, RewardRules.Count("select count(*) from HYK_YHQCLJL where HYID=9600001 and JYBH>0"));
             Assert.True(WXPromCouponProc.GetPromCouponRuleList(out msg, out err, out list, openId), msg + err);
             Assert.Equal(1, list.item.Find(i => i.CouponID == 9601).isFound);
 
