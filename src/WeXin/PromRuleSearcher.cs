@@ -321,9 +321,8 @@ namespace BravaLia.CrmWeb.Prom.WeXin
             cmd.Parameters.Clear();
             SqlText.Length = 0;
             SqlText.Append("select JLBH from WX_CARD_LPFFGZ where STATUS=2 and LX= ").Append(PromType);
-            // The SQL already filters on HYKTYPE, so the VipType check below repeats that
-            // condition.
-            SqlText.Append(" and HYKTYPE=").Append(vipType);
+            // A rule of card type 0 applies to every card type (the VipType check below).
+            SqlText.Append(" and HYKTYPE in (0,").Append(vipType).Append(")");
             DbUtils.SpellSqlParameter(cmd.Connection, SqlText, " and ", "SJ", "");
             SqlText.Append(" between KSRQ and JSRQ order by JLBH desc");
             cmd.CommandText = SqlText.ToString();

@@ -171,6 +171,16 @@ namespace BravaLia.CrmWeb.Prom.Tests
         }
 
         [Fact]
+        public void G3_RuleForAllCardTypesGivesItsGift()
+        {
+            Member(88601, 886, null);
+            BindRule(88001, 0, 2, 0, 30, 5);
+            string msg, wxms;
+            Assert.True(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3f", 88601, 886)), msg);
+            Assert.Equal(30, N("select WCLJF from HYK_JFZH where HYID=88601"));
+        }
+
+        [Fact]
         public void G3_BindRefusals()
         {
             Member(88501, 883, null);
