@@ -13,9 +13,14 @@ namespace BravaLia.CrmWeb.Prom
         public void ProcessRequest(HttpContext context)
         {
             string msg;
-            string reply = new CrmWebInterface().InterFace(out msg, new StreamReader(context.Request.InputStream, context.Request.ContentEncoding).ReadToEnd());
+            string reply = Reply(out msg, new StreamReader(context.Request.InputStream, context.Request.ContentEncoding).ReadToEnd());
             context.Response.ContentType = "text/plain";
             context.Response.Write(String.IsNullOrEmpty(reply) ? msg : reply);
+        }
+
+        protected virtual string Reply(out string msg, string content)
+        {
+            return new CrmWebInterface().InterFace(out msg, content);
         }
 
         public bool IsReusable { get { return false; } }
@@ -24,16 +29,11 @@ namespace BravaLia.CrmWeb.Prom
     /// <summary>
     /// web/InterFace_Out.ashx: the same for CrmWebInterface.InterFace_Out.
     /// </summary>
-    public class InterFace_OutHandler : IHttpHandler
+    public class InterFace_OutHandler : InterFaceHandler
     {
-        public void ProcessRequest(HttpContext context)
+        protected override string Reply(out string msg, string content)
         {
-            string msg;
-            string reply = new CrmWebInterface().InterFace_Out(out msg, new StreamReader(context.Request.InputStream, context.Request.ContentEncoding).ReadToEnd());
-            context.Response.ContentType = "text/plain";
-            context.Response.Write(String.IsNullOrEmpty(reply) ? msg : reply);
+            return new CrmWebInterface().InterFace_Out(out msg, content);
         }
-
-        public bool IsReusable { get { return false; } }
     }
 }
