@@ -1387,7 +1387,6 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 								try
 								{
 									cmd.Transaction = insertTran;
-									int prizeIdx = 0;
 									foreach (WXPrizeItem item in dzqitem)
 									{
 										tmpSql.Length = 0;
@@ -1427,10 +1426,11 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 											}
 											dr.Close();
 										}
+										YHQMXSEQ = SeqGenerator.GetSeq("HYK_YHQCLJL");
 										if (!ProcCoupon(out msg,
 											vipId,
 											item.GiftId,
-											YHQMXSEQ + prizeIdx++,
+											YHQMXSEQ,
 											seq,
 											promMdId,
 											serverDay,

@@ -998,6 +998,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     if (wxRulePromBill == null)
                     {
                         msg = "没有活动规则！";
+                        return false;
                     }
                     // The price comes from the rule's GiftPoint, not from the request. For
                     // example, 2 units at 150 points charge 300.
@@ -1005,6 +1006,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     wxRulePromBill.GiftNumber = prize.GiftNumber;
 
                     cmd.Parameters.Clear();
+                    if (!checkLimit(out msg, cmd, vipId, vipType, prize.billId, serverTime, wxRulePromBill))
+                    {
+                        return false;
+                    }
                     // The store id is read from the configuration on every call instead of using
                     // the static StoreId.
                     Int32 mdid = Convert.ToInt32(ConfigurationManager.AppSettings["mdid"]);
@@ -1018,6 +1023,11 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         {
                             cmd.Transaction = trans;
                             cmd.Parameters.Clear();
+                            if (!conformLimit(out msg, cmd, serverTime, wxRulePromBill, vipId, vipType, prize.billId))
+                            {
+                                trans.Rollback();
+                                return false;
+                            }
                             wxRulePromBill.GiftNumber = 0 ;
                             cmd.Parameters.Clear();
                             TmpStr.Length = 0;

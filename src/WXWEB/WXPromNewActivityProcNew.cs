@@ -338,9 +338,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     reader = com.ExecuteReader();
                     while (reader.Read())
                     {
-                        // Stays 0 when the subscriber has no sign-up row, because this class
-                        // defaults hdstatus to 0, not -1. So "never signed up" looks the same as
-                        // "signed up" here.
+                        // Stays -1 when the subscriber has no sign-up row.
                         ActivityDetail.hdstatus = DbUtils.GetInt(reader, 0);//活动  状态     
                     }
                     reader.Close();
@@ -563,7 +561,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                 try
                 {
                     Cmdtext.Length = 0;
-                    Cmdtext.Append(" select A.ACTID,A.ACTNAME,A.ACTIME,A.IMG,A.DESCRIBE,A.KSRQ,A.JSRQ");
+                    Cmdtext.Append(" select A.ACTID,B.ACTNAME,B.ACTIME,B.IMG,B.DESCRIBE,B.KSRQ,B.JSRQ");
                     Cmdtext.Append(" from WX_ACTDYJL A,WX_NEWACTIVITY B");
                     Cmdtext.Append(" where A.ACTID=B.ACTID ");
                     Cmdtext.Append(" and A.OPENID=");
@@ -721,10 +719,9 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             public List<ActivityDetailSTORE> itemSTORE;
             public int scrs;   //活动报名人数
             /// <summary>
-            /// 0 signed up, 1 cancelled. This defaults to 0, unlike NewActivity where the default
-            /// is -1.
+            /// 0 signed up, 1 cancelled; -1, as in NewActivity, no sign-up row.
             /// </summary>
-            public int hdstatus;
+            public int hdstatus = -1;
         }
 
         /// <summary>

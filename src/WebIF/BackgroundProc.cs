@@ -98,7 +98,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         // no push result yet.
                         query.SQL.Add(" select * from BFCRM8.SEND_WEIXIN where djsj<sysdate and tsjg is null ");
                         query.Open();
-                        if (!query.Eof)
+                        while (!query.Eof)
                         {
                             CrmWebIF_4.IF4_In aa = new CrmWebIF_4.IF4_In();
 

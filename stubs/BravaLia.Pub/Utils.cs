@@ -9,10 +9,16 @@ namespace BravaLia.Pub
 {
     public static class EncryptUtils
     {
-        // The 15-character track text shown to the member: DES of the text, first 15 hex digits.
+        // The 15-character track text shown to the member, one-way: the last block of the text's
+        // DES in CBC mode (so it depends on the whole text), first 15 hex digits.
         public static string DesEncryptCardTrack15(string text, byte[] key)
         {
-            return DesEncryptCardTrackSecondly(text, key).Substring(0, 15);
+            byte[] data = Encoding.ASCII.GetBytes(text);
+            DES des = Des(key);
+            des.Mode = CipherMode.CBC;
+            des.IV = new byte[8];
+            using (ICryptoTransform t = des.CreateEncryptor())
+                return BitConverter.ToString(t.TransformFinalBlock(data, 0, data.Length), data.Length / 8 * 8).Replace("-", "").Substring(0, 15);
         }
 
         // The track as stored in HYK_HYXX.CDNR: DES of the text, in hex, and back.

@@ -42,8 +42,8 @@ namespace BravaLia.CrmWeb.Prom.Tests
         {
             Db.Exec("delete from HYKDEF where HYKTYPE=62");
             Db.Exec("insert into HYKDEF (HYKTYPE,HMCD,YXQCD,BJ_CDNRJM) values (62,12,12,1)");
-            Db.Exec("delete from HYK_HYXX where OPENID='h5-c2'");
-            Db.Exec("delete from HYK_GRXX where SFZBH='110101199205060013' or SJHM='13600006201'");
+            Db.Exec("delete from HYK_HYXX where OPENID in ('h5-c2','h5-c2x')");
+            Db.Exec("delete from HYK_GRXX where SFZBH in ('110101199205060013','110101199205060021') or SJHM in ('13600006201','13600006203')");
             Db.Exec("delete from BHZT where TBLNAME='HYK_HYXX62'");
             CrmWebIF_0001.IF1_In i = new CrmWebIF_0001.IF1_In { openid = "h5-c2", idno = "110101199205060013", phone = "13600006201", name = "Qian", cansms = 1 };
             CrmWebIF_0001 c = new CrmWebIF_0001();
@@ -56,6 +56,12 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal(EncryptUtils.DesEncryptCardTrack15(o.card.no, new byte[8]), Db.Scalar("select CDNR from HYK_HYXX where HYK_NO=:p0", o.card.no));
             Assert.Equal(DateTime.Today.AddMonths(12), Db.Scalar("select YXQ from HYK_HYXX where HYK_NO=:p0", o.card.no));
             Assert.Equal(new DateTime(1992, 5, 6), Db.Scalar("select CSRQ from HYK_GRXX where SJHM='13600006201'"));
+
+            // The next card's track is its own.
+            i = new CrmWebIF_0001.IF1_In { openid = "h5-c2x", idno = "110101199205060021", phone = "13600006203", name = "Zhou", cansms = 1 };
+            Assert.True(c.Check_IF1_In(out msg, out code, i));
+            Assert.Equal("620700000002", c.InterFace_1(out code, out msg, "62", 1, "WX", "1", "WX", i, "Road 1", "62").card.no);
+            Assert.NotEqual(Db.Scalar("select CDNR from HYK_HYXX where HYK_NO='620700000001'"), Db.Scalar("select CDNR from HYK_HYXX where HYK_NO='620700000002'"));
         }
 
         [Fact]

@@ -169,12 +169,17 @@ namespace BravaLia.CrmWeb.Prom.Tests
                 Assert.Equal(-1, list.ActList[0].hdstatus);
             }
 
+            Assert.True(WXPromNewActivityProcNew.GetNewActivityDetail(out msg, out err, out WXPromNewActivityProcNew.ActivityDetail detail, "7601", "h7-f6"), err);
+            Assert.Equal(-1, detail.hdstatus);
+
             Assert.True(WXPromNewActivityProcNew.SetNewActivityDY(out msg, out err, out int status, "h7-f6", "7601"), err);
             Assert.Equal(0, status);
             Assert.True(WXPromNewActivityProcNew.GetNewActivityDY(out msg, out err, out List<WXPromNewActivityProcNew.ActivityDetail> mine, "h7-f6"), err);
             Assert.Equal("H7G", Assert.Single(Assert.Single(mine).item).SPDM);
+            Assert.Equal("进行中", mine[0].ACTNAME);
+            Assert.Equal(today.AddDays(2), mine[0].JSRQ);
             Assert.Equal(1, mine[0].scrs);
-            Assert.True(WXPromNewActivityProcNew.GetNewActivityDetail(out msg, out err, out WXPromNewActivityProcNew.ActivityDetail detail, "7601", "h7-f6"), err);
+            Assert.True(WXPromNewActivityProcNew.GetNewActivityDetail(out msg, out err, out detail, "7601", "h7-f6"), err);
             Assert.Equal("nr", detail.HDNR);
             Assert.Equal(7103, Assert.Single(detail.itemSTORE).MDID);
 

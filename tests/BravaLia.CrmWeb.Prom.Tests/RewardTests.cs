@@ -29,7 +29,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Db.Exec("insert into WX_JFFLGZ_LP (JLBH,MDID,CLFS,STATUS,KSRQ,JSRQ,LJYXQ,BZ) values (9102,1,3,2,:p0,:p0,:p0,'旧')", Today.AddDays(-10));
             Db.Exec("insert into WX_JFFLGZ_LPITEM (JLBH,HYKTYPE) values (9101,91)");
             Db.Exec("insert into WX_JFFLGZ_LPITEM (JLBH,HYKTYPE) values (9102,91)");
-            Db.Exec("insert into WX_JFFLGZ_LPITEM_JF (JLBH,HYKTYPE,LPID,LPJF) values (9101,91,9101,100)");
+            Db.Exec("insert into WX_JFFLGZ_LPITEM_JF (JLBH,HYKTYPE,LPID,LPJF,XZCS_HY,XZCS_HY_TS) values (9101,91,9101,100,2,'每人限兑2份')");
             Db.Exec("insert into WX_JFFLGZ_LPITEM_JF (JLBH,HYKTYPE,LPID,LPJF) values (9101,91,9102,500)");
             Db.Exec("insert into WX_JFFLGZ_LPITEM_JF (JLBH,HYKTYPE,LPID,LPJF) values (9102,91,9101,100)");
             Db.Exec("insert into HYK_JFFHLPXX (LPID,LPMC,LPDJ,LPJF,LPJJ) values (9101,'水杯',10,100,8)");
@@ -141,7 +141,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
         public static void Member(int hyid, int vipType, double points)
         {
             string openId = OpenId(hyid);
-            foreach (string t in new[] { "HYK_HYXX", "HYK_JFZH", "HYK_MDJF", "HYK_YHQZH", "HYK_YHQCLJL", "HYK_JFBDJLMX", "WX_JFFLJL_LP" })
+            foreach (string t in new[] { "HYK_HYXX", "HYK_JFZH", "HYK_MDJF", "HYK_YHQZH", "HYK_YHQCLJL", "HYK_JFBDJLMX", "WX_JFFLJL_LP", "WX_JFLPFFZX_HY" })
             {
                 Reset(t, "HYID", hyid);
             }
@@ -201,6 +201,13 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal(100, RewardRules.Count("select WCLJF from HYK_MDJF where HYID=9100001"));
             Assert.Equal(1, RewardRules.Count("select count(*) from WX_JFFLJL_LP where HYID=9100001 and LPID=9101 and LPSL=2 and DHJF=200"));
             Assert.Equal(1, RewardRules.Count("select count(*) from HYK_JFBDJLMX where HYID=9100001 and WCLJFBD=-200 and WCLJF=100"));
+
+            // The member's quota (XZCS_HY 2) is used up: a third unit is refused with its note.
+            prize.GiftNumber = 1;
+            Assert.False(WXPromGiftProc.WXPromProc(out msg, out err, prize, openId));
+            Assert.Equal("每人限兑2份", msg);
+            Assert.Equal(100, RewardRules.Points(9100001));
+            Assert.Equal(2, RewardRules.Count("select YFFSL from WX_JFLPFFZX_HY where HYID=9100001 and LPID=9101"));
         }
 
         [Fact]
@@ -215,13 +222,18 @@ namespace BravaLia.CrmWeb.Prom.Tests
         }
 
         [Fact]
-        public void H1_RuleOutsideItsDatesIsRefused()
+        public void H1_RuleOutsideItsDatesOrWithoutTheCardTypeIsRefused()
         {
             RewardRules.Member(9100003, 91, 300);
             WXGiftChange prize = new WXGiftChange { GiftId = 9101, GiftNumber = 1, billId = 9102, vipType = 91 };
             Assert.False(WXPromGiftProc.WXPromProc(out msg, out err, prize, RewardRules.OpenId(9100003)));
             Assert.Equal("活动已结束！敬请期待下次活动！", msg);
             Assert.Equal(300, RewardRules.Points(9100003));
+
+            RewardRules.Member(9100004, 90, 300);
+            prize = new WXGiftChange { GiftId = 9101, GiftNumber = 1, billId = 9101, vipType = 90 };
+            Assert.False(WXPromGiftProc.WXPromProc(out msg, out err, prize, RewardRules.OpenId(9100004)));
+            Assert.Equal("没有活动规则！", msg);
         }
 
         [Fact]
@@ -354,14 +366,18 @@ namespace BravaLia.CrmWeb.Prom.Tests
         [Fact]
         public void H5_ProcPrizeClaimsAnOpenCouponOnce()
         {
-            RewardRules.Member(9500003, 95, 0);
+            // Two members each claim their prize; each coupon record gets a number of its own.
+            foreach (int hyid in new[] { 9500003, 9500006 })
+            {
+                RewardRules.Member(hyid, 95, 0);
+                Db.Exec("delete from WX_LPFFZX_HY_MX where JYBH=:p0", hyid);
+                Db.Exec("delete from WX_LPFFZX_HY_MXITEM where JYBH=:p0", hyid);
+                Db.Exec("insert into WX_LPFFZX_HY_MX (JYBH,OPENID,CXID,GZID,JC,ID,FFSL,LJYXQ,MDID,HYID) values (:p0,:p1,9501,9501,1,9501,1,:p2,1,0)", hyid, RewardRules.OpenId(hyid), RewardRules.Today);
+                Db.Exec("insert into WX_LPFFZX_HY_MXITEM (JYBH,ID,LPID,LPLX,FFSL,JSRQ,JE,STATUS) values (:p0,9501,9501,1,1,:p1,5,0)", hyid, RewardRules.Today.AddDays(30));
+                Assert.True(PromProc.ProcPrize(out msg, hyid, RewardRules.OpenId(hyid)), msg);
+            }
+            Assert.NotEqual(Db.Scalar("select JYBH from HYK_YHQCLJL where HYID=9500003"), Db.Scalar("select JYBH from HYK_YHQCLJL where HYID=9500006"));
             string openId = RewardRules.OpenId(9500003);
-            Db.Exec("delete from WX_LPFFZX_HY_MX where JYBH=9500003");
-            Db.Exec("delete from WX_LPFFZX_HY_MXITEM where JYBH=9500003");
-            Db.Exec("insert into WX_LPFFZX_HY_MX (JYBH,OPENID,CXID,GZID,JC,ID,FFSL,LJYXQ,MDID,HYID) values (9500003,:p0,9501,9501,1,9501,1,:p1,1,0)", openId, RewardRules.Today);
-            Db.Exec("insert into WX_LPFFZX_HY_MXITEM (JYBH,ID,LPID,LPLX,FFSL,JSRQ,JE,STATUS) values (9500003,9501,9501,1,1,:p0,5,0)", RewardRules.Today.AddDays(30));
-
-            Assert.True(PromProc.ProcPrize(out msg, 9500003, openId), msg);
             Assert.Equal(5, RewardRules.Coupon(9500003, 9501));
             Assert.False(PromProc.ProcPrize(out msg, 9500003, openId));
             Assert.Equal("不存在未领取的电子券奖品", msg);
