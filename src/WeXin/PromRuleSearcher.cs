@@ -197,10 +197,10 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                 WeiXinGiftRule rule = WXGiftPool.GetGiftRule(billId, vipType);
                 if (rule != null)
                 {
-                    // FindRulItem can return null when GiftId matches no item, and the next line
-                    // then writes to that result.
+                    // FindRulItem returns null when GiftId matches no item; PromBill then stays null.
                     PromBill = rule.FindRulItem(GiftId);  //返回规则
-                    PromBill.iCLFS = rule.iCLFS;   //随机类型
+                    if (PromBill != null)
+                        PromBill.iCLFS = rule.iCLFS;   //随机类型
                 }
             }
             else

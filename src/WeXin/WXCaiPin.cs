@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 
 using DbUtils = BravaLia.Pub.DbUtils;
@@ -9,7 +10,7 @@ using CyDbConnManager = BravaLia.Pub.CyDbConnManager;
 namespace BravaLia.CrmWeb.Prom.WeXin
 {
     /// <summary>
-    /// Menu category row, also used as the return holder of GetMenuList.
+    /// Menu category row; GetMenuList returns one per category.
     /// </summary>
     public class WXCaiPin
     {
@@ -23,11 +24,11 @@ namespace BravaLia.CrmWeb.Prom.WeXin
         /// CTID must parse as an int or int.Parse throws; -1 means all. Errors are reported through
         /// msg and ErrorMsg as in the city methods.
         /// </summary>
-        public static bool GetMenuList(out string msg, out string ErrorMsg, out WXCaiPin menuList, string CTID)
+        public static bool GetMenuList(out string msg, out string ErrorMsg, out List<WXCaiPin> menuList, string CTID)
         {
             msg = String.Empty;
             ErrorMsg = String.Empty;
-            menuList = new WXCaiPin();
+            menuList = new List<WXCaiPin>();
             int CTIDs = int.Parse(CTID);
             System.Data.Common.DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             System.Data.Common.DbCommand comm = conn.CreateCommand();
@@ -52,7 +53,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                     strSql.Length = 0; ;
 
                     // The join with CY_CTXXDY keeps only categories whose CTID exists there.
-                    strSql.Append(" select A.CPLXID,A.CPLXNAME from CY_CTXXDY B,CY_CPLXDY A where A.CTID=B.CTID ");
+                    strSql.Append(" select A.CPLXID,A.CPLXNAME,A.CTID from CY_CTXXDY B,CY_CPLXDY A where A.CTID=B.CTID ");
                     if (CTIDs != -1)
                     {
                         strSql.Append(" and A.CTID=").Append(CTIDs);
@@ -61,13 +62,14 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                     comm.CommandText = strSql.ToString();
                     dr = comm.ExecuteReader();
 
-                    // Each row overwrites the same object, so after the loop menuList holds only
-                    // the last category by CPLXID; iCTID is never set. With no rows it keeps its
-                    // defaults of 0 and empty string.
+                    // One entry per category in CPLXID order; with no rows the list stays empty.
                     while (dr.Read())
                     {
-                        menuList.iCPLXID = DbUtils.GetInt(dr, 0);
-                        menuList.sCPLXNAME = DbUtils.GetString(dr, 1, V_CrmDbCharSetIsNotChinese, 200);
+                        WXCaiPin item = new WXCaiPin();
+                        menuList.Add(item);
+                        item.iCPLXID = DbUtils.GetInt(dr, 0);
+                        item.sCPLXNAME = DbUtils.GetString(dr, 1, V_CrmDbCharSetIsNotChinese, 200);
+                        item.iCTID = DbUtils.GetInt(dr, 2);
                     }
                     dr.Close();
                 }

@@ -111,6 +111,8 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                 }
                 catch (Exception E)
                 {
+                    // A half-loaded list is dropped, so the next call loads it again.
+                    HyQyList.Clear();
                     // A wrapped error is rethrown as it is, and any other error gets the failing
                     // SQL attached.
                     if (E is MyDbException)

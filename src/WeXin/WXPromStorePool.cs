@@ -89,8 +89,8 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                 strSql.Append("select WX_MDID,MDMC,IMG,ADDRESS,SUBWAY,DRIVE,BUS,TIME,PHONE,PARK,YHXX,PAY,IP,MDNR,LAT,LEN,TITLE,CONTENT from WX_MDDY ");
 
                 comm.CommandText = strSql.ToString();
-                // Rows are added as they are read; if a read fails midway the partial list stays
-                // cached and, being non-empty, is not reloaded.
+                // Rows are added as they are read; if a read fails midway the partial list is
+                // dropped below, so the next call loads it again.
                 System.Data.Common.DbDataReader dr = comm.ExecuteReader();
                 while (dr.Read())
                 {
@@ -123,6 +123,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
             }
             catch (Exception exc)
             {
+                StoreList.Clear();
                 if (exc is MyDbException)
                 {
                     throw exc;

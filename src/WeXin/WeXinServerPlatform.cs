@@ -177,8 +177,8 @@ namespace BravaLia.CrmWeb.Prom.WeXin
 
         /// <summary>
         /// Fills Company and StoreId for storeInfo.StoreCode, first from the cache, then from MDDY.
-        /// Returns false with msg when no store id above 0 is found. Found stores are cached
-        /// permanently, misses are not.
+        /// Returns false with msg when no store id above 0 is found. Stores found with an id above
+        /// 0 are cached permanently, misses and non-positive ids are not.
         /// </summary>
         public static bool GetStoreInfo(out string msg, CrmStoreInfo storeInfo)
         {
@@ -228,10 +228,11 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                         if (dr.Read())
                         {
                             CrmStoreInfo info = new CrmStoreInfo();
-                            StoreList.Add(info);
                             info.StoreCode = storeInfo.StoreCode;
                             info.Company = DbUtils.GetString(dr, 0).Trim();
                             info.StoreId = DbUtils.GetInt(dr, 1);
+                            if (info.StoreId > 0)
+                                StoreList.Add(info);
 
                             storeInfo.Company = info.Company;
                             storeInfo.StoreId = info.StoreId;

@@ -75,9 +75,8 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                         SqlText.Append("select LPLX,LPID,JSRQ,JE from WX_CARD_LPFFGZITEM where JLBH = ").Append(billId);
                         Cmd.CommandText = SqlText.ToString();
                         Drd = Cmd.ExecuteReader();
-                        // Reads only the first item row, so a rule with several gift rows yields a
-                        // one-entry list. When there are no item rows, item stays null.
-                        if (Drd.Read())
+                        // Reads every item row. When there are no item rows, item stays null.
+                        while (Drd.Read())
                         {
                             if (OpenCardBill.item == null)
                             {

@@ -151,21 +151,19 @@ namespace BravaLia.CrmWeb.Prom.Tests
         }
 
         [Fact]
-        public void DishListKeepsTheLastCategoryOfTheRestaurant()
+        public void DishListHasEveryCategoryOfTheRestaurant()
         {
             Db.Exec("delete from CY_CTXXDY where CTID in (6901,6902)");
             Db.Exec("delete from CY_CPLXDY where CTID in (6901,6902)");
             Db.Exec("insert into CY_CTXXDY (CTID) values (6901)");
             Db.Exec("insert into CY_CPLXDY (CPLXID,CPLXNAME,CTID) values (6912,'热菜',6901),(6911,'凉菜',6901),(6913,'别家',6902)");
             string msg, err;
-            WeXin.WXCaiPin dishes;
+            List<WeXin.WXCaiPin> dishes;
 
             Assert.True(WeXin.WXCaiPin.GetMenuList(out msg, out err, out dishes, "6901"), err);
-            Assert.Equal(6912, dishes.iCPLXID);
-            Assert.Equal("热菜", dishes.sCPLXNAME);
-            Assert.Equal(0, dishes.iCTID);
+            Assert.Equal(new[] { "6911 凉菜 6901", "6912 热菜 6901" }, dishes.ConvertAll(d => d.iCPLXID + " " + d.sCPLXNAME + " " + d.iCTID));
             Assert.True(WeXin.WXCaiPin.GetMenuList(out msg, out err, out dishes, "-1"), err);
-            Assert.Equal(6912, dishes.iCPLXID);
+            Assert.Equal(new[] { 6911, 6912 }, dishes.FindAll(d => d.iCPLXID > 6910 && d.iCPLXID < 6914).ConvertAll(d => d.iCPLXID));
         }
     }
 }

@@ -181,6 +181,19 @@ namespace BravaLia.CrmWeb.Prom.Tests
         }
 
         [Fact]
+        public void G3_RuleKeepsEachOfItsGiftRows()
+        {
+            Member(88701, 887, null);
+            BindRule(88701, 887, 2, 0, 40, 5);
+            Db.Exec("insert into WX_CARD_LPFFGZITEM (JLBH,LPLX,LPID,JE) values (88701,1,88701,10)");
+            string msg, wxms;
+            Assert.True(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3g", 88701, 887)), msg);
+            Assert.Equal(40, N("select WCLJF from HYK_JFZH where HYID=88701"));
+            Assert.Equal(new[] { "2 0 40", "1 88701 10" },
+                PromRuleSearcher.OpenCardPool.GetRule(88701).item.ConvertAll(i => i.GiftType + " " + i.GiftId + " " + i.CouponMoney));
+        }
+
+        [Fact]
         public void G3_BindRefusals()
         {
             Member(88501, 883, null);

@@ -21,6 +21,28 @@ namespace BravaLia.CrmWeb.Prom.Tests
         }
 
         [Fact]
+        public void StoreNotYetUploadedStaysUnfoundUntilItHasAnId()
+        {
+            Db.Exec("delete from MDDY where MDDM='A1M0'");
+            Db.Exec("insert into MDDY (MDID,SHDM,MDDM) values (0,'S0','A1M0')");
+            try
+            {
+                WeXin.CrmStoreInfo store = new WeXin.CrmStoreInfo { StoreCode = "A1M0" };
+                string msg;
+                Assert.False(WeXin.WXServerPlatform.GetStoreInfo(out msg, store));
+                Assert.False(WeXin.WXServerPlatform.GetStoreInfo(out msg, store));
+                Assert.Equal("门店代码 A1M0 还没有上传到 CRM 库", msg);
+                Db.Exec("update MDDY set MDID=6801 where MDDM='A1M0'");
+                Assert.True(WeXin.WXServerPlatform.GetStoreInfo(out msg, store));
+                Assert.Equal("6801 S0", store.StoreId + " " + store.Company);
+            }
+            finally
+            {
+                Db.Exec("delete from MDDY where MDDM='A1M0'");
+            }
+        }
+
+        [Fact]
         public void LabelsAndDropdowns()
         {
             Global_Variables g = new Global_Variables();

@@ -222,7 +222,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
         }
 
         [Fact]
-        public void H1_RuleOutsideItsDatesOrWithoutTheCardTypeIsRefused()
+        public void H1_RuleOutsideItsDatesOrWithoutTheCardTypeOrGiftIsRefused()
         {
             RewardRules.Member(9100003, 91, 300);
             WXGiftChange prize = new WXGiftChange { GiftId = 9101, GiftNumber = 1, billId = 9102, vipType = 91 };
@@ -233,6 +233,11 @@ namespace BravaLia.CrmWeb.Prom.Tests
             RewardRules.Member(9100004, 90, 300);
             prize = new WXGiftChange { GiftId = 9101, GiftNumber = 1, billId = 9101, vipType = 90 };
             Assert.False(WXPromGiftProc.WXPromProc(out msg, out err, prize, RewardRules.OpenId(9100004)));
+            Assert.Equal("没有活动规则！", msg);
+
+            // A gift that the rule in force does not list.
+            prize = new WXGiftChange { GiftId = 9201, GiftNumber = 1, billId = 9101, vipType = 91 };
+            Assert.False(WXPromGiftProc.WXPromProc(out msg, out err, prize, RewardRules.OpenId(9100003)));
             Assert.Equal("没有活动规则！", msg);
         }
 
