@@ -81,7 +81,7 @@ namespace BravaLia.CrmWeb.Prom
             {
                 if (strs[i].Split('=')[0] == name)
                 {
-                    ben = strs[i].Split('=')[1];
+                    ben = (strs[i] + "=").Split('=')[1];
                     continue;
                 }
                 if (combine == true)
@@ -96,7 +96,7 @@ namespace BravaLia.CrmWeb.Prom
                 {
                     if (strs[i].Split('=')[0].IndexOf(name) >= 1)
                     {
-                        ben = strs[i].Split('=')[1];
+                        ben = (strs[i] + "=").Split('=')[1];
                     }
                     continue;
                 }

@@ -80,7 +80,7 @@ namespace BravaLia.CrmWeb.Prom
             DbConnection conn = CyDbConnManager.GetDbConnection(sDBConnName);
             DbCommand comm = conn.CreateCommand();
             StringBuilder sbSql = new StringBuilder();
-            int seqVal = 1;
+            int seqVal = iStep;
             int iDBRecNum = 0;
 
             try

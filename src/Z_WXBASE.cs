@@ -192,15 +192,14 @@ namespace BravaLia.CrmWeb.Prom
                     sendContent += " <FromUserName><![CDATA[<zy>tousername</zy>]]></FromUserName>";
                     sendContent += "<CreateTime><zy>tp_time</zy></CreateTime>";
                     sendContent += " <MsgType><![CDATA[news]]></MsgType>";
-                    // ArticleCount holds the full row count, but at most 10 items are emitted
-                    // below. With 12 rows this declares 12 and writes 10.
-                    sendContent += "<ArticleCount>" + wmNews.Articles.Count + "</ArticleCount>";
                     // Caps the reply at 10 articles. With 3 rows, 3 are written.
                     int Articles_Num = 10;//默认10
                     if (wmNews.Articles.Count < Articles_Num)
                     {
                         Articles_Num = wmNews.Articles.Count;
                     }
+                    // ArticleCount gives the number of items written below: with 12 rows, 10.
+                    sendContent += "<ArticleCount>" + Articles_Num + "</ArticleCount>";
                     sendContent += "<Articles>";
                     for (int i = 0; i <= Articles_Num - 1; i++)
                     {

@@ -245,9 +245,9 @@ namespace BravaLia.CrmWeb.Prom
                     qy.ParamByName("ID").AsInteger = logid;
                     qy.ParamByName("NBDM").AsString = nbdm;
                     qy.ParamByName("OPENID").AsString = openid;
-                    // Here the Chinese-string parameter is used for databases other than Sybase,
-                    // which is the reverse of the test in Set_WX_PostUrl and Set_KeyWord.
-                    if (CyDbSystem.GetDbSystemName(conn) != "SYBASE")
+                    // The Chinese-string parameter is used on Sybase, as in Set_WX_PostUrl and
+                    // Set_KeyWord.
+                    if (CyDbSystem.GetDbSystemName(conn) == "SYBASE")
                     {
                         qy.ParamByName("NAME").AsChineseString = m_name;
                     }
@@ -460,9 +460,15 @@ namespace BravaLia.CrmWeb.Prom
                 {
                     String url1 = "";
                     url1 = WX_BaseToken.ApiUrl + "/cgi-bin/user/info?access_token=" + access_token + "&openid=" + UserList.data.openid[i] + "&lang=zh_CN";
-                    // msg is overwritten by each user-info request, so the result reflects only
-                    // the last request.
-                    String outstr1 = this.SendHttpGetRequest(out msg,url1);
+                    // A failed user-info request skips its user and stays in msg, so the result
+                    // reports it while the other users are still imported.
+                    String msg1;
+                    String outstr1 = this.SendHttpGetRequest(out msg1,url1);
+                    if (msg1.Length > 0)
+                    {
+                        msg = msg1;
+                        continue;
+                    }
                     WX_GRXX_JSON WX_UserInfo = new WX_GRXX_JSON();
                     WX_UserInfo = JsonConvert.DeserializeObject<WX_GRXX_JSON>(outstr1);//反序列化 
                     // Only users still subscribed are stored, and subscribe_time is passed on as

@@ -12,7 +12,8 @@
 //              for these only
 //   --followers  the follower list, default followers.json beside the project; read on each call.
 //              user/get lists every entry in it in order; an entry with "subscribe": 0 stands for
-//              a user who has unsubscribed since the list was taken (user/info says so)
+//              a user who has unsubscribed since the list was taken (user/info says so); one with
+//              "info_fails": true stands for a failed user/info request (HTTP 500)
 //   --record   each message accepted (template send and relay) is appended as one JSON line
 //              {"path":...,"msgid":...,"body":{...}}; default /tmp/wxapi/messages.log, emptied at start
 using System;
@@ -200,6 +201,7 @@ namespace WxApi
             if (refused != null) return refused;
             JObject follower = Follower(openid);
             if (follower == null) return Error(40003, "invalid openid");
+            if ((bool?)follower["info_fails"] == true) throw new WebException("user info failed");
             if ((int)follower["subscribe"] != 1)
                 return new JObject { ["subscribe"] = 0, ["openid"] = openid }.ToString(Formatting.None);
             return follower.ToString(Formatting.None);

@@ -27,6 +27,15 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Contains("<ArticleCount>2</ArticleCount><Articles><item><Title><![CDATA[第一篇]]></Title> <Description><![CDATA[d1]]></Description>"
                 + "<PicUrl><![CDATA[http://p/1]]></PicUrl><Url><![CDATA[http://u/1]]></Url></item><item><Title><![CDATA[第二篇]]></Title>", news);
             Assert.Equal("", wx.Get_WX_MenuItem_Xml(out msg, "D1_NONE", "text"));
+
+            // eleven articles: the reply holds ten and says so
+            Db.Exec("insert into WX_MENU (DM,NAME,NBDM,TYPE) values ('D1MANY','m','D1_MANY',1)");
+            Db.Exec("insert into WX_MENUITEM (DM,GZJLBH) values ('D1MANY',6103)");
+            for (int i = 1; i <= 11; i++)
+                Db.Exec("insert into WX_MENUITEMDETAIL (DM,INX,NAME) values ('D1MANY',:p0,'篇')", i);
+            news = wx.Get_WX_MenuItem_Xml(out msg, "D1_MANY", "news");
+            Assert.Contains("<ArticleCount>10</ArticleCount>", news);
+            Assert.Equal(10, news.Split(new[] { "<item>" }, System.StringSplitOptions.None).Length - 1);
         }
 
         [Fact]

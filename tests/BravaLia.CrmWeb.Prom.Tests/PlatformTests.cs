@@ -14,7 +14,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal(700000002, SeqGenerator.GetSeq("T_SEQ"));
             Assert.Equal(1, SeqGenerator.GetSeq_CD("T_SEQ_CD"));
             Assert.Equal(2, SeqGenerator.GetSeq_CD("T_SEQ_CD"));
-            SeqGenerator.GetSeq2("T_SEQ2", 5);
+            Assert.Equal(7 + 5, SeqGenerator.GetSeq2("T_SEQ2", 5));
             Assert.Equal(7 + 10, SeqGenerator.GetSeq2("T_SEQ2", 5));
             Assert.Equal(300000010, SeqGenerator.GetSeq("CRMDB", 3, "T_SEQ3", 10));
             Assert.Equal(300000020, SeqGenerator.GetSeq("CRMDB", 3, "T_SEQ3", 10));

@@ -148,9 +148,11 @@ namespace BravaLia.CrmWeb.Prom.Tests
             string msg;
             Z_WX_Statistics.WX_GET list;
 
-            Assert.True(new Z_WX_Statistics().Set_UserToCRM(out msg, "", out list), msg);
+            // oWxFollower0007's user info fails: the import says so in msg and keeps the others
+            Assert.False(new Z_WX_Statistics().Set_UserToCRM(out msg, "", out list));
+            Assert.Contains("500", msg);
 
-            Assert.Equal(6, list.total);
+            Assert.Equal(7, list.total);
             Assert.Equal(5L, Convert.ToInt64(Db.Scalar("select count(*) from HYK_WX_GRXX where OPENID like 'oWxFollower%'")));
             Assert.Equal("1700000002", Db.Scalar("select GZSJ from HYK_WX_GRXX where OPENID='oWxFollower0002'"));
             // oWxFollower0003 has unsubscribed since the list was taken
