@@ -1,9 +1,11 @@
 using BravaLia.Pub;
 using System;
+using System.Linq;
 using System.Data;
 using System.Data.Common;
 using System.Configuration;
 using BravaLia.CrmWeb.Prom.WeXin;
+using BravaLia.CrmWeb.Prom.WXWEB;
 
 namespace BravaLia.CrmWeb.Prom.WebIF
 {
@@ -163,10 +165,9 @@ namespace BravaLia.CrmWeb.Prom.WebIF
             {
                int iType = querySql.FieldByName("HYKTYPE").AsInteger;
 
-               // This is a substring test on the raw list string, so the separator format of
-               // not_allow_klx decides which types are refused. For example, type 1 is found
-               // inside "12".
-               if (not_allow_klx.Contains(querySql.FieldByName("HYKTYPE").AsInteger.ToString()))
+               // not_allow_klx lists the refused types separated by commas, e.g. "12,99"; each
+               // entry is compared whole, so type 1 is not refused by "12".
+               if (not_allow_klx.Split(',').Contains(querySql.FieldByName("HYKTYPE").AsInteger.ToString()))
                {
                   msg = "代码005. 卡类型不符规则，请联系" + sKfTelePhone + "!";
                   return null;
@@ -207,6 +208,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
             int gzjlbh = 0; //规则记录编号
             decimal BDJF;
             BDJF = 0;
+            int jfbddJlbh = 0, jfbdjlmxJybh = 0;
             // BJ_BD of 0 or below means the card has not yet been linked or rewarded. The update
             // below sets it to 2, so this branch runs at most once per card.
             if (BJ_BD <= 0)//未送积分
@@ -223,11 +225,13 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                if (!querySql.IsEmpty) gzjlbh = querySql.FieldByName("JLBH").AsInteger;
 
                //查询送积分数量
-               PromRuleSearcher.SignRule.GetRule(gzjlbh, hykType);
+               WeiXinSignRule rule = PromRuleSearcher.SignRule.GetRule(gzjlbh, hykType);
+               if (rule != null) BDJF = Convert.ToDecimal(rule.Point);
 
                if (BDJF > 0)
                {
-                  SeqGenerator.GetSeq("HYK_JFBDD");
+                  jfbddJlbh = SeqGenerator.GetSeq("HYK_JFBDD");
+                  jfbdjlmxJybh = SeqGenerator.GetSeq("HYK_JFBDJLMX");
                }
             }
 
@@ -273,6 +277,11 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                      querySql.ExecSQL();
                   }
 
+                  // The binding reward is posted in the same transaction; a msg it sets rolls the
+                  // binding back.
+                  if (BDJF > 0)
+                     WeiXinBase_Proc.ProcPointExchangeBill(out msg, 0, mdid, querySql.Command, hyid, hykType, Convert.ToDouble(BDJF),
+                        "微信绑卡送积分", jfbddJlbh, jfbdjlmxJybh, 32, 5, if2_in.cardno, V_DbServerTime);
                }
                // The commit happens only when no message was set. A zero-row update rolls back,
                // although execution still continues to the read below.
@@ -313,9 +322,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                // Ordinal 3 is HY_NAME in the select list and ordinal 2 is HYKNAME. Reordering the
                // columns in the select silently swaps or breaks these values.
                card.name = DbUtils.GetString(querySql.DataReader, 3, V_CrmDbCharSetIsNotChinese, 100);
-               // The card number goes through a decimal, so leading zeros are dropped; a stored
-               // "00123" is returned as "123".
-               card.no = querySql.FieldByName("HYK_NO").AsDecimal.ToString();
+               card.no = querySql.FieldByName("HYK_NO").AsString;
                card.type = querySql.FieldByName("HYKTYPE").AsInteger.ToString();
                // Ordinal 2 is HYKNAME, the card type name from HYKDEF.
                card.viplx = DbUtils.GetString(querySql.DataReader, 2, V_CrmDbCharSetIsNotChinese, 100);

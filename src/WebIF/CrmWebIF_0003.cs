@@ -267,8 +267,8 @@ namespace BravaLia.CrmWeb.Prom.WebIF
 
         }
         /// <summary>
-        /// Looks up the points account by open id. Only WCLJF is copied into the row, so the other
-        /// three columns read back as "" through ToString().
+        /// Looks up the points account by open id and fills all four columns, each formatted with
+        /// two decimals.
         /// </summary>
         public DataTable Get_JFZH(out string msg, string openid)
         {
@@ -310,6 +310,9 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         DataRow dr1 = dt1.NewRow();
                         dr1["WCLJF"] = QueryX.FieldByName("WCLJF").AsDecimal.ToString("F2");
+                        dr1["BQJF"] = QueryX.FieldByName("BQJF").AsDecimal.ToString("F2");
+                        dr1["LJJF"] = QueryX.FieldByName("LJJF").AsDecimal.ToString("F2");
+                        dr1["BNLJJF"] = QueryX.FieldByName("BNLJJF").AsDecimal.ToString("F2");
                         dt1.Rows.Add(dr1);
                     }
                     
@@ -578,8 +581,6 @@ namespace BravaLia.CrmWeb.Prom.WebIF
             if (msg == "" && HYXX_dt != null && HYXX_dt.Rows.Count >= 1)
             {
                 message += "\n您的积分账户：";
-                // Only WCLJF is filled by this overload of Get_JFZH. The three lines after it
-                // print their labels followed by empty values.
                 message += "\n未处理积分" + HYXX_dt.Rows[0]["WCLJF"].ToString();
                 message += "\n本期积分" + HYXX_dt.Rows[0]["BQJF"].ToString();
                 message += "\n累计积分" + HYXX_dt.Rows[0]["LJJF"].ToString();
@@ -668,7 +669,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
 
                     //添加会员在CRM之外的消费记录，表名为HYXFJL,HYXFJL_SP
                     //会员在CRM之外的消费记录的MDID是未加密的，所以关联表MDDY时不需要SUBSTR
-                    QueryX.SQL.AddLine(" union ");
+                    QueryX.SQL.AddLine(" union all ");
                     QueryX.SQL.AddLine(" select Y.MDMC,L.SKTNO,L.JLBH,L.XFSJ,M.BMMC,X.SPMC,P.XSJE,P.JF  ");
                     QueryX.SQL.AddLine("  from HYXFJL L,HYXFJL_SP P,MDDY Y,SHSPXX X,SHBM M ");
                     QueryX.SQL.AddLine(" where L.XFJLID=P.XFJLID  ");
@@ -684,7 +685,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
 
 
                    // 排序按HYXFJL的消费时间排序，由于联合查询后XFSJ列号不变，所以可以直接使用XFSJ
-                    QueryX.SQL.AddLine(" ORDER BY L.XFSJ desc ");
+                    QueryX.SQL.AddLine(" ORDER BY XFSJ desc ");
                     QueryX.ParamByName("pHYID").AsDecimal = ihyid;
                     QueryX.ParamByName("pXFSJ1").AsDateTime = time1;
                     QueryX.ParamByName("pXFSJ2").AsDateTime = time2;

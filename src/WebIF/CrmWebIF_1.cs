@@ -28,13 +28,15 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         public string Get_Content(string Content, string name, bool combine)
         {
             string ret = null;
+            bool exact = false;
             string[] arrParts;
             arrParts = Content.Split('&');
             for (int i = 0; i <= arrParts.Count() - 1; i++)
             {
                 if (arrParts[i].Split('=')[0] == name)
                 {
-                    ret = arrParts[i].Split('=')[1];
+                    ret = (arrParts[i] + "=").Split('=')[1];
+                    exact = true;
                 }
                 else
                 {
@@ -47,9 +49,9 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     }
                     else
                     {
-                        if (arrParts[i].Split('=')[0].IndexOf(name) >= 1)
+                        if (!exact && arrParts[i].Split('=')[0].IndexOf(name) >= 1)
                         {
-                            ret = arrParts[i].Split('=')[1];
+                            ret = (arrParts[i] + "=").Split('=')[1];
                         }
                     }
                 }

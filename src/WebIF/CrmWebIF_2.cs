@@ -46,13 +46,15 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         public string Get_Content(string Content, string name, bool combine)
         {
             string ret = null;
+            bool exact = false;
             string[] arrParts;
             arrParts = Content.Split('&');
             for (int i = 0; i <= arrParts.Count() - 1; i++)
             {
                 if (arrParts[i].Split('=')[0] == name)
                 {
-                    ret = arrParts[i].Split('=')[1];
+                    ret = (arrParts[i] + "=").Split('=')[1];
+                    exact = true;
                 }
                 else
                 {
@@ -65,9 +67,9 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     }
                     else
                     {
-                        if (arrParts[i].Split('=')[0].IndexOf(name) >= 1)
+                        if (!exact && arrParts[i].Split('=')[0].IndexOf(name) >= 1)
                         {
-                            ret = arrParts[i].Split('=')[1];
+                            ret = (arrParts[i] + "=").Split('=')[1];
                         }
                     }
                 }
@@ -254,7 +256,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         if (Q.FieldByName("hyktype").AsString != null)
                         {
-                            if (not_allow_klx.Contains(Q.FieldByName("hyktype").AsInteger.ToString()))
+                            if (not_allow_klx.Split(',').Contains(Q.FieldByName("hyktype").AsInteger.ToString()))
                             {
                                 msgcode = "1000";
                                 msg = "代码005. 卡类型不符规则，请联系000-00000000";
@@ -353,7 +355,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         IF2_Out_Card ocard = new IF2_Out_Card();
                         ocard.name = Q.FieldByName("HY_NAME").AsString;
                         ocard.vipid = Q.FieldByName("HYID").AsInteger.ToString();
-                        ocard.no = Q.FieldByName("HYK_NO").AsDecimal.ToString();
+                        ocard.no = Q.FieldByName("HYK_NO").AsString;
                         ocard.type = Q.FieldByName("hyktype").AsInteger.ToString();
                         ocard.viplx = Q.FieldByName("hykname").AsString;
                         tpout.card = ocard;

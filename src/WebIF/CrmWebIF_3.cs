@@ -63,22 +63,24 @@ namespace BravaLia.CrmWeb.Prom.WebIF
 
         /// <summary>
         /// The last matching pair wins. With combine false, a key that contains name after its
-        /// first character also matches: "xopenid=5" matches "openid", but "openidx=5" does not.
+        /// first character also matches when no pair has exactly that key: "xopenid=5" matches
+        /// "openid", but "openidx=5" does not.
         /// With combine true, every whole "key=value" pair whose key starts with name is appended,
         /// and an exact match in a later pair replaces them. A value keeps only the text between
-        /// the first and second '=', so "a=b=c" gives "b". An exact key with no '=' throws
-        /// IndexOutOfRangeException.
+        /// the first and second '=', so "a=b=c" gives "b". A matching key with no '=' gives "".
         /// </summary>
         public string Get_Content(string Content, string name, bool combine)
         {
             string temp = null;
+            bool exact = false;
             string[] strsArray = Content.Split('&');
            
             for (int idx = 0; idx <= strsArray.Count() - 1; idx++)
             {
                 if (strsArray[idx].Split('=')[0] == name)
                 {
-                    temp = strsArray[idx].Split('=')[1];
+                    temp = (strsArray[idx] + "=").Split('=')[1];
+                    exact = true;
                 }
                 else if (combine)
                 {
@@ -87,9 +89,9 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         temp += strsArray[idx];
                     }
                 }
-                else if (strsArray[idx].Split('=')[0].IndexOf(name) >= 1)
+                else if (!exact && strsArray[idx].Split('=')[0].IndexOf(name) >= 1)
                 {
-                    temp = strsArray[idx].Split('=')[1];
+                    temp = (strsArray[idx] + "=").Split('=')[1];
                 }
 
             }
@@ -299,8 +301,8 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         query.SQL.AddLine(" , sex='' ");
                     }
-                    // A null field is not equal to "", so an absent key still adds its column
-                    // here.
+                    // A null field is not equal to "", so an absent birthday or phone key still
+                    // adds its column here; an absent email or idno key leaves its column as is.
                     if (if3_in.birthday != "")
                     {
                         query.SQL.AddLine(" , CSRQ=to_date(:pCSRQ,'yyyy-MM-dd') ");
@@ -309,11 +311,11 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         query.SQL.AddLine(" , SJHM=:pPHONE ");
                     }
-                    if (if3_in.email != "")
+                    if (!string.IsNullOrEmpty(if3_in.email))
                     {
                         query.SQL.AddLine(" , E_MAIL=:pE_MAIL ");
                     }
-                    if (if3_in.idno != "")
+                    if (!string.IsNullOrEmpty(if3_in.idno))
                     {
                         query.SQL.AddLine(" , sfzbh=:pSFZBH ");
                     }
@@ -327,9 +329,9 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         query.ParamByName("pCSRQ").AsString = if3_in.birthday;
                     if (if3_in.phone != "")
                         query.ParamByName("pPHONE").AsString = if3_in.phone;
-                    if (if3_in.email != "")
+                    if (!string.IsNullOrEmpty(if3_in.email))
                         query.ParamByName("pE_MAIL").AsString = if3_in.email;
-                    if (if3_in.idno != "")
+                    if (!string.IsNullOrEmpty(if3_in.idno))
                         query.ParamByName("pSFZBH").AsString = if3_in.idno;
                     query.ExecSQL();
 
@@ -353,6 +355,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
 
                     // The outer join still returns the member when there is no points account row.
                     query.SQL.Clear();
+                    query.Params.Clear();
                     query.SQL.Add(" select * from hyk_hyxx a , hyk_jfzh b where a.hyid=b.hyid(+)");
                     query.SQL.AddLine(" and a.HYID='" + hyid + "'");
                     query.Open();

@@ -271,10 +271,10 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     string url = WX_BaseToken.ApiUrl + "/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
 
                     WX_BaseToken dwt = new WX_BaseToken();
-                    // The WeChat reply is only logged and never checked, so success only means the
-                    // request did not throw.
+                    // An error reply from WeChat becomes respMsg, so the call then returns false.
                     string respMsg1 = dwt.WXRequestString(out response_content, url, true, postJsonStr);
                     writedatalog("\r\n end" + respMsg1 + "----------" + System.DateTime.Now + "---------\r\n");
+                    respMsg = respMsg1;
                 }
                 catch (Exception e)
                 {
@@ -346,9 +346,8 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         // parameters.
                         sql.Append((openid ?? "").Replace("'", "''"));
                         sql.Append("','").Append((giftName ?? "").Replace("'", "''"));
-                        // The double is appended using the current culture, so a culture with a
-                        // decimal comma would add an extra value to the insert.
-                        sql.Append("',").Append(point);
+                        // The double is written with a decimal point whatever the server's culture.
+                        sql.Append("',").Append(point.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         sql.Append(",").Append(GiftNumber);
                         DbUtils.SpellSqlParameter(conn, sql, ",", "DHSJ", "");
                         DbUtils.SpellSqlParameter(conn, sql, ",", "TSSJ", "");

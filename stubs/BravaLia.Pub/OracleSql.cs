@@ -30,7 +30,6 @@ namespace BravaLia.Pub
                 ? "date_add(" + a[2] + ", interval " + a[1] + " day)" : null);
             if (s.Contains("(+)") || s.Contains("*="))
                 s = OuterJoins(s);
-            s = UnionOrderBy(s);
 
             return Masked.Replace(s, m => literals[int.Parse(m.Groups[1].Value)]);
         }
@@ -158,18 +157,6 @@ namespace BravaLia.Pub
 
             return s.Substring(0, from.Index) + "from " + string.Join(" cross join ", inner) + outer
                 + (kept.Count > 0 ? " where " + string.Join(" and ", kept) : "") + " " + s.Substring(endAt);
-        }
-
-        // Columns named through a table alias in an ORDER BY after UNION are named alone.
-        static string UnionOrderBy(string s)
-        {
-            Match union = TopLevel(s, @"\bunion\b").LastOrDefault();
-            if (union == null)
-                return s;
-            Match order = TopLevel(s, @"\border\s+by\b").LastOrDefault(m => m.Index > union.Index);
-            if (order == null)
-                return s;
-            return s.Substring(0, order.Index) + Regex.Replace(s.Substring(order.Index), @"\b\w+\.(\w+)", "$1");
         }
     }
 }

@@ -101,16 +101,23 @@ namespace BravaLia.CrmWeb.Prom.Tests
         {
             Member(6401, 64, null, cdnr: "T6401");
             Db.Exec("delete from HYK_HYXX where OPENID='h5-c4'");
+            // today's binding reward: 15 points for type 64
+            Db.Exec("delete from WX_SIGN_GZ where LX=2 or JLBH=6401");
+            Db.Exec("delete from WX_SIGN_GZMX where JLBH=6401");
+            Db.Exec("insert into WX_SIGN_GZ (JLBH,LX,STATUS,KSRQ,JSRQ) values (6401,2,2,:p0,:p1)", DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1));
+            Db.Exec("insert into WX_SIGN_GZMX (JLBH,HYKTYPE,ZSJF) values (6401,64,15)");
             CrmWebIF_0002.IF2_In i = new CrmWebIF_0002.IF2_In { openid = "h5-c4", idno = "110101198506076401", phone = "13700006401", cardno = "776401" };
             CrmWebIF_0002 c = new CrmWebIF_0002();
             Assert.True(c.Check_Class(out string msg, i));
-            c.InterFace_2(i, out msg, "1", "1", "WX", 1, "99", "WX");
+            // type 64 is not barred by type 640
+            c.InterFace_2(i, out msg, "1", "1", "WX", 1, "99,640", "WX");
             CrmWebIF_0002.IF2_Out o = c.Get_InterFace_2();
             Assert.Equal("h5-c4", o.openid);
             Assert.Equal("Zhao%20Yi", o.card.name);
             Assert.Equal("T64", o.card.viplx);
             Assert.Equal("T6401", o.card.cdnr);
             Assert.Equal(2m, Convert.ToDecimal(Db.Scalar("select BJ_BD from HYK_HYXX where HYID=6401")));
+            Assert.Equal(135.5m, Convert.ToDecimal(Db.Scalar("select WCLJF from HYK_JFZH where HYID=6401")));
         }
 
         [Fact]
@@ -128,6 +135,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Member(6502, 65, "h5-c5j");
             CrmWebIF_0003 c = new CrmWebIF_0003();
             Assert.Equal("120.50", c.Get_JFZH(out string msg, "h5-c5j").Rows[0]["WCLJF"]);
+            Assert.Equal("300.00", c.Get_JFZH(out msg, "h5-c5j").Rows[0]["LJJF"]);
             DataRow r = c.Get_JFZH(out msg, 6502m).Rows[0];
             Assert.Equal("300.00", r["LJJF"]);
             Assert.Equal("80.00", r["BNLJJF"]);
@@ -201,7 +209,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Db.Exec("delete from YHQDEF where YHQID=6595");
             Db.Exec("insert into YHQDEF (YHQID,YHQMC) values (6595,'Cake')");
             Db.Exec("insert into HYK_YHQZH (HYID,YHQID,JE,JSRQ) values (6507,6595,30,:p0)", new DateTime(2030, 6, 1));
-            Assert.Equal("亲爱的：会员Zhao%20Yi欢迎进行账户查询！\n您的积分账户：\n未处理积分120.50\n本期积分\n累计积分\n本年累计积分"
+            Assert.Equal("亲爱的：会员Zhao%20Yi欢迎进行账户查询！\n您的积分账户：\n未处理积分120.50\n本期积分20.00\n累计积分300.00\n本年累计积分80.00"
                 + "\n您的优惠券账户：\n第1张:<Cake>有效期至2030-06-01金额30", new CrmWebIF_0003().Get_CYCRM_Z003("h5-c5z"));
         }
     }

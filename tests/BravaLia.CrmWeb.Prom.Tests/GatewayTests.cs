@@ -77,6 +77,17 @@ namespace BravaLia.CrmWeb.Prom.Tests
         }
 
         [Fact]
+        public void BindCardTakesATypeInsideABarredOne()
+        {
+            // not_allow_klx is 99: type 9 is allowed
+            CardTests.Member(5108, 9, null);
+            Db.Exec("delete from HYK_HYXX where OPENID='h5-b1n'");
+            JObject r = Call("bindCard", BindArgs(5108, "h5-b1n"), "w5108");
+            Assert.Equal("0", (string)r["errCode"]);
+            Assert.Equal("h5-b1n", Db.Scalar("select OPENID from HYK_HYXX where HYID=5108"));
+        }
+
+        [Fact]
         public void BindCardRefusesACardOfAnotherOpenid()
         {
             CardTests.Member(5107, 51, "h5-b1o", "w5107");
@@ -98,6 +109,12 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal("30", (string)r["result"]["card"]["credit"]);
             Assert.Equal("13800005201", Db.Scalar("select SJHM from HYK_GRXX where HYID=5201"));
             Assert.Equal(51m, Convert.ToDecimal(Db.Scalar("select OLD_HYKTYPE from HYK_KZTBDJL where HYID=5201 order by JLBH desc")));
+
+            // without the optional email and idno the stored ones stay
+            r = Call("updateUserInfo_notuser", "openid=h5-b2&cardid=c52&wshno=1&name=Wang&gender=2&birthday=1991-03-04&phone=13800005201", "c52");
+            Assert.Equal("0", (string)r["errCode"]);
+            Assert.Equal("w@x.cn", Db.Scalar("select E_MAIL from HYK_GRXX where HYID=5201"));
+            Assert.Equal("110101199103040021", Db.Scalar("select SFZBH from HYK_GRXX where HYID=5201"));
         }
 
         [Fact]
