@@ -226,10 +226,9 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     {
                         strSql.Length = 0;
                         strSql.Append(" select B.MDID,A.SBID,A.SBMC,A.LOGO,C.NAME,C.IMG from WX_SB A,WX_LCSB B,WX_MDLCDEF C where B.MDID=").Append(SqlNumber(mdid)).Append(" ");
-                        // WX_MDLCDEF is joined on LCID only, not on the store. Every brand row
-                        // repeats the floor name and image, and if the same LCID is defined for
-                        // several stores, each brand appears once per such definition.
-                        strSql.Append(" and B.LCID=").Append(SqlNumber(inx)).Append(" and A.SBID=B.SBID and B.LCID=C.LCID");
+                        // WX_MDLCDEF is joined on LCID and on the store, so every brand row
+                        // repeats the name and image of this store's floor.
+                        strSql.Append(" and B.LCID=").Append(SqlNumber(inx)).Append(" and A.SBID=B.SBID and B.LCID=C.LCID and C.WX_MDID=B.MDID");
                         dbComm.CommandText = strSql.ToString();
                         dataReader = dbComm.ExecuteReader();
                         while (dataReader.Read())
@@ -364,10 +363,9 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         AttentionKind.itemFL = new List<LittleFlitem>();
                     }
                     strSql.Length = 0;
-                    // Unlike Getlcxfl, this query has no DISTINCT and no ORDER BY, so a
-                    // sub-category linked to the category through several WX_XFL_ITEM rows appears
-                    // once per link.
-                    strSql.Append(" select A.XFLID,A.XFLMC,A.IMG,B.FLID from WX_XFL A,WX_XFL_ITEM B where A.XFLID=B.XFLID and B.FLID=").Append(SqlNumber(flid));
+                    // Unlike Getlcxfl, this query has no ORDER BY. DISTINCT lists a sub-category
+                    // linked to the category through several WX_XFL_ITEM rows once.
+                    strSql.Append(" select distinct A.XFLID,A.XFLMC,A.IMG,B.FLID from WX_XFL A,WX_XFL_ITEM B where A.XFLID=B.XFLID and B.FLID=").Append(SqlNumber(flid));
                     dbComm.CommandText = strSql.ToString();
                     dataReader = dbComm.ExecuteReader();
                     while (dataReader.Read())
@@ -2427,15 +2425,16 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             dbComm.Parameters.Clear();
                             strSql.Length = 0;
                             // A like by product ID also inserts an active follow row (STATUS 0)
-                            // for the same openId in the same transaction, so the like, the
-                            // counter and the follow are committed together or not at all.
+                            // for the same openId, unless it already has a follow row for the
+                            // product, in the same transaction, so the like, the counter and the
+                            // follow are committed together or not at all.
                             strSql.Append("insert into WX_SPDYJL(OPENID,SPID,DYSJ,STATUS)");
-                            strSql.Append("values(");
+                            strSql.Append("select ");
                             strSql.Append("'").Append(QuoteSql(openId));
                             strSql.Append("',").Append(SqlNumber(spid));
                             DbUtils.SpellSqlParameter(dbConn, strSql, ",", "DYSJ", "");
                             strSql.Append(",0");
-                            strSql.Append(")");
+                            strSql.Append(" from dual where not exists (select 1 from WX_SPDYJL where SPID=").Append(SqlNumber(spid)).Append(" and OPENID='").Append(QuoteSql(openId)).Append("')");
                             dbComm.CommandText = strSql.ToString();
                             DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DYSJ", curentTime);
                             dbComm.ExecuteNonQuery();

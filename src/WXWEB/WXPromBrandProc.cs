@@ -220,11 +220,9 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         //列表
                         string letter = BrandProcLetter.BrandListLetter[i].Letter;
                         sb.Length = 0;
-                        // Doubling single quotes keeps a quote character inside the literal. A
-                        // null letter appends nothing and yields ='' in the filter, which does not
-                        // match the null-letter group, so that group keeps its count with no
-                        // brands.
-                        sb.Append(" select SBID,FLID,SBMC,IMG,LOGO,CONTENT,DZ,PHONE,IP,INX,BJ_TJ,BJ_SHOW,YWM from WX_SB where Upper(substr(YWM,1,1))='").Append(letter == null ? null : letter.Replace("'", "''")).Append("'");
+                        // Doubling single quotes keeps a quote character inside the literal. The
+                        // null-letter group, read as an empty letter, is matched by is null.
+                        sb.Append(" select SBID,FLID,SBMC,IMG,LOGO,CONTENT,DZ,PHONE,IP,INX,BJ_TJ,BJ_SHOW,YWM from WX_SB where Upper(substr(YWM,1,1))").Append(string.IsNullOrEmpty(letter) ? " is null" : "='" + letter.Replace("'", "''") + "'");
                         sb.Append(" order by INX");
                         cmd.CommandText = sb.ToString();
                         Reader = cmd.ExecuteReader();

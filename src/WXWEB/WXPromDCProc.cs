@@ -43,9 +43,8 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             if (rd.Read()) tern = DbUtils.GetInt(rd, 0);
             rd.Close();
             // The comparison uses <=, so the check fails exactly when tern reaches the cap. A
-            // LimitNumber of 0 or below fails every time here, even though conformLimit treats 0
-            // as no cap.
-            if (DCBill.LimitNumber <= tern)
+            // LimitNumber of 0 or below means no cap, as in conformLimit.
+            if (DCBill.LimitNumber > 0 && DCBill.LimitNumber <= tern)
             {
                 msg = "本次活动参与人数已达上限，敬请期待下次活动！";
                 return false;
@@ -330,25 +329,21 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         int VipType = 0;
                         int mdid = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["mdid"]);
 
-                        if (wxPromRuleBill.isSendGift == 1 || wxPromRuleBill.isSendGift == 3)
-                        {
-                            sbSQL.Length = 0;
-                            sbSQL.Append("select HYID,HYKTYPE,HYK_NO from HYK_HYXX where OPENID = '")
-                                  .Append(sqlText(openId))
-                                  .Append("'");
+                        sbSQL.Length = 0;
+                        sbSQL.Append("select HYID,HYKTYPE,HYK_NO from HYK_HYXX where OPENID = '")
+                              .Append(sqlText(openId))
+                              .Append("'");
 
-                            cmd.CommandText = sbSQL.ToString();
-                            rd = cmd.ExecuteReader();
-                            if (rd.Read())
-                            {
-                                VipId = DbUtils.GetInt(rd, 0);
-                                VipType = DbUtils.GetInt(rd, 1);
-                                Vip_No = DbUtils.GetString(rd, 2);
-                            }
-                            rd.Close();
+                        cmd.CommandText = sbSQL.ToString();
+                        rd = cmd.ExecuteReader();
+                        if (rd.Read())
+                        {
+                            VipId = DbUtils.GetInt(rd, 0);
+                            VipType = DbUtils.GetInt(rd, 1);
+                            Vip_No = DbUtils.GetString(rd, 2);
                         }
-                        // Membership is required in every case. When isSendGift is not 1 or 3, no
-                        // lookup happens and VipId stays 0, so the call always fails here.
+                        rd.Close();
+                        // Membership is required in every case, whatever the gift setting.
                         if (VipId <= 0)
                         {
                             msg = "只有会员才能享受此功能！请绑定微信会员卡！p";
@@ -381,7 +376,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                 wxzy = wxPromRuleBill.BillNote;
                             }
 
-                            if (msg.Length == 0 && VipId > 0 && wxPromRuleBill.GiftItem[0].GiftType == 1)
+                            if (msg.Length == 0 && VipId > 0 && wxPromRuleBill.isSendGift > 0 && wxPromRuleBill.GiftItem[0].GiftType == 1)
                             {
                                 //生成优惠券处理单
                                 WeiXinBase_Proc.ProcSetCoupon(out msg, "微调查送券", 2, VipId, wxPromRuleBill.GiftItem[0].GiftId
@@ -390,7 +385,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                     , wxPromRuleBill.GiftItem[0].CouponMoney
                                     , cmd);
                             }
-                            if (msg.Length == 0 && VipId > 0 && wxPromRuleBill.GiftItem[0].GiftType == 3)
+                            if (msg.Length == 0 && VipId > 0 && wxPromRuleBill.isSendGift > 0 && wxPromRuleBill.GiftItem[0].GiftType == 3)
                             {
                                 // For points, the bill's store replaces the configured mdid
                                 // whenever the bill names one. The coupon path passes both values

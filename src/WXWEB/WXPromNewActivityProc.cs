@@ -309,10 +309,16 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         storeInfo = PromRuleSearcher.WXStorePool.GetStoreDetail(storeId);
                         
                         
-                        // storeInfo is used here without the null check that GetNewActivityList
-                        // makes.
-                        CompanyList.StoreId = storeInfo.StoreId;
-                        CompanyList.StoreName = storeInfo.StoreName;
+                        // The same null check as in GetNewActivityList.
+                        if (storeInfo != null)
+                        {
+                            CompanyList.StoreId = storeInfo.StoreId;
+                            CompanyList.StoreName = storeInfo.StoreName;
+                        }
+                        else
+                        {
+                            msg = "您订阅的门店有误，请重新订阅门店p";
+                        }
                         
 
                         if (CompanyList.item == null)
@@ -494,9 +500,15 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         //根据门店ID获取门店对象
                         WeiXinStoreInformation storeInfo = new WeiXinStoreInformation();
                         storeInfo = PromRuleSearcher.WXStorePool.GetStoreDetail(storeId);
-                        
+                        if (storeInfo != null)
+                        {
                             CompanyList.StoreId = storeInfo.StoreId;
                             CompanyList.StoreName = storeInfo.StoreName;
+                        }
+                        else
+                        {
+                            msg = "您订阅的门店有误，请重新订阅门店p";
+                        }
 
                         if (CompanyList.item == null)
                         {

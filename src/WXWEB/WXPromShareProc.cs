@@ -136,9 +136,9 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 
             share.appId = ConfigurationManager.AppSettings["appId"].ToString();
             int timestamp = ConvertDateTimeInt(DateTime.Now);
-            // The url is signed with every '#' removed. The page must send the same url, or the
-            // signature will not match.
-            string url_ = url.Replace("#", "");
+            // The url is signed without its '#' and the fragment after it, as the platform
+            // signs it.
+            string url_ = url.Split('#')[0];
             // The nonce is fixed, so two signatures differ only by timestamp and url.
             string nonceStr = "kjkjkjkjljkjjjjkj";
             if (url_.Length == 0)

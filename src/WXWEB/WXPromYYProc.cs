@@ -84,15 +84,16 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     for (int i = 0; i < Lyylist.Count; i++)
                     {
                         sbSQL.Length = 0;
-                        sbSQL.Append(" select STATUS,BJ_CJ,CJRS from WX_YDFWJL ");
+                        // The headcount is the sum of all members' booked (STATUS 0) rows.
+                        sbSQL.Append(" select sum(CJRS) from WX_YDFWJL ");
                         // The ID is an int taken from this connection's own result set and is
                         // appended as a literal.
-                        sbSQL.Append(" where ID=" ).Append(Lyylist[i].iID );
+                        sbSQL.Append(" where STATUS=0 and ID=" ).Append(Lyylist[i].iID );
                         cmd.CommandText = sbSQL.ToString();
                         dr = cmd.ExecuteReader();
                         if (dr.Read())
                         {
-                            Lyylist[i].zrs = DbUtils.GetInt(dr, 2);
+                            Lyylist[i].zrs = DbUtils.GetInt(dr, 0);
                         }
                         dr.Close();
                     }
@@ -198,15 +199,14 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     dr.Close();
                     //获取员额
                     sbSQL.Length = 0;
-                    sbSQL.Append(" select STATUS,BJ_CJ,CJRS from WX_YDFWJL ");
-                    sbSQL.Append(" where ID=").Append(id);
+                    sbSQL.Append(" select sum(CJRS) from WX_YDFWJL ");
+                    sbSQL.Append(" where STATUS=0 and ID=").Append(id);
                     cmd.CommandText = sbSQL.ToString();
                     dr = cmd.ExecuteReader();
-                    // This reads the first row with this ID whatever its OPENID. When many members
-                    // have booked, which row is read is up to the database.
+                    // This sums the booked (STATUS 0) rows with this ID of all members.
                     if (dr.Read())
                     {
-                        detail.zrs = DbUtils.GetInt(dr, 2);
+                        detail.zrs = DbUtils.GetInt(dr, 0);
                     }
                     dr.Close();
 
@@ -309,10 +309,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     
                     cmd.Parameters.Clear();
                     sbSQL.Length = 0;
-                    // This is an inner join on HYK_GRXX. A member with no HYK_GRXX row leaves HyId
-                    // 0, Gkxm empty and the phone empty, yet the insert below still proceeds.
+                    // This is an outer join on HYK_GRXX. A member with no HYK_GRXX row keeps HyId
+                    // and Gkxm with the phone empty; a non-member leaves HyId 0 and is refused.
                     sbSQL.Append(" select A.HYID,A.HY_NAME,B.SJHM from HYK_HYXX A, HYK_GRXX B ");
-                    sbSQL.Append(" where A.HYID=B.HYID and A.OPENID");
+                    sbSQL.Append(" where A.HYID=B.HYID(+) and A.OPENID");
                     DbUtils.SpellSqlParameter(dbconn, sbSQL, "=", "OPENID", "");
                     cmd.CommandText = sbSQL.ToString();
                     DbUtils.AddStrInputParameterAndValue(cmd, 50, "OPENID", openId, V_CrmDbCharSetIsNotChinese);
@@ -324,6 +324,11 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         cellPhoneNum = DbUtils.GetString(dr, 2);
                     }
                     dr.Close();
+                    if (HyId <= 0)
+                    {
+                        msg = "只有会员才能享受此功能！请绑定微信会员卡！p";
+                        return false;
+                    }
                     // -1 means no existing booking row for this member and item, and it selects
                     // the insert branch in the switch.
                     int vStatus = -1;

@@ -189,9 +189,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 
 
                         // This streak logic mirrors SetWX_EveryDaySign without the increment, so
-                        // CountDay shows the stored streak. For example, with last sign-in
-                        // yesterday and COUNTS 5, the preview looks up the item for 5. A gap of
-                        // more than a day resets it to 0, and a sign-in today keeps it unchanged.
+                        // CountDay shows the stored streak. A gap of more than a day resets it to
+                        // 0, and a sign-in today keeps it unchanged. The item is looked up for the
+                        // count that signing in today gives: with last sign-in yesterday and
+                        // COUNTS 5, the item for 6.
                         if (Last_SignTime == dt.Date.AddDays(-1))//连续签到
                         {
                             if (vCounts > 365)
@@ -208,8 +209,8 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         // vLJ_Counts is incremented but is not used afterwards in this method.
                         vLJ_Counts++;
                         WeiXinSinRuleItem ri = new WeiXinSinRuleItem();
-                        if (rule != null) { ri = rule.FindRulItem(HykType, vCounts); }
-                        if (ri != null) { point += ri.Point; }
+                        if (rule != null) { ri = rule.FindRulItem(HykType, Last_SignTime == dt.Date ? vCounts : vCounts + 1); }
+                        if (ri != null && billid > 0) { point += ri.Point; }
 
                         SignInformation.WillPoint = point;
                         SignInformation.CountDay = vCounts;
@@ -503,15 +504,14 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             cmd.Parameters.Clear();
                             sbSQL.Length = 0;
                             // This no-op update tests whether today's row already exists and locks
-                            // it inside the transaction. It binds the full timestamp dt, while the
-                            // insert stores dt.Date.
+                            // it inside the transaction. It binds dt.Date, as the insert stores it.
                             sbSQL.Append("update WX_SIGN set RQ=RQ  where OPENID");
                             DbUtils.SpellSqlParameter(cmd.Connection, sbSQL, "=", "OPENID", "");
                             sbSQL.Append(" and RQ=");
                             DbUtils.SpellSqlParameter(cmd.Connection, sbSQL, "", "RQ", "");
                             cmd.CommandText = sbSQL.ToString();
                             DbUtils.AddStrInputParameterAndValue(cmd, 50, "OPENID", openId, V_CrmDbCharSetIsNotChinese);
-                            DbUtils.AddDatetimeInputParameterAndValue(cmd, "RQ", dt);
+                            DbUtils.AddDatetimeInputParameterAndValue(cmd, "RQ", dt.Date);
                             if (cmd.ExecuteNonQuery() == 0)
                             {
                                 cmd.Parameters.Clear();

@@ -237,7 +237,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             SignUserInformation info;
             WeiXinSignRule rule;
             Assert.True(WXSignProc.GetWX_EveryDaySign(out msg, out err, out info, "g8-g5"), msg + err);
-            Assert.Equal(5, info.WillPoint);
+            Assert.Equal(7, info.WillPoint);
             Assert.True(WXSignProc.GetWX_EveryDaySign(out msg, out err, "g8-g5", out rule), msg + err);
             Assert.Equal(887001, rule.BillId);
 
@@ -250,6 +250,20 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.False(WXSignProc.SetWX_EveryDaySign(out msg, out err, "g8-g5", out note));
             Assert.StartsWith("亲。每天只能签到一次哦。", msg);
             Assert.Equal(1, N("select count(*) from WX_SIGN where HYID=88701"));
+
+            // Two sign-ins at once give one sign-in and its points.
+            Member(88702, 887, "g8-g5b");
+            System.Threading.Barrier start = new System.Threading.Barrier(2);
+            System.Threading.Thread[] both = new System.Threading.Thread[2];
+            for (int i = 0; i < 2; i++)
+            {
+                both[i] = new System.Threading.Thread(() => { start.SignalAndWait(); WXSignProc.SetWX_EveryDaySign(out string m, out string e, "g8-g5b", out string n); });
+                both[i].Start();
+            }
+            foreach (System.Threading.Thread t in both)
+                t.Join();
+            Assert.Equal(1, N("select count(*) from WX_SIGN where HYID=88702"));
+            Assert.Equal(7, N("select WCLJF from HYK_JFZH where HYID=88702"));
         }
 
         [Fact]
@@ -351,6 +365,17 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal("G8体验 2", list.Where(y => y.iID == 89001).Select(y => y.name + " " + y.zrs).Single());
             Assert.True(WXPromYYProc.GetWX_YYDetail(out msg, out err, out detail, 89001, "g8-g8"), msg + err);
             Assert.Equal("周六 0 2", detail.sTime + " " + detail.iStatus + " " + detail.cjrs);
+
+            Member(89002, 883, "g8-g8b");
+            Db.Exec("delete from HYK_GRXX where HYID=89002");
+            Assert.True(WXPromYYProc.SetWX_YY(out msg, out err, out detail, "g8-g8b", new yyjl { id = 89001, cjrs = 4, mdid = 88901 }), msg + err);
+            Assert.Equal("89002|G8", Db.Scalar("select HYID||'|'||GKXM from WX_YDFWJL where OPENID='g8-g8b'"));
+            Assert.True(WXPromYYProc.GetWX_YYList(out msg, out err, out list), err);
+            Assert.Equal(6, list.Single(y => y.iID == 89001).zrs);
+            Assert.True(WXPromYYProc.GetWX_YYDetail(out msg, out err, out detail, 89001, "g8-g8"), msg + err);
+            Assert.Equal(6, detail.zrs);
+            Assert.False(WXPromYYProc.SetWX_YY(out msg, out err, out detail, "g8-nobody", book));
+            Assert.Equal("只有会员才能享受此功能！请绑定微信会员卡！p", msg);
 
             Db.Exec("update WX_YDFWJL set BJ_CJ=1 where ID=89001");
             Assert.False(WXPromYYProc.SetWX_YY(out msg, out err, out detail, "g8-g8", book));

@@ -99,15 +99,16 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Db.Exec("insert into WX_SQGZITEM_YHQ (CXID,MDID,HYKTYPE,YHQID,SYJSRQ,JE,WXZY,XZCS) values (9601,1,96,9601,:p0,15,'',10)", to);
             Db.Exec("insert into WX_SQGZITEM_YHQ (CXID,MDID,HYKTYPE,YHQID,SYJSRQ,JE,WXZY,XZCS) values (9601,1,96,9602,:p0,20,'',1)", to);
             // H7: the running survey 9701 with one question; its reward is 20 points. Survey 9700
-            // takes one answer in all.
-            Db.Exec("delete from WX_DCDYD where STATUS=2 or JLBH in (9700,9701)");
-            Reset("WX_DCDYDITEM_LP", "JLBH", 9700, 9701);
+            // takes one answer in all; survey 9699 has no cap (0) and no gift.
+            Db.Exec("delete from WX_DCDYD where STATUS=2 or JLBH in (9699,9700,9701)");
+            Reset("WX_DCDYDITEM_LP", "JLBH", 9699, 9700, 9701);
             Reset("WX_DCDYDITEM", "JLBH", 9701);
             Reset("WX_DCDYDITEM_TM", "JLBH", 9701);
             Reset("WX_DCNRDEF", "ID", 9701);
             Reset("WX_DCNRDEF_ITEM", "ID", 9701);
-            Reset("WX_DCZX", "JLBH", 9700, 9701);
-            Reset("WX_DCJL", "DJJLBH", 9700, 9701);
+            Reset("WX_DCZX", "JLBH", 9699, 9700, 9701);
+            Reset("WX_DCJL", "DJJLBH", 9699, 9700, 9701);
+            Db.Exec("insert into WX_DCDYD (JLBH,KSRQ,JSRQ,DCZT,WXZY,XZSL,MDID,BJ_ZSLP,LJYXQ,STATUS) values (9699,:p0,:p1,'无奖','谢谢',0,1,0,:p1,2)", from, to);
             Db.Exec("insert into WX_DCDYD (JLBH,KSRQ,JSRQ,DCZT,WXZY,XZSL,MDID,BJ_ZSLP,LJYXQ,STATUS) values (9700,:p0,:p1,'快问','谢谢',1,1,3,:p1,2)", from, to);
             Db.Exec("insert into WX_DCDYDITEM_LP (JLBH,LPLX,LPID,JSRQ,JE) values (9700,3,0,:p0,1)", to);
             Db.Exec("insert into WX_DCDYD (JLBH,KSRQ,JSRQ,DCZT,WXZY,XZSL,MDID,BJ_ZSLP,LJYXQ,STATUS) values (9701,:p0,:p1,'满意度','谢谢参与',100,1,3,:p1,2)", from, to);
@@ -452,6 +453,16 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.False(WXPromDCProc.Set_WXPromDCProc(out msg, out err, RewardRules.OpenId(9700003), answers, out wxzy));
             Assert.Equal("本次活动参与人数已达上限，敬请期待下次活动！", msg);
             Assert.Equal(0, RewardRules.Points(9700003));
+        }
+
+        [Fact]
+        public void H7_SurveyWithoutCapOrGiftTakesMembers()
+        {
+            RewardRules.Member(9700004, 97, 0);
+            WeiXinSetDCJL answers = new WeiXinSetDCJL { jlbh = 9699, item = new List<WeiXinSetDCJLitem>() };
+            string wxzy;
+            Assert.True(WXPromDCProc.Set_WXPromDCProc(out msg, out err, RewardRules.OpenId(9700004), answers, out wxzy), msg + err);
+            Assert.Equal(1, RewardRules.Count("select count(*) from WX_DCJL where DJJLBH=9699 and OPENID=:p0", RewardRules.OpenId(9700004)));
         }
 
         [Fact]

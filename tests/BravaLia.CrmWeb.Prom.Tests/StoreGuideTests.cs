@@ -45,6 +45,8 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Db.Exec("delete from WX_MDLCDEF where WX_MDID=7101");
             Db.Exec("insert into WX_MDLCDEF (WX_MDID,LCID,NAME,IMG,INX) values (7101,7111,:p0,'f1.png',2)", "一楼");
             Db.Exec("insert into WX_MDLCDEF (WX_MDID,LCID,NAME,IMG,INX) values (7101,7112,:p0,'f2.png',1)", "二楼");
+            Db.Exec("delete from WX_MDLCDEF where WX_MDID=7102 and LCID=7111");
+            Db.Exec("insert into WX_MDLCDEF (WX_MDID,LCID,NAME,IMG,INX) values (7102,7111,:p0,'g1.png',1)", "别店一楼");
             Db.Exec("delete from WX_FL where FLID=7121");
             Db.Exec("insert into WX_FL (FLID,FLMC,IMG) values (7121,:p0,'fl.png')", "餐饮");
             Db.Exec("delete from WX_SB where SBID=7131");
@@ -139,6 +141,9 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal(0, sp.status);
             Assert.True(WXAttentionProc.GetSBSP(out msg, out err, out List<SBSP> sbsp, "7231"), err);
             Assert.Equal("SP1", Assert.Single(sbsp).spdm);
+            Db.Exec("insert into WX_XFL_ITEM (FLID,SBID,XFLID) values (7221,7232,7241)");
+            Assert.True(WXAttentionProc.GetDFLSB(out msg, out err, out kind, "7221"), err);
+            Assert.Equal(7241, Assert.Single(kind.itemFL).XFLID);
 
             List<AttentionKind> kinds = new List<AttentionKind>();
             Assert.True(WXAttentionProc.GetWX_Attention_Kind(out msg, out err, out WeiXinStoreInformation store, kinds, "h7-e2"), err);
@@ -240,6 +245,11 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal(1, sp.isLove);
             Assert.False(WXAttentionProc.SetWX_SPLovebyID(out msg, out err, "h7-e5", "7252"));
             Assert.Equal("此商品您已经赞过", msg);
+
+            Assert.True(WXAttentionProc.SetWX_AttentionSP(out msg, out err, out int status, "h7-e5", "7251"), err);
+            Assert.True(WXAttentionProc.SetWX_SPLovebyID(out msg, out err, "h7-e5", "7251"), err);
+            Assert.True(WXAttentionProc.GetWX_SP_DetailbyID(out msg, out err, out sp, "h7-e5", "7251"), err);
+            Assert.Equal(1, sp.SCRS);
         }
 
         [Fact]

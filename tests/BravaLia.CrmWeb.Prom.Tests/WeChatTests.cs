@@ -170,15 +170,19 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal("分享", share.title);
             Assert.Equal("好礼相送", share.describe);
             Assert.True(WXPromShareProc.GetConfigShareProc(out msg, out errorMsg, out config, "http://127.0.0.1/share.html"), msg);
+            Assert.True(WXPromShareProc.GetConfigShareProc(out msg, out errorMsg, out WeiXinJSSDKConfig anchored, "http://127.0.0.1/share.html#top"), msg);
 
             string ticket;
             using (WebClient client = new WebClient())
                 ticket = (string)JObject.Parse(client.DownloadString(ConfigurationManager.AppSettings["wx.api"]
                     + "/cgi-bin/ticket/getticket?type=jsapi&access_token=" + Access_token.IsExistAccess_Token()))["ticket"];
-            string signed = "jsapi_ticket=" + ticket + "&noncestr=" + config.nonceStr + "&timestamp=" + config.timestamp
-                + "&url=http://127.0.0.1/share.html";
-            using (SHA1 sha1 = SHA1.Create())
-                Assert.Equal(BitConverter.ToString(sha1.ComputeHash(Encoding.UTF8.GetBytes(signed))).Replace("-", "").ToLower(), config.signature);
+            foreach (WeiXinJSSDKConfig c in new[] { config, anchored })
+            {
+                string signed = "jsapi_ticket=" + ticket + "&noncestr=" + c.nonceStr + "&timestamp=" + c.timestamp
+                    + "&url=http://127.0.0.1/share.html";
+                using (SHA1 sha1 = SHA1.Create())
+                    Assert.Equal(BitConverter.ToString(sha1.ComputeHash(Encoding.UTF8.GetBytes(signed))).Replace("-", "").ToLower(), c.signature);
+            }
             Assert.Equal("wx0000000000000000", config.appId);
         }
     }
