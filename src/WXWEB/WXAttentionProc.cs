@@ -2434,9 +2434,12 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             strSql.Append("',").Append(SqlNumber(spid));
                             DbUtils.SpellSqlParameter(dbConn, strSql, ",", "DYSJ", "");
                             strSql.Append(",0");
-                            strSql.Append(" from dual where not exists (select 1 from WX_SPDYJL where SPID=").Append(SqlNumber(spid)).Append(" and OPENID='").Append(QuoteSql(openId)).Append("')");
+                            strSql.Append(" from dual where not exists (select 1 from WX_SPDYJL where SPID=").Append(SqlNumber(spid)).Append(" and OPENID");
+                            DbUtils.SpellSqlParameter(dbConn, strSql, "=", "OPENID", "");
+                            strSql.Append(")");
                             dbComm.CommandText = strSql.ToString();
                             DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DYSJ", curentTime);
+                            DbUtils.AddStrInputParameterAndValue(dbComm, 50, "OPENID", openId, V_CrmDbCharSetIsNotChinese);
                             dbComm.ExecuteNonQuery();
 
 
