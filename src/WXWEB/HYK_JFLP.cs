@@ -293,7 +293,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
         /// <summary>
         /// Reads today's active rule for the card type and works out the coupon value and the
         /// points actually used. The method codes are 1 (tiered), 2 (single band) and 3 (repeated
-        /// bands). bj_kcdyjf is never read from the row, so it stays 0.
+        /// bands). With bj_kcdyjf set, the whole request is deducted.
         /// </summary>
         private bool GetPointExchangeRule
             (out string msg, out CouponNews Coupon, CyQuery query, int vipType,
@@ -334,6 +334,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             {
                 cygzbh = query.FieldByName("JLBH").AsInteger;
                 cllx = query.FieldByName("CLFS").AsInteger;
+                bj_kcdyjf = query.FieldByName("BJ_KCDYJF").AsInteger;
                 bj_gxsh = query.FieldByName("BJ_GXSH").AsInteger;
                 gxshdm = query.FieldByName("GXSHDM").AsString;
                 yhqfs = query.FieldByName("YHQFS").AsInteger;
@@ -372,10 +373,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 
                             // Bands ascend. A band counts only if the points left cover its width.
                             // The first band also pays its lower bound times the ratio, and it
-                            // subtracts the full upper bound instead of the width. Example: bands
-                            // 0–100 at 0.1 and 100–200 at 0.2 with 250 points give 0+10, then 30,
-                            // leaving 50 points.
-                            if (restPoint > 0 && restPoint >= endPoint - nowPoint)
+                            // needs and subtracts the full upper bound instead of the width.
+                            // Example: bands 0–100 at 0.1 and 100–200 at 0.2 with 250 points give
+                            // 0+10, then 30, leaving 50 points.
+                            if (restPoint > 0 && restPoint >= (sumMoney == 0 ? endPoint : endPoint - nowPoint))
                             {
                                 if (sumMoney == 0)
                                 {
@@ -445,8 +446,8 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             // The check uses couponMoney, the last band's FLJE, while the coupon carries sumMoney.
             if (couponMoney > 0)
             {
-                // Except for method 2, the unused remainder is taken off so only points that
-                // earned value are deducted.
+                // Except for method 2 or a rule that deducts the whole request (BJ_KCDYJF), the
+                // unused remainder is taken off so only points that earned value are deducted.
                 if (bj_kcdyjf == 0 && cllx!=2)
                 {
                     ExchangePoint = ExchangePoint - restPoint;

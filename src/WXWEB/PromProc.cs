@@ -693,6 +693,12 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 								{
 									while (!ret)
 									{
+										// The failed try may have raised some counters: they are undone, and
+										// the prizes won are read afresh, before the next try.
+										insertTran.Rollback();
+										insertTran = conn.BeginTransaction();
+										cmd.Transaction = insertTran;
+										wonPrizeList.Clear();
 										if (!checkLimit(out msg, cmd,
 											openId,
 											serverTime,
@@ -716,6 +722,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 								if (prize == null)
 								{
 									ret = false;
+									msg = "奖品已抢光，感谢您的参与！";
 								}
 								if (ret)
 								{
@@ -833,6 +840,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 
 													WeiXinBase_Proc.ProcPointExchangeBill(out msg, 0, promMdId, cmd, hyid, hytype, prize.items[i].CouponMoney, "微信游戏送积分", wxJfseq, wxJfMxseq, 32, 3, hyno, serverTime);
 												}
+											}
+											if (msg.Length > 0)
+											{
+												break;
 											}
 										}
 									}
@@ -1424,8 +1435,8 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 													YHQMDFWStr = lendStoreGrpCode;
 													break;
 											}
-											dr.Close();
 										}
+										dr.Close();
 										YHQMXSEQ = SeqGenerator.GetSeq("HYK_YHQCLJL");
 										if (!ProcCoupon(out msg,
 											vipId,
@@ -1491,12 +1502,12 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 			if (msg.Length == 0)
 			{
 				tmpConnectDateTime.Append("\r\n").Append(ConnectEnd.ToString("yyyy-MM-dd HH:mm:ss.fff"))
-					.Append(" Response ok, ").Append(ConnectEnd.Subtract(ConnectStart).Milliseconds).Append(" ms:");
+					.Append(" Response ok, ").Append(ConnectEnd.Subtract(ConnectStart).TotalMilliseconds).Append(" ms:");
 			}
 			else
 			{
 				tmpConnectDateTime.Append("\r\n").Append(ConnectEnd.ToString("yyyy-MM-dd HH:mm:ss.fff"))
-					.Append(" Response error, ").Append(ConnectEnd.Subtract(ConnectStart).Milliseconds).Append(" ms:");
+					.Append(" Response error, ").Append(ConnectEnd.Subtract(ConnectStart).TotalMilliseconds).Append(" ms:");
 				tmpConnectDateTime.Append("\r\n    ").Append(msg);
 			}
 			tmpConnectDateTime.Append("\r\n");

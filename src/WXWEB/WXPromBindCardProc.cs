@@ -103,7 +103,7 @@ namespace  BravaLia.CrmWeb.Prom.WXWEB
             dr.Close();
 
              //如果超过活动设定的人数，那么返回参加活动失败的消息
-            if (CardBill.LimitNumber <= yffsl)
+            if (CardBill.LimitNumber > 0 && CardBill.LimitNumber <= yffsl)
             {
                 msg = "本次活动参与人数已达上限，敬请期待下次活动！";
                 return false;
@@ -352,9 +352,8 @@ namespace  BravaLia.CrmWeb.Prom.WXWEB
                                 msg = "无此会员!";
                                 return false;
                             }
-                            // This is a substring test on the configured text. For example, a
-                            // listed "12" also rejects types 1 and 2.
-                            if (not_allow_klx.Contains(klx.ToString()))
+                            // The configured text lists the refused card types, separated by commas.
+                            if (Array.IndexOf(not_allow_klx.Split(','), klx.ToString()) >= 0)
                             {
                                 msg = "代码005. 卡类型不符规则，请联系" + customserphone + "!";
                                 return false;
@@ -566,13 +565,13 @@ namespace  BravaLia.CrmWeb.Prom.WXWEB
             sbLog.Append("\r\n    openId = ").Append(if_in.openid);
             if (msg.Length == 0)
             {
-                sbLog.Append("\r\n").Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(" Response ok, ").Append(endTime.Subtract(beginTime).Milliseconds).Append(" ms:");
+                sbLog.Append("\r\n").Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(" Response ok, ").Append(endTime.Subtract(beginTime).TotalMilliseconds).Append(" ms:");
                 sbLog.Append("\r\n    hyid =(").Append(vipId).Append(")");
                 sbLog.Append("\r\n ");
             }
             else
             {
-                sbLog.Append("\r\n").Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(" Response error, ").Append(endTime.Subtract(beginTime).Milliseconds).Append(" ms:");
+                sbLog.Append("\r\n").Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(" Response error, ").Append(endTime.Subtract(beginTime).TotalMilliseconds).Append(" ms:");
                 sbLog.Append("\r\n    ").Append(webms);
             }
             sbLog.Append("\r\n");

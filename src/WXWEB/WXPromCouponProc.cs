@@ -260,11 +260,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     {
                         return false;
                     }
-                    // msg is set here but execution continues, so the finditem call below reaches
-                    // through a null reference and ends in the outer catch.
                     if (promripRule == null)
                     {
                         msg = "没有活动规则！";
+                        return false;
                     }
                     //找到优惠方案
                     WeiXinCouponRuleItem Bill = promripRule.finditem(prize.StoreID,prize.CouponID);

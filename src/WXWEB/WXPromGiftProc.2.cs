@@ -21,9 +21,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
     public class WXPromGiftProc
     {
         /// <summary>
-        /// Convert.ToInt32 of a missing "mdid" setting gives 0, not an exception. Two methods later
-        /// overwrite this static, and the new value then applies to every later call in the
-        /// process.
+        /// Convert.ToInt32 of a missing "mdid" setting gives 0, not an exception.
         /// </summary>
         private static int StoreId = Convert.ToInt32(ConfigurationManager.AppSettings["mdid"]);
         /// <summary>
@@ -664,10 +662,8 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                 TmpReader.Close();
                                 
                                 #endregion
-                                // A gift counts as affordable only when the balance is strictly
-                                // above its price. A balance exactly equal to the price marks it
-                                // unaffordable.
-                                if (GiftList.Point > giftList.GiftPoint)
+                                // A gift counts as affordable when the balance covers its price.
+                                if (GiftList.Point >= giftList.GiftPoint)
                                 {
                                     giftList.isok = true;
                                 }
@@ -881,7 +877,8 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             {
                                 trans.Commit();
                                 //发送微信模板消息
-                                BravaLia.CrmWeb.Prom.WebIF.CrmWebIF_WXSendMessage.SendMessage_Gift(out msg, openId, serverTime, Point, prize.GiftId, prize.GiftNumber);
+                                // A failed notice is told in ErrorMsg only: the redemption is committed.
+                                BravaLia.CrmWeb.Prom.WebIF.CrmWebIF_WXSendMessage.SendMessage_Gift(out ErrorMsg, openId, serverTime, Point, prize.GiftId, prize.GiftNumber);
                             }
                         }
                         catch (Exception err)
@@ -1301,14 +1298,14 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         return false;
                     }
                     #endregion
-                    // A rule bound to a store overwrites the static StoreId. That value then
-                    // applies to later calls of every method in this class.
+                    // A rule bound to a store reads the balance of that store, for this call only.
+                    Int32 storeId = StoreId;
                     if(wxGiftCouponRule.storeId>0)
                     {
-                        StoreId=wxGiftCouponRule.storeId;
+                        storeId=wxGiftCouponRule.storeId;
                     }
                     Double CountPoint=0;
-                    ProcAccount(out msg,wxGiftCouponRule.iJFCLFS,StoreId,cmd,vipId,out CountPoint);
+                    ProcAccount(out msg,wxGiftCouponRule.iJFCLFS,storeId,cmd,vipId,out CountPoint);
                     MyPoint = CountPoint;
                 }
                 catch (Exception err)
@@ -1415,11 +1412,11 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         JFSX = DbUtils.GetDouble(TmpReader, 1);
                         FLBL = DbUtils.GetDouble(TmpReader, 2);
                         FLJE = DbUtils.GetDouble(TmpReader, 3);
-                        if (LeftPoint > 0 && LeftPoint >= (JFSX - JFXX))
+                        if (LeftPoint > 0 && LeftPoint >= (couponMoney == 0 ? JFSX : JFSX - JFXX))
                         {
                             // The first full tier also adds lower×rate and subtracts its whole
                             // upper bound from the points left, so a first tier starting above 0
-                            // consumes its full upper bound.
+                            // is full only when the points cover its upper bound.
                             if (couponMoney == 0)
                             {
                                 couponMoney = JFXX * FLBL + FLJE;
@@ -1649,14 +1646,15 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         return false;
                     }
                     // The balance is re-read after the commit so the page shows the reduced
-                    // points. A store-bound rule overwrites the static StoreId here as well.
+                    // points. A store-bound rule reads that store here as well, for this call only.
                     if (msg.Length == 0)
                     {
+                        Int32 storeId = StoreId;
                         if(Coupon.storeId>0)
                         {
-                            StoreId = Coupon.storeId;
+                            storeId = Coupon.storeId;
                         }
-                        ProcAccount(out msg, Coupon.iJFCLFS, StoreId, cmd, vipId, out MyPoint);
+                        ProcAccount(out msg, Coupon.iJFCLFS, storeId, cmd, vipId, out MyPoint);
                         if (!isSure)
                         {
                         sTS = "兑换积分：" + Point + "分；实际兑换积分："+Coupon.ExchangePoint+"分；兑换金额："+Coupon.CouponMoney+"元；兑换券名称："+Coupon.CouponName;

@@ -243,13 +243,17 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         }
                         sqlstr.Length = 0;
                         cmd.Parameters.Clear();//跟上面的add方法配套使用，清空参数
-                        sqlstr.Append(@"select isnull(sum(Z.JE),0) from (");
-                        sqlstr.Append(@" select isnull(sum(A.JE),0) JE from HYXFJL A,HYK_HYXX B");
-                        sqlstr.Append(@" where A.HYID=B.HYID AND A.CRMJZRQ between dateadd(dd,0,convert(varchar(10),B.DJSJ,102)) and dateadd(dd,365,convert(varchar(10),B.DJSJ,102))");
+                        // The year from the sign-up day: Sybase's date forms, else Oracle's.
+                        bool sybase = DbUtils.GetDbSystemName(conn) == "SYBASE";
+                        string djrq = sybase ? "dateadd(dd,0,convert(varchar(10),B.DJSJ,102))" : "trunc(B.DJSJ)";
+                        string djrq365 = sybase ? "dateadd(dd,365,convert(varchar(10),B.DJSJ,102))" : "trunc(B.DJSJ)+365";
+                        sqlstr.Append(@"select ").Append(CyDbSystem.GetIsNullFuncName(conn)).Append("(sum(Z.JE),0) from (");
+                        sqlstr.Append(@" select ").Append(CyDbSystem.GetIsNullFuncName(conn)).Append("(sum(A.JE),0) JE from HYXFJL A,HYK_HYXX B");
+                        sqlstr.Append(@" where A.HYID=B.HYID AND A.CRMJZRQ between ").Append(djrq).Append(" and ").Append(djrq365);
                         sqlstr.Append(@" and A.HYID=").Append(VipInformation.VipId);
                         sqlstr.Append(@" union all");
-                        sqlstr.Append(@" select isnull(sum(A.JE),0) JE from HYK_XFJL A,HYK_HYXX B");
-                        sqlstr.Append(@" where A.HYID=B.HYID AND convert(varchar(10),A.XFSJ,102) between dateadd(dd,0,convert(varchar(10),B.DJSJ,102)) and dateadd(dd,365,convert(varchar(10),B.DJSJ,102))");
+                        sqlstr.Append(@" select ").Append(CyDbSystem.GetIsNullFuncName(conn)).Append("(sum(A.JE),0) JE from HYK_XFJL A,HYK_HYXX B");
+                        sqlstr.Append(@" where A.HYID=B.HYID AND ").Append(sybase ? "convert(varchar(10),A.XFSJ,102)" : "trunc(A.XFSJ)").Append(" between ").Append(djrq).Append(" and ").Append(djrq365);
                         sqlstr.Append(@" and A.HYID=").Append(VipInformation.VipId);
                         sqlstr.Append(@" ) Z");
                         cmd.CommandText = sqlstr.ToString();

@@ -24,45 +24,13 @@ namespace BravaLia.Pub
             s = Regex.Replace(s, @"(?<![\w:@]):(?=[A-Za-z_])", "@");
             s = Regex.Replace(s, @"^(\s*delete\s+)(?!from\b)", "$1from ", I);
             s = Regex.Replace(s, @"\bDESCRIBE\b", "`$0`", I);
-            s = Regex.Replace(s, @"\bisnull\s*\(", "ifnull(", I);
-            s = RewriteCalls(s, "convert", a => a.Count == 3 && a[2].Trim() == "102" ? "date(" + a[1] + ")" : null);
-            s = RewriteCalls(s, "dateadd", a => a.Count == 3 && Regex.IsMatch(a[0], @"^\s*(dd|day)\s*$", I)
-                ? "date_add(" + a[2] + ", interval " + a[1] + " day)" : null);
+            // Oracle adds days to a date by +, MariaDB adds numbers: trunc(d)+n.
+            s = Regex.Replace(s, @"\btrunc\s*\(([^()]*)\)\s*\+\s*(\d+)\b", "date_add(trunc($1), interval $2 day)", I);
             if (s.Contains("(+)") || s.Contains("*="))
                 s = OuterJoins(s);
             s = UnionOrderBy(s);
 
             return Masked.Replace(s, m => literals[int.Parse(m.Groups[1].Value)]);
-        }
-
-        // name(a, b, ...) becomes what make gives for the arguments, innermost call first.
-        static string RewriteCalls(string s, string name, Func<List<string>, string> make)
-        {
-            Regex call = new Regex(@"\b" + name + @"\s*\(", I | RegexOptions.RightToLeft);
-            int from = s.Length;
-            Match m;
-            while (from > 0 && (m = call.Match(s, 0, from)).Success)
-            {
-                int open = m.Index + m.Length - 1, close = Closing(s, open);
-                from = m.Index;
-                if (close < 0)
-                    continue;
-                string made = make(SplitTop(s.Substring(open + 1, close - open - 1), ","));
-                if (made != null)
-                    s = s.Substring(0, m.Index) + made + s.Substring(close + 1);
-            }
-            return s;
-        }
-
-        static int Closing(string s, int open)
-        {
-            int depth = 0;
-            for (int i = open; i < s.Length; i++)
-            {
-                if (s[i] == '(') depth++;
-                else if (s[i] == ')' && --depth == 0) return i;
-            }
-            return -1;
         }
 
         static int[] Depths(string s)

@@ -61,6 +61,20 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Db.Exec("insert into WX_JFFLGZITEM (JLBH,JFXX,JFSX,FLBL) values (9302,0,1000,0.1)");
             Db.Exec("insert into WX_JFFLGZITEM (JLBH,JFXX,JFSX,FLBL) values (9303,100,200,0.1)");
             Db.Exec("insert into WX_JFFLGZITEM (JLBH,JFXX,JFSX,FLBL) values (9303,0,100,0.1)");
+            // 931 tiered and deducting the whole request (BJ_KCDYJF 1); 932 tiered from 100 points;
+            // 933 bound to store 2 and 934 to none, both reading the balance of one store (JFCLFS 0).
+            Reset("WX_JFFLGZ", "JLBH", 9304, 9305, 9306, 9307);
+            Reset("WX_JFFLGZITEM", "JLBH", 9304, 9305);
+            Db.Exec("insert into WX_JFFLGZ (JLBH,HYKTYPE,CLFS,BJ_KCDYJF,BJ_GXSH,YHQFS,SYDAY,YHQID,JFCLFS,MDID,STATUS,KSRQ,JSRQ,BZ)"
+                + " values (9304,931,1,1,0,1,30,9301,3,0,2,:p0,:p1,'积分换券')", from, to);
+            Db.Exec("insert into WX_JFFLGZ (JLBH,HYKTYPE,CLFS,BJ_KCDYJF,BJ_GXSH,YHQFS,SYDAY,YHQID,JFCLFS,MDID,STATUS,KSRQ,JSRQ,BZ)"
+                + " values (9305,932,1,0,0,1,30,9301,3,0,2,:p0,:p1,'积分换券')", from, to);
+            Db.Exec("insert into WX_JFFLGZ (JLBH,HYKTYPE,CLFS,BJ_KCDYJF,BJ_GXSH,YHQFS,SYDAY,YHQID,JFCLFS,MDID,STATUS,KSRQ,JSRQ,BZ)"
+                + " values (9306,933,1,0,0,1,30,9301,0,2,2,:p0,:p1,'积分换券')", from, to);
+            Db.Exec("insert into WX_JFFLGZ (JLBH,HYKTYPE,CLFS,BJ_KCDYJF,BJ_GXSH,YHQFS,SYDAY,YHQID,JFCLFS,MDID,STATUS,KSRQ,JSRQ,BZ)"
+                + " values (9307,934,1,0,0,1,30,9301,0,0,2,:p0,:p1,'积分换券')", from, to);
+            Db.Exec("insert into WX_JFFLGZITEM (JLBH,JFXX,JFSX,FLBL) values (9304,0,100,0.1)");
+            Db.Exec("insert into WX_JFFLGZITEM (JLBH,JFXX,JFSX,FLBL) values (9305,100,200,0.1)");
             // H5: prize game 9501 (DJLX 95): one prize group of a 5-yuan coupon, one play per member;
             // game 9502 (DJLX 94) has one prize in all.
             Reset("WX_LPFFGZDYD", "JLBH", 9501, 9502);
@@ -249,7 +263,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal("毛巾", list.item[0].GiftName);
             Assert.Equal(50, list.item[0].GiftPoint);
 
-            // The notice goes to the WeChat API after the commit; a failed notice only sets msg.
+            // The notice goes to the WeChat API after the commit; a failed notice only sets ErrorMsg.
             WXPromGiftProc.WXPromProcFL(out msg, out err, new WXGiftChange { GiftId = 9201, GiftNumber = 2 }, openId);
             Assert.Equal(20, RewardRules.Points(9200001));
             Assert.Equal(1, RewardRules.Count("select count(*) from WX_JFFLJL_LP where HYID=9200001 and LPID=9201 and LPSL=2 and DHJF=100"));
@@ -298,6 +312,43 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.True(new HYK_JFLP().ExchangeCoupon(out msg, RewardRules.OpenId(9500001), 250), msg);
             Assert.Equal(50, RewardRules.Points(9500001));
             Assert.Equal(20, RewardRules.Coupon(9500001, 9301));
+        }
+
+        [Fact]
+        public void H3_RuleThatDeductsTheWholeRequest()
+        {
+            // Rule 9304 (BJ_KCDYJF 1): 250 points buy the 10-yuan coupon and all 250 are taken.
+            RewardRules.Member(9310001, 931, 250);
+            Assert.True(new HYK_JFLP().ExchangeCoupon(out msg, RewardRules.OpenId(9310001), 250), msg);
+            Assert.Equal(0, RewardRules.Points(9310001));
+            Assert.Equal(10, RewardRules.Coupon(9310001, 9301));
+        }
+
+        [Fact]
+        public void H3_FirstTierAboveZeroTakesNoMoreThanTheRequest()
+        {
+            // Rule 9305, one tier 100-200 at 0.1 that counts from 0: 150 points do not fill it.
+            RewardRules.Member(9320001, 932, 300);
+            string openId = RewardRules.OpenId(9320001), sTS;
+            double myPoint;
+            Assert.True(WXPromGiftProc.WXPromCouponProc(out msg, out err, out sTS, out myPoint, 150, openId), msg + err);
+            Assert.Equal("兑换积分：150分；实际兑换积分：150分；兑换金额：15元；兑换券名称：券", sTS);
+            Assert.False(new HYK_JFLP().ExchangeCoupon(out msg, openId, 150));
+            Assert.Equal(300, RewardRules.Points(9320001));
+        }
+
+        [Fact]
+        public void H3_StoreBoundRuleLeavesOtherMembersBalanceAtTheirStore()
+        {
+            // Rule 9306 reads store 2; a later member under rule 9307 still reads the set store 1.
+            RewardRules.Member(9330001, 933, 100);
+            RewardRules.Member(9340001, 934, 250);
+            double myPoint;
+            string sBZ;
+            Assert.True(WXPromGiftProc.GetPromGiftCouponBill(out msg, out err, RewardRules.OpenId(9330001), out myPoint, out sBZ), msg + err);
+            Assert.Equal(0, myPoint);
+            Assert.True(WXPromGiftProc.GetPromGiftCouponBill(out msg, out err, RewardRules.OpenId(9340001), out myPoint, out sBZ), msg + err);
+            Assert.Equal(250, myPoint);
         }
 
         [Fact]
