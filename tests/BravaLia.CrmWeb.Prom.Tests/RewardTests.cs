@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
+using System.Threading;
 using BravaLia.CrmWeb.Prom.WeXin;
 using BravaLia.CrmWeb.Prom.WXWEB;
+using BravaLia.Pub;
 using Xunit;
 
 namespace BravaLia.CrmWeb.Prom.Tests
@@ -76,18 +79,19 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Db.Exec("insert into WX_JFFLGZITEM (JLBH,JFXX,JFSX,FLBL) values (9304,0,100,0.1)");
             Db.Exec("insert into WX_JFFLGZITEM (JLBH,JFXX,JFSX,FLBL) values (9305,100,200,0.1)");
             // H5: prize game 9501 (DJLX 95): one prize group of a 5-yuan coupon, one play per member;
-            // game 9502 (DJLX 94) has one prize in all.
-            Reset("WX_LPFFGZDYD", "JLBH", 9501, 9502);
-            Reset("WX_LPFFDYDITEM", "JLBH", 9501, 9502);
-            Reset("WX_LPFFGZ", "GZID", 9501, 9502);
-            Reset("WX_LPFFGZ_LP", "GZID", 9501, 9502);
+            // game 9502 (DJLX 94) has one prize in all; game 9503 (DJLX 93), open today and tomorrow,
+            // two prizes in all and one play per member.
+            Reset("WX_LPFFGZDYD", "JLBH", 9501, 9502, 9503);
+            Reset("WX_LPFFDYDITEM", "JLBH", 9501, 9502, 9503);
+            Reset("WX_LPFFGZ", "GZID", 9501, 9502, 9503);
+            Reset("WX_LPFFGZ_LP", "GZID", 9501, 9502, 9503);
             Reset("WX_LPZDEF_YHQ", "ID", 9501);
             Reset("WX_LPZDEF_YHQ_ITEM", "ID", 9501);
             Reset("WX_CXHDDEF", "CXID", 9501, 9601);
             Reset("WX_JCDEF", "JC", 1);
             foreach (string t in new[] { "WX_LPFFZX", "WX_LPFFZX_DAY", "WX_LPFFZX_HY", "WX_LPFFZX_HY_DAY", "WX_LPFFZX_JC" })
             {
-                Reset(t, "CXID", 9501, 9502);
+                Reset(t, "CXID", 9501, 9502, 9503);
             }
             Db.Exec("insert into WX_LPFFGZDYD (JLBH,GZID,CXID,DJLX,MDID,STATUS,KSRQ,JSRQ,LJYXQ) values (9501,9501,9501,95,1,2,:p0,:p1,:p1)", from, to);
             Db.Exec("insert into WX_LPFFDYDITEM (JLBH,RQ,XZSL,WXTS) values (9501,:p0,100,'今日已抢光')", TodayNum);
@@ -97,6 +101,11 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Db.Exec("insert into WX_LPFFDYDITEM (JLBH,RQ,XZSL,WXTS) values (9502,:p0,100,'今日已抢光')", TodayNum);
             Db.Exec("insert into WX_LPFFGZ (GZID,GZMC,XZCS,XZCS_HY,XZCS_DAY_HY) values (9502,'抽奖',0,0,0)");
             Db.Exec("insert into WX_LPFFGZ_LP (GZID,XH,LPID,LPSL,FFZSL,WXZY) values (9502,1,9501,1,1,'一等奖')");
+            Db.Exec("insert into WX_LPFFGZDYD (JLBH,GZID,CXID,DJLX,MDID,STATUS,KSRQ,JSRQ,LJYXQ) values (9503,9503,9503,93,1,2,:p0,:p1,:p1)", from, to);
+            Db.Exec("insert into WX_LPFFDYDITEM (JLBH,RQ,XZSL,WXTS) values (9503,:p0,100,'今日已抢光')", TodayNum);
+            Db.Exec("insert into WX_LPFFDYDITEM (JLBH,RQ,XZSL,WXTS) values (9503,:p0,100,'今日已抢光')", Convert.ToInt32(Today.AddDays(1).ToString("yyyyMMdd")));
+            Db.Exec("insert into WX_LPFFGZ (GZID,GZMC,XZCS,XZCS_HY,XZCS_DAY_HY,XZTS,XZTS_HY) values (9503,'抽奖',0,1,0,'活动已满','您已参加过')");
+            Db.Exec("insert into WX_LPFFGZ_LP (GZID,XH,LPID,LPSL,FFZSL,WXZY) values (9503,1,9501,1,2,'一等奖')");
             Db.Exec("insert into WX_LPZDEF_YHQ (ID,MC) values (9501,'5元券')");
             Db.Exec("insert into WX_LPZDEF_YHQ_ITEM (ID,LPID,LPLX,JSRQ,JE) values (9501,9501,1,:p0,5)", to);
             Db.Exec("insert into WX_CXHDDEF (CXID,CXZT,CXNR) values (9501,'幸运抽奖','')");
@@ -412,6 +421,38 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.False(PromProc.WXPromProc(out msg, out err, out prize, 9502, RewardRules.OpenId(9500005), 94));
             Assert.Equal("奖品已抢光，感谢您的参与！", msg);
             Assert.Equal(0, RewardRules.Coupon(9500005, 9501));
+        }
+
+        [Fact]
+        public void H5_PlayWhosePrizeIsTakenMeanwhileLeavesNoCount()
+        {
+            // Game 9503 has given 1 of its 2 prizes. Another play holds the prize count and takes the
+            // last prize while this play waits for it: this play ends sold out and counts nothing.
+            RewardRules.Member(9500007, 95, 0);
+            string openId = RewardRules.OpenId(9500007);
+            Db.Exec("insert into WX_LPFFZX_JC (CXID,GZID,JC,YFFSL) values (9503,9503,1,1)");
+            WXPrize prize;
+            bool played = true;
+            using (DbConnection other = CyDbConnManager.GetDbConnection("CRMDB"))
+            {
+                other.Open();
+                DbTransaction tran = other.BeginTransaction();
+                DbCommand cmd = other.CreateCommand();
+                cmd.CommandText = "update WX_LPFFZX_JC set YFFSL=2 where CXID=9503";
+                cmd.ExecuteNonQuery();
+                Thread play = new Thread(() => played = PromProc.WXPromProc(out msg, out err, out prize, 9503, openId, 93));
+                play.Start();
+                for (int i = 0; i < 100 && RewardRules.Count("select count(*) from information_schema.processlist where info like 'update WX_LPFFZX_JC%'") == 0; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                tran.Commit();
+                play.Join();
+            }
+            Assert.False(played);
+            Assert.Equal("奖品已抢光，感谢您的参与！", msg);
+            Assert.Equal(0, RewardRules.Count("select count(*) from WX_LPFFZX_HY where CXID=9503"));
+            Assert.Equal(0, RewardRules.Count("select count(*) from WX_LPFFZX_DAY where CXID=9503"));
         }
 
         [Fact]
