@@ -311,6 +311,12 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.True(jflp.ExchangeCoupon(out msg, openId, 200), msg);
             Assert.Equal(50, RewardRules.Points(9400001));
             Assert.Equal(20, RewardRules.Coupon(9400001, 9301));
+
+            // Rule 9304 deducts the whole request (BJ_KCDYJF 1): all 250 points for the 10-yuan coupon.
+            RewardRules.Member(9310001, 931, 250);
+            Assert.True(jflp.ExchangeCoupon(out msg, RewardRules.OpenId(9310001), 250), msg);
+            Assert.Equal(0, RewardRules.Points(9310001));
+            Assert.Equal(10, RewardRules.Coupon(9310001, 9301));
         }
 
         [Fact]
@@ -321,16 +327,6 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.True(new HYK_JFLP().ExchangeCoupon(out msg, RewardRules.OpenId(9500001), 250), msg);
             Assert.Equal(50, RewardRules.Points(9500001));
             Assert.Equal(20, RewardRules.Coupon(9500001, 9301));
-        }
-
-        [Fact]
-        public void H3_RuleThatDeductsTheWholeRequest()
-        {
-            // Rule 9304 (BJ_KCDYJF 1): 250 points buy the 10-yuan coupon and all 250 are taken.
-            RewardRules.Member(9310001, 931, 250);
-            Assert.True(new HYK_JFLP().ExchangeCoupon(out msg, RewardRules.OpenId(9310001), 250), msg);
-            Assert.Equal(0, RewardRules.Points(9310001));
-            Assert.Equal(10, RewardRules.Coupon(9310001, 9301));
         }
 
         [Fact]
