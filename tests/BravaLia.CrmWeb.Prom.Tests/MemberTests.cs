@@ -212,7 +212,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.StartsWith("代码005.", msg);
             // The refused list "99" names type 99 alone: type 9 binds.
             Member(88504, 9, null);
-            Assert.True(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3g", 88504, 9)), msg);
+            Assert.True(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3h", 88504, 9)), msg);
             Assert.False(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3e", 88503, 883)));
             Assert.StartsWith("代码002.", msg);
             Assert.False(WXPromBindCardProc.PromOpenCard(out msg, out wxms, Bind("g8-g3bound", 88501, 883)));
