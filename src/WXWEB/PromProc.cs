@@ -405,7 +405,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 			wpr.GiftGroupId = GiftGroup.GiftGroupId;
 			wpr.GiftGroupName = GiftGroup.GiftGoupName;
 			wpr.prizeValidDate = wxRulePromBill.PrizeValidDate;
-			int tmpIdx = new Random().Next(GiftGroup.ValList.Count);
+			int tmpIdx = new Random(Guid.NewGuid().GetHashCode()).Next(GiftGroup.ValList.Count);
 			if (GiftGroup.ValList.Count > 0)
 			{
 				wpr.Val = GiftGroup.ValList[tmpIdx].Val;
@@ -481,7 +481,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 			int PlayerRanPrize = 0;
 			if (totalItems > 1)
 			{
-				PlayerRanPrize = new Random().Next(totalItems) + 1;
+				PlayerRanPrize = new Random(Guid.NewGuid().GetHashCode()).Next(totalItems) + 1;
 			}
 			else if (totalItems == 1)
 			{

@@ -267,6 +267,11 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     }
                     //找到优惠方案
                     WeiXinCouponRuleItem Bill = promripRule.finditem(prize.StoreID,prize.CouponID);
+                    if (Bill == null)
+                    {
+                        msg = "没有活动规则！";
+                        return false;
+                    }
 
                     //先判断符合的领取规则是否已领完，1、检查是否已经超过参与优惠券数量上限
                     //查出上限次数

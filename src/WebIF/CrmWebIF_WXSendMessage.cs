@@ -452,9 +452,11 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     //发送信息 
                     string url = WX_BaseToken.ApiUrl + "/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
                     WX_BaseToken dwt = new WX_BaseToken();
+                    // An error reply from WeChat becomes respMsg, so the call then returns false.
                     string respMsg1 = dwt.WXRequestString(out response_content, url, true, postJsonStr);
 
                     writedatalog("\r\n end" + respMsg1 + "----------" + System.DateTime.Now + "---------\r\n");
+                    respMsg = respMsg1;
                 }
                 catch (Exception e)
                 {
