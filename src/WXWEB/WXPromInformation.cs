@@ -241,6 +241,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             VipInformation.newVipTypeName = DbUtils.GetString(Mydr, 0, V_CrmDbCharSetIsNotChinese, 20);
                             VipInformation.sjjf = DbUtils.GetDouble(Mydr, 1);
                         }
+                        Mydr.Close();
                         sqlstr.Length = 0;
                         cmd.Parameters.Clear();//跟上面的add方法配套使用，清空参数
                         // The year from the sign-up day: Sybase's date forms, else Oracle's.
