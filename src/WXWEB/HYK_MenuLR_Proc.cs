@@ -104,7 +104,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
         /// <returns></returns>
         public bool Set_Menu_media(string dm, string mediaid)
         {
-            bool i_result = false;
+            bool result = false;
             DbConnection dbcon = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -134,7 +134,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 
                     if (rowsAffected >= 1)
                     {
-                        i_result = true;
+                        result = true;
                     }
                     qry.Close();
                     // Commit comes after Close, so the query must be closed before the transaction
@@ -157,7 +157,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             {
                 dbcon.Close();
             }
-            return i_result;
+            return result;
         }
 
         /// <summary>
@@ -279,7 +279,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
         /// <returns></returns>
         public bool Set_WX_YHQ_Intrduction(string dm, string nr, string name, string describe, string img)
         {
-            bool i_result = false;
+            bool result = false;
             DbConnection dbcon = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -323,7 +323,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     int rowsAffected = qry.ExecSQL();
                     if (rowsAffected >= 1)
                     {
-                        i_result = true;
+                        result = true;
                     }
                     qry.Close();
                     trans.Commit();
@@ -341,7 +341,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             {
                 dbcon.Close();
             }
-            return i_result;
+            return result;
         }
         
         
@@ -735,7 +735,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
         /// <returns></returns>
         public bool Set_HYK_WX_Attention(string sbdm, string flid, string nr, string mdid, string shdm)
         {
-            bool i_result = false;
+            bool result = false;
             DbConnection dbcon = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -769,7 +769,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 
                     if (rowsAffected >= 1)
                     {
-                        i_result = true;
+                        result = true;
                     }
                     qry.Close();
                     trans.Commit();
@@ -788,7 +788,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             {
                 dbcon.Close();
             }
-            return i_result;
+            return result;
         }
 
         /// <summary>
