@@ -59,10 +59,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     {
                         // The sequence number is drawn only on the insert path, so a shopper who
                         // already has a row keeps their existing WX_NO.
-                        int ls_no = SeqGenerator.GetSeq("WX_NO");
+                        int seqNo = SeqGenerator.GetSeq("WX_NO");
                         // Pads to at least six digits, for example 42 becomes "000042". A value
                         // that already has more than six digits is kept whole, not cut.
-                        string wx_No = ls_no.ToString().PadLeft(6, '0');
+                        string wx_No = seqNo.ToString().PadLeft(6, '0');
                         Qry.SQL.Clear();
                         Qry.Params.Clear();
                         Qry.SQL.Add(" insert into WX_USER");
