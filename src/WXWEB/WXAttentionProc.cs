@@ -1446,7 +1446,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     // Server time is read before the transaction, so DYSJ and QXSJ come from the
                     // database clock rather than the web server's clock. The same value is used
                     // for whichever branch runs.
-                    DateTime curentTime = DbUtils.GetDbServerTime(dbComm);
+                    DateTime currentTime = DbUtils.GetDbServerTime(dbComm);
                     strSql.Length = 0;
                     strSql.Append("select STATUS from WX_SBDYJL");
                     strSql.Append(" where SBID=").Append(SqlNumber(LogoCode)).Append(" and OPENID='").Append(QuoteSql(openId)).Append("'");
@@ -1490,7 +1490,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                     strSql.Append(",0");
                                     strSql.Append(")");
                                     dbComm.CommandText = strSql.ToString();
-                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DYSJ", curentTime);
+                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DYSJ", currentTime);
                                     // A row count of 0 here is treated as bad data. The non-empty
                                     // msg then makes the transaction roll back below.
                                     if (dbComm.ExecuteNonQuery() > 0)
@@ -1510,7 +1510,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                     DbUtils.SpellSqlParameter(dbConn, strSql, "", "QXSJ", "");
                                     strSql.Append(" where SBID=").Append(SqlNumber(LogoCode)).Append(" and OPENID='").Append(QuoteSql(openId)).Append("'");
                                     dbComm.CommandText = strSql.ToString();
-                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "QXSJ", curentTime);
+                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "QXSJ", currentTime);
                                     if (dbComm.ExecuteNonQuery() > 0)
                                     {
                                         tp_status = 1;
@@ -1528,7 +1528,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                     DbUtils.SpellSqlParameter(dbConn, strSql, "", "QXSJ", "");
                                     strSql.Append(" where SBID=").Append(SqlNumber(LogoCode)).Append(" and OPENID='").Append(QuoteSql(openId)).Append("'");
                                     dbComm.CommandText = strSql.ToString();
-                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "QXSJ", curentTime);
+                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "QXSJ", currentTime);
                                     if (dbComm.ExecuteNonQuery() > 0)
                                     {
                                         tp_status = 0;
@@ -1695,7 +1695,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             {
                 try
                 {
-                    DateTime curentTime = DbUtils.GetDbServerTime(dbComm);
+                    DateTime currentTime = DbUtils.GetDbServerTime(dbComm);
                     strSql.Length = 0;
                     strSql.Append("select STATUS from WX_SPDYJL");
                     strSql.Append(" where SPID=").Append(SqlNumber(SPID)).Append(" and OPENID='").Append(QuoteSql(openId)).Append("'");
@@ -1729,7 +1729,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                     strSql.Append(",0");
                                     strSql.Append(")");
                                     dbComm.CommandText = strSql.ToString();
-                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DYSJ", curentTime);
+                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DYSJ", currentTime);
                                     if (dbComm.ExecuteNonQuery() > 0)
                                     {
                                         tp_status = 0;
@@ -1749,7 +1749,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                     DbUtils.SpellSqlParameter(dbConn, strSql, "", "QXSJ", "");
                                     strSql.Append(" where SPID=").Append(SqlNumber(SPID)).Append(" and OPENID='").Append(QuoteSql(openId)).Append("'");
                                     dbComm.CommandText = strSql.ToString();
-                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "QXSJ", curentTime);
+                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "QXSJ", currentTime);
                                     if (dbComm.ExecuteNonQuery() > 0)
                                     {
                                         tp_status = 1;
@@ -1768,7 +1768,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                     DbUtils.SpellSqlParameter(dbConn, strSql, "", "QXSJ", "");
                                     strSql.Append(" where SPID=").Append(SqlNumber(SPID)).Append(" and OPENID='").Append(QuoteSql(openId)).Append("'");
                                     dbComm.CommandText = strSql.ToString();
-                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "QXSJ", curentTime);
+                                    DbUtils.AddDatetimeInputParameterAndValue(dbComm, "QXSJ", currentTime);
                                     if (dbComm.ExecuteNonQuery() > 0)
                                     {
                                         tp_status = 0;
@@ -2217,7 +2217,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             {
                 try
                 {
-                    DateTime curentTime = DbUtils.GetDbServerTime(dbComm);
+                    DateTime currentTime = DbUtils.GetDbServerTime(dbComm);
                     int hyid = 0;
                     strSql.Length = 0;
                     strSql.Append("select HYID from HYK_HYXX");
@@ -2277,7 +2277,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             strSql.Append(",").Append(hyid);
                             strSql.Append(")");
                             dbComm.CommandText = strSql.ToString();
-                            DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DJSJ", curentTime);
+                            DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DJSJ", currentTime);
                             dbComm.ExecuteNonQuery();
                             dbComm.Parameters.Clear();
                             // 增加服务品牌点赞数
@@ -2357,7 +2357,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             {
                 try
                 {
-                    DateTime curentTime = DbUtils.GetDbServerTime(dbComm);
+                    DateTime currentTime = DbUtils.GetDbServerTime(dbComm);
                     int hyid = 0;
                     strSql.Length = 0;
                     strSql.Append("select HYID from HYK_HYXX");
@@ -2410,7 +2410,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             strSql.Append(",").Append(hyid);
                             strSql.Append(")");
                             dbComm.CommandText = strSql.ToString();
-                            DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DJSJ", curentTime);
+                            DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DJSJ", currentTime);
                             dbComm.ExecuteNonQuery();
                             dbComm.Parameters.Clear();
                             // 增加服务品牌点赞数
@@ -2438,7 +2438,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             DbUtils.SpellSqlParameter(dbConn, strSql, "=", "OPENID", "");
                             strSql.Append(")");
                             dbComm.CommandText = strSql.ToString();
-                            DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DYSJ", curentTime);
+                            DbUtils.AddDatetimeInputParameterAndValue(dbComm, "DYSJ", currentTime);
                             DbUtils.AddStrInputParameterAndValue(dbComm, 50, "OPENID", openId, V_CrmDbCharSetIsNotChinese);
                             dbComm.ExecuteNonQuery();
 
