@@ -1275,15 +1275,14 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     dataReader.Close();
 
                     
-                    WeiXinStoreInformation StoreList = new WeiXinStoreInformation();
-                    StoreList = PromRuleSearcher.WXStorePool.GetStoreDetail(StoreId);
+                    WeiXinStoreInformation storeInfo = PromRuleSearcher.WXStorePool.GetStoreDetail(StoreId);
                    
                     // Unlike the other store lookups, this method has no WX_MDDY fallback. A
                     // visitor without a store row, or with WX_MDID 0, gets the "choose a store"
                     // message.
                     if (StoreId > 0)
                     {
-                        LCDetail.StoreName = StoreList.StoreName;
+                        LCDetail.StoreName = storeInfo.StoreName;
                         LCDetail.StoreId = StoreId;
                         if (LCDetail.item == null)
                         {
@@ -1967,9 +1966,9 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         for (int i = 0; i < SpList.Count; i++)
                         {
                             // One store-pool lookup per distinct WX_MDID found in WX_SP.
-                            WeiXinStoreInformation Storelist = PromRuleSearcher.WXStorePool.GetStoreDetail(SpList[i].StoreId);
+                            WeiXinStoreInformation storeInfo = PromRuleSearcher.WXStorePool.GetStoreDetail(SpList[i].StoreId);
 
-                            SpList[i].StoreName = Storelist.StoreName;
+                            SpList[i].StoreName = storeInfo.StoreName;
                             if (SpList[i].item == null)
                             {
                                 SpList[i].item = new List<SPDetail>();
