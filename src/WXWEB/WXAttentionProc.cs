@@ -116,8 +116,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                 }
                 finally
                 {
-                    // Runs on every path once the connection has opened, including the early
-                    // returns inside the try block.
+                    // Runs on every path once the connection has opened.
                     dbConn.Close();
                 }
             }
@@ -1240,7 +1239,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             return msg.Length == 0;
         }
        
-        // 获取服务品牌类型列表
+        // 获取门店楼层列表
         public static bool GetWX_LCList(out string msg, out string ErrorMsg, out LClist LCDetail, string openId)
         {
             msg = string.Empty;
