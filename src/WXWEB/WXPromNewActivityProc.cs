@@ -90,8 +90,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         // and JSRQ.
                         DateTime sysDate = DbUtils.GetDbServerTime(dbQuery);
                         //根据门店ID获取门店对象
-                        WeiXinStoreInformation storeInfo = new WeiXinStoreInformation();
-                        storeInfo = PromRuleSearcher.WXStorePool.GetStoreDetail(storeId);
+                        WeiXinStoreInformation storeInfo = PromRuleSearcher.WXStorePool.GetStoreDetail(storeId);
                         if (storeInfo != null)
                         {
                             Activity.StoreId = storeInfo.StoreId;
@@ -305,8 +304,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     if (storeId > 0)
                     {
                         //根据门店ID获取门店对象
-                        WeiXinStoreInformation storeInfo = new WeiXinStoreInformation();
-                        storeInfo = PromRuleSearcher.WXStorePool.GetStoreDetail(storeId);
+                        WeiXinStoreInformation storeInfo = PromRuleSearcher.WXStorePool.GetStoreDetail(storeId);
                         
                         
                         // The same null check as in GetNewActivityList.
@@ -498,8 +496,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     if (storeId > 0)
                     {
                         //根据门店ID获取门店对象
-                        WeiXinStoreInformation storeInfo = new WeiXinStoreInformation();
-                        storeInfo = PromRuleSearcher.WXStorePool.GetStoreDetail(storeId);
+                        WeiXinStoreInformation storeInfo = PromRuleSearcher.WXStorePool.GetStoreDetail(storeId);
                         if (storeInfo != null)
                         {
                             CompanyList.StoreId = storeInfo.StoreId;
