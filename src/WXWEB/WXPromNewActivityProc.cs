@@ -129,16 +129,16 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         dr = dbQuery.ExecuteReader();
                         while (dr.Read())
                         {
-                            NewActivityItem i = new NewActivityItem();
-                            i.Id = DbUtils.GetInt(dr, 0);
-                            i.Type = DbUtils.GetInt(dr, 1);                            
-                            i.Name = DbUtils.GetString(dr, 2, V_CrmDbCharSetIsNotChinese, 200);
-                            i.Desctibe = DbUtils.GetString(dr, 3, V_CrmDbCharSetIsNotChinese, 200);
-                            i.Times = DbUtils.GetString(dr, 4, V_CrmDbCharSetIsNotChinese, 200);
-                            i.Address = DbUtils.GetString(dr, 5, V_CrmDbCharSetIsNotChinese, 200);
-                            i.Img = DbUtils.GetString(dr, 6);
-                            i.Content = DbUtils.GetString(dr, 7, V_CrmDbCharSetIsNotChinese, 10000); 
-                            Activity.item.Add(i);
+                            NewActivityItem item = new NewActivityItem();
+                            item.Id = DbUtils.GetInt(dr, 0);
+                            item.Type = DbUtils.GetInt(dr, 1);                            
+                            item.Name = DbUtils.GetString(dr, 2, V_CrmDbCharSetIsNotChinese, 200);
+                            item.Desctibe = DbUtils.GetString(dr, 3, V_CrmDbCharSetIsNotChinese, 200);
+                            item.Times = DbUtils.GetString(dr, 4, V_CrmDbCharSetIsNotChinese, 200);
+                            item.Address = DbUtils.GetString(dr, 5, V_CrmDbCharSetIsNotChinese, 200);
+                            item.Img = DbUtils.GetString(dr, 6);
+                            item.Content = DbUtils.GetString(dr, 7, V_CrmDbCharSetIsNotChinese, 10000); 
+                            Activity.item.Add(item);
                         }
                         dr.Close();
 
@@ -330,17 +330,17 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         dr = dbQuery.ExecuteReader();
                         while (dr.Read())
                         {
-                            CompanyItem i = new CompanyItem();
-                            i.Id = DbUtils.GetInt(dr, 0);
-                            i.CompanyName = DbUtils.GetString(dr, 1, V_CrmDbCharSetIsNotChinese, 100);
-                            i.CompanyLittleImg = DbUtils.GetString(dr, 2);
-                            i.Img = DbUtils.GetString(dr, 3);
-                            i.Content = DbUtils.GetString(dr, 4, V_CrmDbCharSetIsNotChinese, 10000);
-                            i.Address = DbUtils.GetString(dr, 5, V_CrmDbCharSetIsNotChinese, 200);
-                            i.Phone = DbUtils.GetString(dr, 6);
-                            i.Ip = DbUtils.GetString(dr, 7);
+                            CompanyItem item = new CompanyItem();
+                            item.Id = DbUtils.GetInt(dr, 0);
+                            item.CompanyName = DbUtils.GetString(dr, 1, V_CrmDbCharSetIsNotChinese, 100);
+                            item.CompanyLittleImg = DbUtils.GetString(dr, 2);
+                            item.Img = DbUtils.GetString(dr, 3);
+                            item.Content = DbUtils.GetString(dr, 4, V_CrmDbCharSetIsNotChinese, 10000);
+                            item.Address = DbUtils.GetString(dr, 5, V_CrmDbCharSetIsNotChinese, 200);
+                            item.Phone = DbUtils.GetString(dr, 6);
+                            item.Ip = DbUtils.GetString(dr, 7);
                             
-                            CompanyList.item.Add(i);
+                            CompanyList.item.Add(item);
                         }
                         dr.Close();
 
@@ -529,26 +529,26 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         dr = dbQuery.ExecuteReader();
                         while (dr.Read())
                         {
-                            CompanyItem i = new CompanyItem();
-                            i.Id = DbUtils.GetInt(dr, 0);
-                            i.CompanyName = DbUtils.GetString(dr, 1, V_CrmDbCharSetIsNotChinese, 100);
-                            i.CompanyLittleImg = DbUtils.GetString(dr, 2);
-                            i.Img = DbUtils.GetString(dr, 3);
-                            i.Content = DbUtils.GetString(dr, 4, V_CrmDbCharSetIsNotChinese, 10000);
-                            i.Address = DbUtils.GetString(dr, 5, V_CrmDbCharSetIsNotChinese, 200);
-                            i.Phone = DbUtils.GetString(dr, 6);
-                            i.Ip = DbUtils.GetString(dr, 7);
-                            i.shlx = DbUtils.GetInt(dr, 8);
-                            i.title = DbUtils.GetString(dr, 9, V_CrmDbCharSetIsNotChinese, 200);
-                            i.hdzt = DbUtils.GetString(dr, 10, V_CrmDbCharSetIsNotChinese, 200);
-                            i.lat = DbUtils.GetDouble(dr, 11);
-                            i.len = DbUtils.GetDouble(dr, 12);
-                            i.rjdj = DbUtils.GetDouble(dr, 13);
-                            i.yysj = DbUtils.GetString(dr, 14, V_CrmDbCharSetIsNotChinese, 200);
-                            i.maptitle = DbUtils.GetString(dr, 15, V_CrmDbCharSetIsNotChinese, 200);
-                            i.mapcontent = DbUtils.GetString(dr, 16, V_CrmDbCharSetIsNotChinese, 200);
+                            CompanyItem item = new CompanyItem();
+                            item.Id = DbUtils.GetInt(dr, 0);
+                            item.CompanyName = DbUtils.GetString(dr, 1, V_CrmDbCharSetIsNotChinese, 100);
+                            item.CompanyLittleImg = DbUtils.GetString(dr, 2);
+                            item.Img = DbUtils.GetString(dr, 3);
+                            item.Content = DbUtils.GetString(dr, 4, V_CrmDbCharSetIsNotChinese, 10000);
+                            item.Address = DbUtils.GetString(dr, 5, V_CrmDbCharSetIsNotChinese, 200);
+                            item.Phone = DbUtils.GetString(dr, 6);
+                            item.Ip = DbUtils.GetString(dr, 7);
+                            item.shlx = DbUtils.GetInt(dr, 8);
+                            item.title = DbUtils.GetString(dr, 9, V_CrmDbCharSetIsNotChinese, 200);
+                            item.hdzt = DbUtils.GetString(dr, 10, V_CrmDbCharSetIsNotChinese, 200);
+                            item.lat = DbUtils.GetDouble(dr, 11);
+                            item.len = DbUtils.GetDouble(dr, 12);
+                            item.rjdj = DbUtils.GetDouble(dr, 13);
+                            item.yysj = DbUtils.GetString(dr, 14, V_CrmDbCharSetIsNotChinese, 200);
+                            item.maptitle = DbUtils.GetString(dr, 15, V_CrmDbCharSetIsNotChinese, 200);
+                            item.mapcontent = DbUtils.GetString(dr, 16, V_CrmDbCharSetIsNotChinese, 200);
                             
-                            CompanyList.item.Add(i);
+                            CompanyList.item.Add(item);
                         }
                         dr.Close();
                         // Cleared before the count loop because the per-merchant queries use
