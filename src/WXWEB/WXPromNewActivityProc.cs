@@ -767,7 +767,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         return false;
                     }
 
-                    int num = 0;
+                    int savedCount = 0;
                     strSql.Length = 0;
                     strSql.Append(" select count(*) from WX_LMSH_LOVE where  SHID=");
                     DbUtils.SpellSqlParameter(dbConn, strSql, "", "SHID", "");
@@ -780,13 +780,13 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     dr = dbQuery.ExecuteReader();
                     if (dr.Read())
                     {
-                        num = DbUtils.GetInt(dr, 0);
+                        savedCount = DbUtils.GetInt(dr, 0);
                     }
                     dr.Close();
 
                     // The duplicate check runs before the insert, so a second save by the same
                     // user returns false with a message instead of adding another row.
-                    if (num > 0)
+                    if (savedCount > 0)
                     {
                         msg = "此联盟商户您已经收藏过";
                         return false;
