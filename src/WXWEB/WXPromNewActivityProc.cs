@@ -164,8 +164,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                 }
                 finally
                 {
-                    // Runs on every path once the connection has opened, including the early
-                    // returns inside the try.
+                    // Runs on every path once the connection has opened.
                     dbConn.Close();
                 }
             }
