@@ -42,7 +42,6 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             msg = string.Empty;
             ErrorMsg = string.Empty;
             ActivityList = new ActivityList();
-            NewActivity Newactivity = new NewActivity();
             // LX picks the date window: 0 running today, 1 ended before today, 2 ends today. Any
             // other value adds no query, so the reader runs with whatever command text the command
             // still holds. A non-numeric value throws here, before the connection is opened.
@@ -109,7 +108,6 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         // The database server clock, not the web server clock, defines "today", so
                         // every query compares against the same date the data was written with.
                         DateTime dtoday = DbUtils.GetDbServerTime(com);
-                        WeiXinStoreInformation storeInformation = new WeiXinStoreInformation();
                         // This only sets the message and does not stop the listing. The lists are
                         // still filled, but the method returns false.
                         if (PromRuleSearcher.WXStorePool.GetStoreDetail(MdId) == null)
