@@ -299,15 +299,15 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     reader = com.ExecuteReader();
                     while (reader.Read())
                     {
-                        ActivityDetailItem AcDtail = new ActivityDetailItem();
-                        ActivityDetail.item.Add(AcDtail);
-                        AcDtail.ACTID = DbUtils.GetInt(reader, 0);
-                        AcDtail.SPID = DbUtils.GetInt(reader, 1);
-                        AcDtail.SPDM = DbUtils.GetString(reader, 2, V_CrmDbCharSetIsNotChinese, 200);
-                        AcDtail.SPMC = DbUtils.GetString(reader, 3, V_CrmDbCharSetIsNotChinese, 200);
-                        AcDtail.SPJC = DbUtils.GetString(reader, 4, V_CrmDbCharSetIsNotChinese, 200);
-                        AcDtail.SPJG = DbUtils.GetString(reader, 5, V_CrmDbCharSetIsNotChinese, 200);
-                        AcDtail.LOGO = DbUtils.GetString(reader, 6, V_CrmDbCharSetIsNotChinese, 200);
+                        ActivityDetailItem AcDetail = new ActivityDetailItem();
+                        ActivityDetail.item.Add(AcDetail);
+                        AcDetail.ACTID = DbUtils.GetInt(reader, 0);
+                        AcDetail.SPID = DbUtils.GetInt(reader, 1);
+                        AcDetail.SPDM = DbUtils.GetString(reader, 2, V_CrmDbCharSetIsNotChinese, 200);
+                        AcDetail.SPMC = DbUtils.GetString(reader, 3, V_CrmDbCharSetIsNotChinese, 200);
+                        AcDetail.SPJC = DbUtils.GetString(reader, 4, V_CrmDbCharSetIsNotChinese, 200);
+                        AcDetail.SPJG = DbUtils.GetString(reader, 5, V_CrmDbCharSetIsNotChinese, 200);
+                        AcDetail.LOGO = DbUtils.GetString(reader, 6, V_CrmDbCharSetIsNotChinese, 200);
                     }
                     reader.Close();
 
@@ -317,10 +317,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     reader = com.ExecuteReader();
                     while (reader.Read())
                     {
-                        ActivityDetailSTORE AcDtail = new ActivityDetailSTORE();
-                        ActivityDetail.itemSTORE.Add(AcDtail);
-                        AcDtail.ACTID = DbUtils.GetInt(reader, 0);
-                        AcDtail.MDID = DbUtils.GetInt(reader, 1);
+                        ActivityDetailSTORE AcDetail = new ActivityDetailSTORE();
+                        ActivityDetail.itemSTORE.Add(AcDetail);
+                        AcDetail.ACTID = DbUtils.GetInt(reader, 0);
+                        AcDetail.MDID = DbUtils.GetInt(reader, 1);
                     }
                     reader.Close();
 
@@ -605,15 +605,15 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         reader = com.ExecuteReader();
                         while (reader.Read())
                         {
-                            ActivityDetailItem AcDtail = new ActivityDetailItem();
-                            AcDtail.ACTID = DbUtils.GetInt(reader, 0);
-                            AcDtail.SPID = DbUtils.GetInt(reader, 1);
-                            AcDtail.SPDM = DbUtils.GetString(reader, 2, V_CrmDbCharSetIsNotChinese, 200);
-                            AcDtail.SPMC = DbUtils.GetString(reader, 3, V_CrmDbCharSetIsNotChinese, 200);
-                            AcDtail.SPJC = DbUtils.GetString(reader, 4, V_CrmDbCharSetIsNotChinese, 200);
-                            AcDtail.SPJG = DbUtils.GetString(reader, 5, V_CrmDbCharSetIsNotChinese, 200);
-                            AcDtail.LOGO = DbUtils.GetString(reader, 6, V_CrmDbCharSetIsNotChinese, 200);
-                            ActivityDetailList[i].item.Add(AcDtail);
+                            ActivityDetailItem AcDetail = new ActivityDetailItem();
+                            AcDetail.ACTID = DbUtils.GetInt(reader, 0);
+                            AcDetail.SPID = DbUtils.GetInt(reader, 1);
+                            AcDetail.SPDM = DbUtils.GetString(reader, 2, V_CrmDbCharSetIsNotChinese, 200);
+                            AcDetail.SPMC = DbUtils.GetString(reader, 3, V_CrmDbCharSetIsNotChinese, 200);
+                            AcDetail.SPJC = DbUtils.GetString(reader, 4, V_CrmDbCharSetIsNotChinese, 200);
+                            AcDetail.SPJG = DbUtils.GetString(reader, 5, V_CrmDbCharSetIsNotChinese, 200);
+                            AcDetail.LOGO = DbUtils.GetString(reader, 6, V_CrmDbCharSetIsNotChinese, 200);
+                            ActivityDetailList[i].item.Add(AcDetail);
                         }
                         reader.Close();
 
@@ -623,10 +623,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         reader = com.ExecuteReader();
                         while (reader.Read())
                         {
-                            ActivityDetailSTORE AcDtail = new ActivityDetailSTORE();
-                            AcDtail.ACTID = DbUtils.GetInt(reader, 0);
-                            AcDtail.MDID = DbUtils.GetInt(reader, 1);
-                            ActivityDetailList[i].itemSTORE.Add(AcDtail);
+                            ActivityDetailSTORE AcDetail = new ActivityDetailSTORE();
+                            AcDetail.ACTID = DbUtils.GetInt(reader, 0);
+                            AcDetail.MDID = DbUtils.GetInt(reader, 1);
+                            ActivityDetailList[i].itemSTORE.Add(AcDetail);
                         }
                         reader.Close();
 
