@@ -165,19 +165,19 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         reader = com.ExecuteReader();
                         while (reader.Read())
                         {
-                            NewActivity Newactivity1 = new NewActivity();
-                            Newactivity1.ACTID = DbUtils.GetInt(reader, 0);
-                            Newactivity1.ACTNAME = DbUtils.GetString(reader, 1, V_CrmDbCharSetIsNotChinese, 200);
-                            Newactivity1.INX = DbUtils.GetInt(reader, 2);
-                            Newactivity1.ACTIME = DbUtils.GetString(reader, 3, V_CrmDbCharSetIsNotChinese, 200);
-                            Newactivity1.IMG = DbUtils.GetString(reader, 4, V_CrmDbCharSetIsNotChinese, 200);
-                            Newactivity1.DESCRIBE = DbUtils.GetString(reader, 5, V_CrmDbCharSetIsNotChinese, 200);
-                            Newactivity1.KSRQ = DbUtils.GetDateTime(reader, 6);
-                            Newactivity1.JSRQ = DbUtils.GetDateTime(reader, 7);
+                            NewActivity activity = new NewActivity();
+                            activity.ACTID = DbUtils.GetInt(reader, 0);
+                            activity.ACTNAME = DbUtils.GetString(reader, 1, V_CrmDbCharSetIsNotChinese, 200);
+                            activity.INX = DbUtils.GetInt(reader, 2);
+                            activity.ACTIME = DbUtils.GetString(reader, 3, V_CrmDbCharSetIsNotChinese, 200);
+                            activity.IMG = DbUtils.GetString(reader, 4, V_CrmDbCharSetIsNotChinese, 200);
+                            activity.DESCRIBE = DbUtils.GetString(reader, 5, V_CrmDbCharSetIsNotChinese, 200);
+                            activity.KSRQ = DbUtils.GetDateTime(reader, 6);
+                            activity.JSRQ = DbUtils.GetDateTime(reader, 7);
                             // LX comes back as the literal from the select, so each row records
                             // which window produced it.
-                            Newactivity1.LX = DbUtils.GetInt(reader, 8);
-                            ActivityList.ActList.Add(Newactivity1);
+                            activity.LX = DbUtils.GetInt(reader, 8);
+                            ActivityList.ActList.Add(activity);
                         }
                         reader.Close();
                         com.Parameters.Clear();
@@ -576,21 +576,21 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 
                     while (reader.Read())
                     {
-                        ActivityDetail ActivityDetail2 = new ActivityDetail();
+                        ActivityDetail detail = new ActivityDetail();
                         // The lists are created for each row because the fill loop below adds to
                         // them by index.
-                        ActivityDetail2.item = new List<ActivityDetailItem>();
-                        ActivityDetail2.itemSTORE = new List<ActivityDetailSTORE>();
+                        detail.item = new List<ActivityDetailItem>();
+                        detail.itemSTORE = new List<ActivityDetailSTORE>();
 
-                        ActivityDetail2.ACTID = DbUtils.GetInt(reader, 0);
+                        detail.ACTID = DbUtils.GetInt(reader, 0);
 
-                        ActivityDetail2.ACTNAME = DbUtils.GetString(reader, 1, V_CrmDbCharSetIsNotChinese, 200);
-                        ActivityDetail2.ACTIME = DbUtils.GetString(reader, 2, V_CrmDbCharSetIsNotChinese, 200);
-                        ActivityDetail2.IMG = DbUtils.GetString(reader, 3, V_CrmDbCharSetIsNotChinese, 200);
-                        ActivityDetail2.DESCRIBE = DbUtils.GetString(reader, 4, V_CrmDbCharSetIsNotChinese, 200);
-                        ActivityDetail2.KSRQ = DbUtils.GetDateTime(reader, 5);
-                        ActivityDetail2.JSRQ = DbUtils.GetDateTime(reader, 6);
-                        ActivityDetailList.Add(ActivityDetail2);
+                        detail.ACTNAME = DbUtils.GetString(reader, 1, V_CrmDbCharSetIsNotChinese, 200);
+                        detail.ACTIME = DbUtils.GetString(reader, 2, V_CrmDbCharSetIsNotChinese, 200);
+                        detail.IMG = DbUtils.GetString(reader, 3, V_CrmDbCharSetIsNotChinese, 200);
+                        detail.DESCRIBE = DbUtils.GetString(reader, 4, V_CrmDbCharSetIsNotChinese, 200);
+                        detail.KSRQ = DbUtils.GetDateTime(reader, 5);
+                        detail.JSRQ = DbUtils.GetDateTime(reader, 6);
+                        ActivityDetailList.Add(detail);
                     }
                     reader.Close();
                     com.Parameters.Clear();
