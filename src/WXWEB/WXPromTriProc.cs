@@ -69,7 +69,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                 MemList = JsonConvert.DeserializeObject<List<html>>(reStr);
                 for (int i = 0; i < MemList.Count; i++)
                 {
-                    if (MemList[i].pageid == Convert.ToInt32(pageid))
+                    if (MemList[i].pageid == pageid)
                     {
                         MenuList.pageid = MemList[i].pageid;
                         MenuList.DESCRIBE = MemList[i].DESCRIBE;
