@@ -69,7 +69,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             /// </summary>
             public int isLove;
             }
-        #region "获取菜品列表清单"
+        #region "获取品牌列表清单"
         /// <summary>
         /// Returns every WX_SB row ordered by INX. True only when msg stays empty; ErrorMsg adds
         /// the exception text and, for non-MyDbException errors, the SQL text.
@@ -101,7 +101,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                 {
                     if (BrandProcList.BrandList == null) BrandProcList.BrandList = new List<BrandDetailList>();
 
-                    //菜品列表
+                    //品牌列表
                     sb.Length = 0;
                     // The trailing where 1=1 adds no filter; every row is returned.
                     sb.Append(" select SBID,FLID,SBMC,IMG,LOGO,CONTENT,DZ,PHONE,IP,INX,BJ_TJ,BJ_SHOW,YWM from WX_SB where 1=1");
