@@ -53,20 +53,20 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 			}
 			if (wxRulePromBill.Items != null)
 			{
-				Int32 promamont = 0;
+				Int32 promDayLimit = 0;
 				string promtodaynote = string.Empty;
 				for (int i = 0; i < wxRulePromBill.Items.Count; i++)
 				{
 					if (wxRulePromBill.Items[i].PromDate.ToString().Equals(serverTime.Date.ToString("yyyyMMdd")))
 					{
-						promamont = wxRulePromBill.Items[i].LimitNumber;
+						promDayLimit = wxRulePromBill.Items[i].LimitNumber;
 						promtodaynote = wxRulePromBill.Items[i].Note;
 						break;
 					}
 				}
-				if (promamont > 0)
+				if (promDayLimit > 0)
 				{
-					Int32 promAmont = 0;
+					Int32 promDayTotalAmont = 0;
 					tmpSql.Length = 0;
 					tmpSql.Append("select YFFSL from WX_LPFFZX_DAY where CXID = ")
 						.Append(wxRulePromBill.PromId)
@@ -76,10 +76,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 					dr = cmd.ExecuteReader();
 					if (dr.Read())
 					{
-						promAmont = DbUtils.GetInt(dr, 0);
+						promDayTotalAmont = DbUtils.GetInt(dr, 0);
 					}
 					dr.Close();
-					if (promamont <= promAmont)
+					if (promDayLimit <= promDayTotalAmont)
 					{
 						msg = promtodaynote;
 						return false;
@@ -226,30 +226,30 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 			}
 			if (wxRulePromBill.Items != null)
 			{
-				Int32 promamont = 0;
+				Int32 promDayLimit = 0;
 				string promtodaynote = string.Empty;
 				for (int i = 0; i < wxRulePromBill.Items.Count; i++)
 				{
 					if (wxRulePromBill.Items[i].PromDate.ToString().Equals(serverTime.Date.ToString("yyyyMMdd")))
 					{
-						promamont = wxRulePromBill.Items[i].LimitNumber;
+						promDayLimit = wxRulePromBill.Items[i].LimitNumber;
 						promtodaynote = wxRulePromBill.Items[i].Note;
 						break;
 					}
 				}
-				if (promamont <= 0)
+				if (promDayLimit <= 0)
 				{
 					msg = "今日没有活动哦！感谢您的参与！";
 					return false;
 				}
-				if (promamont > 0)
+				if (promDayLimit > 0)
 				{
 					tmpSql.Length = 0;
 					tmpSql.Append("update WX_LPFFZX_DAY set YFFSL = YFFSL + 1 where  CXID=")
 						.Append(wxRulePromBill.PromId)
 						.Append(" and GZID = ").Append(wxRulePromBill.RuleId);
 					tmpSql.Append(" and RQ = ").Append(serverTime.ToString("yyyyMMdd"));
-					tmpSql.Append(" and YFFSL + 1 <= ").Append(promamont);
+					tmpSql.Append(" and YFFSL + 1 <= ").Append(promDayLimit);
 					cmd.CommandText = tmpSql.ToString();
 					if (cmd.ExecuteNonQuery() == 0)
 					{
@@ -688,7 +688,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 									serverTime,
 									wxRulePromBill,
 									prize);
-								int LoopCountNum2 = 0;
+								int retryCount = 0;
 								if (wxRulePromBill.Items.Count > 1)
 								{
 									while (!ret)
@@ -715,8 +715,8 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 											break;
 										}
 										ret = conformLimit(out msg, cmd, openId, serverTime, wxRulePromBill, prize);
-										if (ret || LoopCountNum2 >= 2) break;
-										LoopCountNum2++;
+										if (ret || retryCount >= 2) break;
+										retryCount++;
 									}
 								}
 								if (prize == null)
