@@ -352,7 +352,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             }
             string headstr = "";
             string endstr = "";
-            string meddlestr = "";
+            string middlestr = "";
             int slength = str.Length;
             if (slength <= 4)
             {
@@ -366,7 +366,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                 endstr = str.Substring(str.Length - 2, 2);
                 for (int i = 0; i <= slength - 4 - 1; i++)
                 {
-                    meddlestr = meddlestr + "*";
+                    middlestr = middlestr + "*";
                 }
             }
             else
@@ -377,10 +377,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                 endstr = str.Substring(str.Length - 4, 4);
                 for (int i = 0; i <= slength - 8 - 1; i++)
                 {
-                    meddlestr = meddlestr + "*";
+                    middlestr = middlestr + "*";
                 }
             }
-            return headstr + meddlestr + endstr;
+            return headstr + middlestr + endstr;
         }
 
 
