@@ -255,7 +255,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             int i1 = 1;
             decimal restPoint = 0;
             decimal exchangePoint = 0;
-            decimal sumExcharge = 0;
+            decimal sumExchange = 0;
             exchangePoint = 0;
 
             // Each store pays in proportion to its balance, rounded to 2 places, and the last
@@ -266,13 +266,13 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                 exchangePoint = ExchangePoint * PointList[i].storePoint / validPoint;
                 exchangePoint = Math.Round(exchangePoint, 2);
                 //验算误差用的
-                restPoint = Math.Round(ExchangePoint - sumExcharge, 2);
+                restPoint = Math.Round(ExchangePoint - sumExchange, 2);
                 if (i1 == cnt)
                 {
                     exchangePoint = restPoint;
                 }
                 PointList[i].storeExchangePoint = exchangePoint;
-                sumExcharge = sumExcharge + exchangePoint;
+                sumExchange = sumExchange + exchangePoint;
                 i1 = i1 + 1;
             }
             // Point is the account-level balance, read after the split; it is what the caller
@@ -303,7 +303,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             Coupon = null;
             string gxshdm = "";
             int cygzbh;
-            int cllx;
+            int clfs;
             int bj_kcdyjf;
             int bj_gxsh;
             int yhqfs;
@@ -312,7 +312,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             int syday;
 
             cygzbh = 0;
-            cllx = 0;
+            clfs = 0;
             bj_kcdyjf = 0;
             bj_gxsh = 0;
             yhqfs = 0;
@@ -333,7 +333,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             if (!query.IsEmpty)
             {
                 cygzbh = query.FieldByName("JLBH").AsInteger;
-                cllx = query.FieldByName("CLFS").AsInteger;
+                clfs = query.FieldByName("CLFS").AsInteger;
                 bj_kcdyjf = query.FieldByName("BJ_KCDYJF").AsInteger;
                 bj_gxsh = query.FieldByName("BJ_GXSH").AsInteger;
                 gxshdm = query.FieldByName("GXSHDM").AsString;
@@ -354,7 +354,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             decimal endPoint=0;
             decimal Ratio=0;
             decimal sumMoney=0;
-            switch (cllx)
+            switch (clfs)
             {
                 case 1:
                         query.SQL.Clear();
@@ -448,7 +448,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             {
                 // Except for method 2 or a rule that deducts the whole request (BJ_KCDYJF), the
                 // unused remainder is taken off so only points that earned value are deducted.
-                if (bj_kcdyjf == 0 && cllx!=2)
+                if (bj_kcdyjf == 0 && clfs!=2)
                 {
                     ExchangePoint = ExchangePoint - restPoint;
                 }
@@ -599,13 +599,13 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             }
 
             //增加优惠券
-            string tmpsTr = ConfigurationManager.AppSettings["storeId"];
-            if (tmpsTr == null || tmpsTr.Length == 0)
+            string storeIdSetting = ConfigurationManager.AppSettings["storeId"];
+            if (storeIdSetting == null || storeIdSetting.Length == 0)
             {
                 msg = "处理出错 错误代码：2017 ";
                 return false;
             }
-            int storeId = Convert.ToInt32(tmpsTr);
+            int storeId = Convert.ToInt32(storeIdSetting);
             query.SQL.Clear();
             query.Params.Clear();
             query.SQL.Add(" select SHDM,MDDM from MDDY where MDID = ").Add(storeId);
