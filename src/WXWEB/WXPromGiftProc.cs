@@ -639,40 +639,40 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         {
                             for (int i = 0; i < giftRule.item.Count; i++)
                             {
-                                GiftItem giftList = new GiftItem();
-                                giftList.GiftId = giftRule.item[i].GiftId;
-                                giftList.GiftPoint = giftRule.item[i].GiftPoint;
-                                giftList.GiftName = giftRule.item[i].GiftName;
-                                giftList.GiftNote = giftRule.item[i].GiftNote;
-                                giftList.SmallPicture = giftRule.item[i].SmallPicture;
-                                giftList.Picture = giftRule.item[i].Picture;
-                                giftList.lpje = giftRule.item[i].lpje;
+                                GiftItem gift = new GiftItem();
+                                gift.GiftId = giftRule.item[i].GiftId;
+                                gift.GiftPoint = giftRule.item[i].GiftPoint;
+                                gift.GiftName = giftRule.item[i].GiftName;
+                                gift.GiftNote = giftRule.item[i].GiftNote;
+                                gift.SmallPicture = giftRule.item[i].SmallPicture;
+                                gift.Picture = giftRule.item[i].Picture;
+                                gift.lpje = giftRule.item[i].lpje;
                                 #region 判断限制
                                 TmpStr.Length = 0;
                                 // ydhsl counts every redemption record of this gift in the
                                 // campaign, across all members, whatever the record's status.
                                 TmpStr.Append(" select count(*) from WX_JFFLJL_LP where GZJLBH=").Append(GiftList.billId);
-                                TmpStr.Append(" and LPID=").Append(giftList.GiftId);
+                                TmpStr.Append(" and LPID=").Append(gift.GiftId);
                                 cmd.CommandText = TmpStr.ToString();
                                 TmpReader = cmd.ExecuteReader();
                                 if (TmpReader.Read())
                                 {
-                                    giftList.ydhsl = DbUtils.GetInt(TmpReader, 0);
+                                    gift.ydhsl = DbUtils.GetInt(TmpReader, 0);
                                 }
                                 TmpReader.Close();
                                 
                                 #endregion
                                 // A gift counts as affordable when the balance covers its price.
-                                if (GiftList.Point >= giftList.GiftPoint)
+                                if (GiftList.Point >= gift.GiftPoint)
                                 {
-                                    giftList.isok = true;
+                                    gift.isok = true;
                                 }
                                 else
                                 {
-                                    giftList.isok = false;
-                                    giftList.LimitNote ="您的可用积分不足，无法兑换此商品！";
+                                    gift.isok = false;
+                                    gift.LimitNote ="您的可用积分不足，无法兑换此商品！";
                                 }
-                                item.Add(giftList);
+                                item.Add(gift);
                             }
 
                             // OrderByDescending is a stable sort. Affordable gifts come first, and
