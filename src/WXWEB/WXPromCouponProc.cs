@@ -161,7 +161,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             cmd.Parameters.Clear();
             //先判断符合的领取规则是否已领完， 1、检查是否已经超过参与优惠券数量上限
             //查出上限次数
-            Int32 feeNum = 0;
+            Int32 yffsl = 0;
             sb.Length = 0;
             sb.Append(" select YFFSL from WX_SQZX where CXID = ").Append(Bill.iCXID);
             sb.Append(" and MDID=").Append(Bill.StoreID);
@@ -170,20 +170,20 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             cmd.CommandText = sb.ToString();
             
             Reader = cmd.ExecuteReader();
-            // A missing WX_SQZX row leaves feeNum at 0, meaning nothing issued yet.
+            // A missing WX_SQZX row leaves yffsl at 0, meaning nothing issued yet.
             if (Reader.Read())
             {
-                feeNum = DbUtils.GetInt(Reader, 0);
+                yffsl = DbUtils.GetInt(Reader, 0);
             }
             Reader.Close();
             //如果超过领取上限
-            if (Bill.LimitNumber <= feeNum)
+            if (Bill.LimitNumber <= yffsl)
             {
                 msg = Bill.StoreName + Bill.CouponName + "已发放完毕，敬请期待下次活动！";
                 return false;
             }
             //查询免费领取次数  1、检查是否已经领取过
-             Int32 iFindCount = 0;
+             Int32 jlbh = 0;
              DateTime dGetDate=DateTime.MinValue;
              sb.Length = 0;
             sb.Append("select JLBH,DJSJ from WX_SQJL where CXID = ").Append(Bill.iCXID).Append(" and HYID=").Append(vipId);
@@ -192,14 +192,13 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             Reader = cmd.ExecuteReader();
             if (Reader.Read())
             {
-                // JLBH is read as a record number, not a count; any positive value means a prior
-                // claim.
-                iFindCount = DbUtils.GetInt(Reader,0);
+                // Any positive JLBH means a prior claim.
+                jlbh = DbUtils.GetInt(Reader,0);
                 dGetDate = DbUtils.GetDateTime(Reader, 1);
             }
             Reader.Close();
             //如果领取过给出提示
-            if(iFindCount>0)
+            if(jlbh>0)
             {
                 msg = "您于" + dGetDate.ToString() + "已经领取了" + Bill.StoreName + Bill.CouponName + "一张！请关注下次活动！";
                 return false;
@@ -254,19 +253,19 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     // Server time is fetched after the membership check and shared by the rule
                     // lookup, the limit checks and the issued record.
                     DateTime serverTime = DbUtils.GetDbServerTime(cmd);
-                    WeiXinCouponRule promripRule = null;
+                    WeiXinCouponRule couponRule = null;
                     //获得活动清单对应的定义
-                    if (!PromRuleSearcher.LookupPromCouponRule(out msg, out promripRule, cmd, vipType, prize.BillId, serverTime))
+                    if (!PromRuleSearcher.LookupPromCouponRule(out msg, out couponRule, cmd, vipType, prize.BillId, serverTime))
                     {
                         return false;
                     }
-                    if (promripRule == null)
+                    if (couponRule == null)
                     {
                         msg = "没有活动规则！";
                         return false;
                     }
                     //找到优惠方案
-                    WeiXinCouponRuleItem Bill = promripRule.finditem(prize.StoreID,prize.CouponID);
+                    WeiXinCouponRuleItem Bill = couponRule.finditem(prize.StoreID,prize.CouponID);
                     if (Bill == null)
                     {
                         msg = "没有活动规则！";
