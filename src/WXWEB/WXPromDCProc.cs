@@ -33,18 +33,18 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             // dropped before these literal-only queries run.
             cmd.Parameters.Clear();
 
-            int tern = 0;
+            int yffsl = 0;
             sbSQL.Length = 0;
             sbSQL.Append("select YFFSL from WX_DCZX where JLBH = ")
                   .Append(DCBill.BillId);
 
             cmd.CommandText = sbSQL.ToString();
             rd = cmd.ExecuteReader();
-            if (rd.Read()) tern = DbUtils.GetInt(rd, 0);
+            if (rd.Read()) yffsl = DbUtils.GetInt(rd, 0);
             rd.Close();
-            // The comparison uses <=, so the check fails exactly when tern reaches the cap. A
+            // The comparison uses <=, so the check fails exactly when yffsl reaches the cap. A
             // LimitNumber of 0 or below means no cap, as in conformLimit.
-            if (DCBill.LimitNumber > 0 && DCBill.LimitNumber <= tern)
+            if (DCBill.LimitNumber > 0 && DCBill.LimitNumber <= yffsl)
             {
                 msg = "本次活动参与人数已达上限，敬请期待下次活动！";
                 return false;
@@ -365,10 +365,10 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                 iHYK_JFBDJLMX = SeqGenerator.GetSeq("HYK_JFBDJLMX");
                             }
                         }
-                        DbTransaction da = cn.BeginTransaction();
+                        DbTransaction tran = cn.BeginTransaction();
                         try
                         {
-                            cmd.Transaction = da;
+                            cmd.Transaction = tran;
 
                             //---调查送---
                             if (conformLimit(out msg, cmd, openId, VipId, prizeJlbh, serverTime, wxPromRuleBill, prize))
@@ -398,13 +398,13 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             // A non-empty msg from any step rolls back everything, including the
                             // cap increment and the answer rows.
                             if (msg.Length > 0)
-                                da.Rollback();
+                                tran.Rollback();
                             else
-                                da.Commit();
+                                tran.Commit();
                         }
                         catch (Exception ex)
                         {
-                            da.Rollback();
+                            tran.Rollback();
                             // The exception is rethrown so the outer handler can fill msg and
                             // ErrorMsg and the finally can close the connection. Using "throw ex"
                             // resets the stack trace.
