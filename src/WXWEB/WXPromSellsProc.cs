@@ -191,7 +191,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             for (int i = 0; i < SellList.Count; i++)
                             {
                                 int j = 0;
-                                string temp1 = string.Empty;
+                                string payNames = string.Empty;
                                 cmdCrm.Parameters.Clear();
                                 sbSql.Length = 0;
                                 sbSql.Append("select J.ZFFSMC from SHZFFS J,HYK_XFJL_ZFFS K where K.ZFFSID=J.SHZFFSID and K.XFJLID=").Append(SellList[i].SellBillId);
@@ -199,18 +199,18 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                 drCrm = cmdCrm.ExecuteReader();
                                 while (drCrm.Read())
                                 {
-                                    string temp = DbUtils.GetString(drCrm, 0, V_CrmDbCharSetIsNotChinese, 100);
+                                    string payName = DbUtils.GetString(drCrm, 0, V_CrmDbCharSetIsNotChinese, 100);
                                     // Payment names are joined with "+" in reader order. For
                                     // example, rows "Cash" and "Card" give "Cash+Card", and no
                                     // rows give "".
                                     if (j == 0)
-                                        temp1 = temp;
+                                        payNames = payName;
                                     else
-                                        temp1 = temp1 + "+" + temp;
+                                        payNames = payNames + "+" + payName;
                                     j++;
                                 }
                                 drCrm.Close();
-                                SellList[i].skfs = temp1;    
+                                SellList[i].skfs = payNames;    
                             }
 
                             //---------------------压入商品
@@ -281,7 +281,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         for (int i = 0; i < ltSell1.Count; i++)
                         {
                             int j = 0;
-                            string temp1 = string.Empty;
+                            string payNames = string.Empty;
                             cmdCrm.Parameters.Clear();
                             sbSql.Length = 0;
                             sbSql.Append("select J.ZFFSMC from SHZFFS J,HYXFJL_ZFFS K where K.ZFFSID=J.SHZFFSID and K.XFJLID=").Append(ltSell1[i].SellBillId);
@@ -289,15 +289,15 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             drCrm = cmdCrm.ExecuteReader();
                             while (drCrm.Read())
                             {
-                                string temp = DbUtils.GetString(drCrm, 0, V_CrmDbCharSetIsNotChinese, 100);
+                                string payName = DbUtils.GetString(drCrm, 0, V_CrmDbCharSetIsNotChinese, 100);
                                 if (j == 0)
-                                    temp1 = temp;
+                                    payNames = payName;
                                 else
-                                    temp1 = temp1 + "+" + temp;
+                                    payNames = payNames + "+" + payName;
                                 j++;
                             }
                             drCrm.Close();
-                            ltSell1[i].skfs = temp1;
+                            ltSell1[i].skfs = payNames;
                         }
 
                         //---------------------压入商品
@@ -447,7 +447,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             entity.ExchangePoint = DbUtils.GetDouble(drCrm, 0);
                             entity.ExchangeTime = DbUtils.GetDateTime(drCrm, 1);
                             entity.ExchangeNote = DbUtils.GetString(drCrm, 2, V_CrmDbCharSetIsNotChinese, 100);
-                            int a = DbUtils.GetInt(drCrm, 3);
+                            int cllx = DbUtils.GetInt(drCrm, 3);
                             entity.StoreName = DbUtils.GetString(drCrm, 4, V_CrmDbCharSetIsNotChinese, 100);
 
                             // When the change has no summary text, its processing-type code is
@@ -455,7 +455,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             if (entity.ExchangeNote.Length == 0)
                             {
                                 Global_Variables myclass = new Global_Variables();
-                                entity.ExchangeNote = myclass.typeHYK_JFBDCLLXStatName(a.ToString());
+                                entity.ExchangeNote = myclass.typeHYK_JFBDCLLXStatName(cllx.ToString());
                             }
                         }
                         drCrm.Close();
@@ -618,13 +618,13 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                 entity.ExchangePoint = DbUtils.GetDouble(drCrm, 0);
                                 entity.ExchangeTime = DbUtils.GetDateTime(drCrm, 1);
                                 entity.ExchangeNote = DbUtils.GetString(drCrm, 2, V_CrmDbCharSetIsNotChinese, 100);
-                                int a = DbUtils.GetInt(drCrm, 3);
+                                int cllx = DbUtils.GetInt(drCrm, 3);
                                 entity.StoreName = DbUtils.GetString(drCrm, 4, V_CrmDbCharSetIsNotChinese, 100);
 
                                 if (entity.ExchangeNote.Length == 0)
                                 {
                                     Global_Variables myclass = new Global_Variables();
-                                    entity.ExchangeNote = myclass.typeHYK_JFBDCLLXStatName(a.ToString());
+                                    entity.ExchangeNote = myclass.typeHYK_JFBDCLLXStatName(cllx.ToString());
                                 }
 
                                 PointDayList[i].item.Add(entity);
