@@ -221,12 +221,12 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         Mydr = cmd.ExecuteReader();
                         while (Mydr.Read())
                         {
-                            CouponList Coupon1out = new CouponList();
-                            Coupon1out.CouponId = DbUtils.GetInt(Mydr, 0);
-                            Coupon1out.CouponName = DbUtils.GetString(Mydr, 1, V_CrmDbCharSetIsNotChinese, 40);
-                            Coupon1out.CouponVaildDate = DbUtils.GetDateTime(Mydr, 2);
-                            Coupon1out.CouponMoney = DbUtils.GetDouble(Mydr, 3);
-                            VipInformation.CouponItem.Add(Coupon1out);
+                            CouponList coupon = new CouponList();
+                            coupon.CouponId = DbUtils.GetInt(Mydr, 0);
+                            coupon.CouponName = DbUtils.GetString(Mydr, 1, V_CrmDbCharSetIsNotChinese, 40);
+                            coupon.CouponVaildDate = DbUtils.GetDateTime(Mydr, 2);
+                            coupon.CouponMoney = DbUtils.GetDouble(Mydr, 3);
+                            VipInformation.CouponItem.Add(coupon);
                         }
                         Mydr.Close();
 
@@ -609,14 +609,14 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             string start = "";
             string end = "";
             string star = "";
-            int s = str.Length;
-            if (s <= 4)
+            int length = str.Length;
+            if (length <= 4)
                 return str;
-            else if (s <= 10)
+            else if (length <= 10)
             {
                 start = str.Substring(0, 2);
                 end = str.Substring(str.Length - 2, 2);
-                for (int i = 0; i <= s - 4 - 1; i++)
+                for (int i = 0; i <= length - 4 - 1; i++)
                 {
                     star = star + "*";
                 }
@@ -625,7 +625,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             {
                 start = str.Substring(0, 4);
                 end = str.Substring(str.Length - 4, 4);
-                for (int i = 0; i <= s - 8 - 1; i++)
+                for (int i = 0; i <= length - 8 - 1; i++)
                 {
                     star = star + "*";
                 }
