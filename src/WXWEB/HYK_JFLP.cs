@@ -841,7 +841,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     // Points are deducted before the coupon is added, so a coupon is never granted
                     // when points are short.
                     if (!ProcVipPoint(out msg, query, vipId, newjlbh, Coupon, serverTime, 
-                        StorePointList,35,ValidPoint))
+                        StorePointList,Global_Variables.PointCLLX_JFFLZX_CZ,ValidPoint))
                     {
                         query.Close();
                         tran.Rollback();

@@ -825,7 +825,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 												{
 													YHQMXSEQ = SeqGenerator.GetSeq("HYK_YHQCLJL");
 
-													WeiXinBase_Proc.ProcSetCoupon(out msg, "微信游戏送券", 1, hyid, prize.items[i].GiftId, YHQMXSEQ, seq, promMdId, wxRulePromBill.StoreId, serverTime, prize.items[i].CouponValidDate, prize.items[i].CouponMoney, cmd);
+													WeiXinBase_Proc.ProcSetCoupon(out msg, "微信游戏送券", Global_Variables.CouponWXGameType, hyid, prize.items[i].GiftId, YHQMXSEQ, seq, promMdId, wxRulePromBill.StoreId, serverTime, prize.items[i].CouponValidDate, prize.items[i].CouponMoney, cmd);
 
 												}
 												if (prize.items[i].GiftType == 2)		//送积分
@@ -838,7 +838,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 														promMdId = wxRulePromBill.StoreId;
 													}
 
-													WeiXinBase_Proc.ProcPointExchangeBill(out msg, 0, promMdId, cmd, hyid, hytype, prize.items[i].CouponMoney, "微信游戏送积分", wxJfseq, wxJfMxseq, 32, 3, hyno, serverTime);
+													WeiXinBase_Proc.ProcPointExchangeBill(out msg, 0, promMdId, cmd, hyid, hytype, prize.items[i].CouponMoney, "微信游戏送积分", wxJfseq, wxJfMxseq, Global_Variables.PointCLLX_JFBDD, Global_Variables.PointBJ_Game, hyno, serverTime);
 												}
 											}
 											if (msg.Length > 0)

@@ -505,7 +505,7 @@ namespace  BravaLia.CrmWeb.Prom.WXWEB
                                             {
                                                 // The gift goes out in the same transaction through
                                                 // Cmd, using the sequence numbers reserved earlier.
-                                                WeiXinBase_Proc.ProcSetCoupon(out msg, "微信绑卡送券", 4, vipId, wxRulePromBill.item[0].GiftId, billIdG1,
+                                                WeiXinBase_Proc.ProcSetCoupon(out msg, "微信绑卡送券", Global_Variables.CouponWXBindCardType, vipId, wxRulePromBill.item[0].GiftId, billIdG1,
                                                     wxRulePromBill.BillId,
                                                    mdId, mdId, serverTime, couponValidDate, wxRulePromBill.item[0].CouponMoney, Cmd);
                                             }
@@ -514,7 +514,7 @@ namespace  BravaLia.CrmWeb.Prom.WXWEB
                                             {
                                                 //送积分-绑卡
                                                 WeiXinBase_Proc.ProcPointExchangeBill(out msg, 0, mdId, Cmd, vipId, klx,
-                                                  wxRulePromBill.item[0].CouponMoney, "微信绑卡送积分", billIdG21, billIdG22, 32, 5
+                                                  wxRulePromBill.item[0].CouponMoney, "微信绑卡送积分", billIdG21, billIdG22, Global_Variables.PointCLLX_JFBDD, Global_Variables.PointBJ_BindCard
                                                   , hykno, serverTime);
                                             }
                                             wxms = wxRulePromBill.BillNote;

@@ -299,7 +299,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                 wxzy = "恭喜您领取到" + Bill.StoreName + Bill.CouponName + "一张！";
                                 // Runs only after the quota and record writes succeed; any message
                                 // it sets rolls back all three changes below.
-                                WeiXinBase_Proc.ProcSetCoupon(out msg, "微信领取优惠券", 5, vipId, Bill.CouponID, PromCouponRecordSeq, JLBH, Bill.StoreID, Bill.StoreID, serverTime, Bill.CouponValidDate, Bill.CouponMoney, cmd);
+                                WeiXinBase_Proc.ProcSetCoupon(out msg, "微信领取优惠券", Global_Variables.CouponWXGetType, vipId, Bill.CouponID, PromCouponRecordSeq, JLBH, Bill.StoreID, Bill.StoreID, serverTime, Bill.CouponValidDate, Bill.CouponMoney, cmd);
                                 
                             }
                             // Any non-empty msg, from the limit step or from the issue procedure,

@@ -379,7 +379,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             if (msg.Length == 0 && VipId > 0 && wxPromRuleBill.isSendGift > 0 && wxPromRuleBill.GiftItem[0].GiftType == 1)
                             {
                                 //生成优惠券处理单
-                                WeiXinBase_Proc.ProcSetCoupon(out msg, "微调查送券", 2, VipId, wxPromRuleBill.GiftItem[0].GiftId
+                                WeiXinBase_Proc.ProcSetCoupon(out msg, "微调查送券", Global_Variables.CouponWXDCType, VipId, wxPromRuleBill.GiftItem[0].GiftId
                                     , iHYK_YHQCLJL, prizeJlbh, mdid, wxPromRuleBill.StoreId, serverTime
                                     , wxPromRuleBill.GiftItem[0].CouponValidDate
                                     , wxPromRuleBill.GiftItem[0].CouponMoney
@@ -392,7 +392,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                 // separately.
                                 if (wxPromRuleBill.StoreId > 0)
                                     mdid = wxPromRuleBill.StoreId;
-                                WeiXinBase_Proc.ProcPointExchangeBill(out msg, 0, mdid, cmd, VipId, VipType, wxPromRuleBill.GiftItem[0].CouponMoney, "微信调查送积分", iHYK_JFBDD, iHYK_JFBDJLMX, 32, 1, Vip_No, serverTime);
+                                WeiXinBase_Proc.ProcPointExchangeBill(out msg, 0, mdid, cmd, VipId, VipType, wxPromRuleBill.GiftItem[0].CouponMoney, "微信调查送积分", iHYK_JFBDD, iHYK_JFBDJLMX, Global_Variables.PointCLLX_JFBDD, 1, Vip_No, serverTime);
                             }
                             
                             // A non-empty msg from any step rolls back everything, including the

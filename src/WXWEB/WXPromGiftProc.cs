@@ -868,7 +868,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             // Deducts the points and writes the point-change records inside the
                             // same transaction as the insert above. A non-empty msg from this call
                             // rolls the insert back as well.
-                            WeiXinBase_Proc.ProcGiftPointExChange(out msg, jylsh, 0, 3, StoreId, prize.storeId, prize.billId, cmd, vipId, vipType, Point, "微信积分兑换礼品", JFLsh, djbdlsh, 7, serverTime, prize.GiftId, prize.GiftNumber);
+                            WeiXinBase_Proc.ProcGiftPointExChange(out msg, jylsh, 0, 3, StoreId, prize.storeId, prize.billId, cmd, vipId, vipType, Point, "微信积分兑换礼品", JFLsh, djbdlsh, Global_Variables.PointBJ_Gift, serverTime, prize.GiftId, prize.GiftNumber);
                             if (msg.Length > 0)
                             {
                                 trans.Rollback();
@@ -1051,7 +1051,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                             cmd.ExecuteNonQuery();
                             // The rule's iCLFS chooses how the points are deducted. The
                             // transaction is rolled back when this call reports a message.
-                            WeiXinBase_Proc.ProcGiftPointExChange(out msg, jylsh, 0, wxRulePromBill.iCLFS, mdid, prize.storeId, prize.billId, cmd, vipId, vipType, point, "微信积分兑换礼品", JFLsh, djbdlsh, 7, serverTime, wxRulePromBill.GiftId, prize.GiftNumber);
+                            WeiXinBase_Proc.ProcGiftPointExChange(out msg, jylsh, 0, wxRulePromBill.iCLFS, mdid, prize.storeId, prize.billId, cmd, vipId, vipType, point, "微信积分兑换礼品", JFLsh, djbdlsh, Global_Variables.PointBJ_Gift, serverTime, wxRulePromBill.GiftId, prize.GiftNumber);
                             if (msg.Length > 0)
                             {
                                 trans.Rollback();
@@ -1619,7 +1619,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
 
                                 // The coupon is passed in so the deduction call can issue it. The
                                 // calculated ExchangePoint is charged, not the raw request.
-                                WeiXinBase_Proc.ProcGiftPointExChange(out msg, couponLsh, 1,Coupon.iJFCLFS, StoreId, Coupon.storeId, Coupon.billId, cmd, vipId, vipType, Coupon.ExchangePoint, "微信积分兑换电子券", JFLsh, djbdlsh, 6, serverTime, 0, 0, Coupon);
+                                WeiXinBase_Proc.ProcGiftPointExChange(out msg, couponLsh, 1,Coupon.iJFCLFS, StoreId, Coupon.storeId, Coupon.billId, cmd, vipId, vipType, Coupon.ExchangePoint, "微信积分兑换电子券", JFLsh, djbdlsh, Global_Variables.PointBJ_Coupon, serverTime, 0, 0, Coupon);
                                 if (msg.Length > 0)
                                 {
                                     trans.Rollback();

@@ -510,7 +510,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                     {
                                         HxDJJLBH = SeqGenerator.GetSeq("HYK_JFBDD");
                                         serialno = SeqGenerator.GetSeq("HYK_JFBDJLMX");
-                                        WeiXinBase_Proc.ProcPointExchangeBill(out msg, 0, MDID, cmd, HyId,huiyuankatype, wxRulePromBill.CouponMoney, "微信分享送积分", HxDJJLBH, serialno, 32, 3, ykid, serverTime);
+                                        WeiXinBase_Proc.ProcPointExchangeBill(out msg, 0, MDID, cmd, HyId,huiyuankatype, wxRulePromBill.CouponMoney, "微信分享送积分", HxDJJLBH, serialno, Global_Variables.PointCLLX_JFBDD, 3, ykid, serverTime);
                                     }
                                 }
                                 #endregion

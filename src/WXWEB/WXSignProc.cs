@@ -567,7 +567,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                                     // the whole sign-in, including the WX_SIGN row.
                                     WeiXinBase_Proc.ProcPointExchangeBill(out msg,
                                         0, StoreId,cmd, HyId, HykType, point, "微信签到送积分", ExBillId, ExBillNo,
-                                        32, 2, HyCode, dt);
+                                        Global_Variables.PointCLLX_JFBDD, 2, HyCode, dt);
                                 }
                                 // Note is set even if the exchange later fails. Callers should
                                 // check the return value first.

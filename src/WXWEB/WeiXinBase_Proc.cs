@@ -665,7 +665,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
             }
 
             //账户扣减和插入积分变动明细
-            ProcAccount(out msg, iCLFS, StoreId, cmd, VipId, VipType, sZY, seqJLBH, seqJYBH, 35, WXtype, serverTime, Point * -1);
+            ProcAccount(out msg, iCLFS, StoreId, cmd, VipId, VipType, sZY, seqJLBH, seqJYBH, Global_Variables.PointCLLX_JFFLZX_CZ, WXtype, serverTime, Point * -1);
 
         }
         /// <summary>
