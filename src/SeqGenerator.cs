@@ -21,13 +21,13 @@ namespace BravaLia.CrmWeb.Prom
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             DbCommand comm = conn.CreateCommand();
             StringBuilder sbSql = new StringBuilder();
-            int intRst = 0;
+            int dbId = 0;
             int seqVal = 1;
 
             try
             {
                 conn.Open();
-                intRst = BravaLia.CrmWeb.Prom.WeXin.WXServerPlatform.CurrentDbId;
+                dbId = BravaLia.CrmWeb.Prom.WeXin.WXServerPlatform.CurrentDbId;
 
                 DbDataReader dr = null;
                 DbTransaction tran = conn.BeginTransaction();
@@ -72,7 +72,7 @@ namespace BravaLia.CrmWeb.Prom
             {
                 conn.Close();
             }
-            return (intRst * 100000000) + seqVal;
+            return (dbId * 100000000) + seqVal;
         }
 
         public static int GetSeq2(string tableName, int iStep=1, String sDBConnName = "CRMDB")
