@@ -210,13 +210,7 @@ namespace BravaLia.CrmWeb.Prom
         /// <returns></returns>
         public static int GetSeq(string connName, int dbId, string tableName, int step)
         {
-            int kSize = 1;//key 大小
-
-            kSize = step;
-
-            int seqVal = kSize;
-
-            int res = 0;
+            int seqVal = step;
 
             StringBuilder bld = new StringBuilder(200);
             DbConnection conn = CyDbConnManager.GetDbConnection(connName);
@@ -230,16 +224,14 @@ namespace BravaLia.CrmWeb.Prom
                 {
                     comm.Transaction = tran;
 
-                    bld.Append("update BHZT set REC_NUM = REC_NUM+").Append(kSize).Append(" where TBLNAME = '").Append(SqlStr(tableName)).Append("'");
+                    bld.Append("update BHZT set REC_NUM = REC_NUM+").Append(step).Append(" where TBLNAME = '").Append(SqlStr(tableName)).Append("'");
                     comm.CommandText = bld.ToString();
 
-                    res = comm.ExecuteNonQuery();
-
-                    if (res == 0)
+                    if (comm.ExecuteNonQuery() == 0)
                     {
                         bld.Length = 0;
                         bld.Append("insert into BHZT (TBLNAME,REC_NUM) values ('")
-                            .Append(SqlStr(tableName)).Append("', ").Append(kSize).Append(")");
+                            .Append(SqlStr(tableName)).Append("', ").Append(step).Append(")");
 
                         comm.CommandText = bld.ToString();
                         comm.ExecuteNonQuery();
