@@ -93,7 +93,7 @@ namespace BravaLia.CrmWeb.Prom
                     {
                         // Database errors already wrapped pass through unchanged. Any other error
                         // is wrapped together with the SQL text.
-                        throw err as MyDbException;
+                        throw err;
                     }
                     throw new MyDbException(err.Message, query.SqlText);
                 }
@@ -268,7 +268,7 @@ namespace BravaLia.CrmWeb.Prom
                 {
                     if (err is MyDbException)
                     {
-                        throw err as MyDbException;
+                        throw err;
                     }
                     throw new MyDbException(err.Message, query.SqlText);
                 }
@@ -383,7 +383,7 @@ namespace BravaLia.CrmWeb.Prom
                 {
                     if (err is MyDbException)
                     {
-                        throw err as MyDbException;
+                        throw err;
                     }
                     throw new MyDbException(err.Message, mydbc.SqlText);
                 }
