@@ -327,13 +327,13 @@ namespace BravaLia.CrmWeb.Prom
                     mydbc.Close();
                     for (int i = 0; i < WXMlist.Count; i++)
                     {
-                        Z_WX_Class.WX_MenuContentList je = new Z_WX_Class.WX_MenuContentList();
-                        WMList.Add(je);
-                        je.name = WXMlist[i].name;
+                        Z_WX_Class.WX_MenuContentList button = new Z_WX_Class.WX_MenuContentList();
+                        WMList.Add(button);
+                        button.name = WXMlist[i].name;
                         if (WXMlist[i].type == 0)
                         {
-                            List<Z_WX_Class.WX_MenuContentListItem> l2 = new List<Z_WX_Class.WX_MenuContentListItem>();
-                            je.sub_button = l2;
+                            List<Z_WX_Class.WX_MenuContentListItem> subButtons = new List<Z_WX_Class.WX_MenuContentListItem>();
+                            button.sub_button = subButtons;
                             // The same query object is reused for each parent. This works only
                             // because the top-level reader was closed and fully copied into
                             // WXMlist first.
@@ -346,21 +346,21 @@ namespace BravaLia.CrmWeb.Prom
                             mydbc.Open();
                             while (!mydbc.Eof)
                             {
-                                Z_WX_Class.WX_MenuContentListItem je1 = new Z_WX_Class.WX_MenuContentListItem();
-                                l2.Add(je1);
-                                je1.name = DbUtils.GetString(mydbc.DataReader, 0, V_CrmDbCharSetIsNotChinese, 100);
+                                Z_WX_Class.WX_MenuContentListItem subButton = new Z_WX_Class.WX_MenuContentListItem();
+                                subButtons.Add(subButton);
+                                subButton.name = DbUtils.GetString(mydbc.DataReader, 0, V_CrmDbCharSetIsNotChinese, 100);
                                 int type = mydbc.FieldByName("TYPE").AsInteger;
                                 // A child of any type other than 1 or 2 is still added, but with
                                 // only a name.
                                 if (type == 2)
                                 {
-                                    je1.type = "view";
-                                    je1.url = mydbc.FieldByName("URL").AsString;
+                                    subButton.type = "view";
+                                    subButton.url = mydbc.FieldByName("URL").AsString;
                                 }
                                 if (type == 1)
                                 {
-                                    je1.type = "click";
-                                    je1.key = mydbc.FieldByName("NBDM").AsString;
+                                    subButton.type = "click";
+                                    subButton.key = mydbc.FieldByName("NBDM").AsString;
                                 }
                                 mydbc.Next();
                             }
@@ -368,13 +368,13 @@ namespace BravaLia.CrmWeb.Prom
                         }
                         else if (WXMlist[i].type == 1)
                         {
-                            je.type = "click";
-                            je.key = WXMlist[i].key;
+                            button.type = "click";
+                            button.key = WXMlist[i].key;
                         }
                         else if (WXMlist[i].type == 2)
                         {
-                            je.type = "view";
-                            je.url = WXMlist[i].url;
+                            button.type = "view";
+                            button.url = WXMlist[i].url;
                         }
                     }
                     return wmClass;
