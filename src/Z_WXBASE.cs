@@ -255,7 +255,7 @@ namespace BravaLia.CrmWeb.Prom
                     {
                         Z_WX_Class.WX_ResponseType_NewsItem WMNewsItem = new Z_WX_Class.WX_ResponseType_NewsItem();
                         WMNewsItem.title = DbUtils.GetString(query.DataReader, 0, V_CrmDbCharSetIsNotChinese, 100);
-                        WMNewsItem.description = DbUtils.GetString(query.DataReader, 1, V_CrmDbCharSetIsNotChinese, 100); ;
+                        WMNewsItem.description = DbUtils.GetString(query.DataReader, 1, V_CrmDbCharSetIsNotChinese, 100);
                         WMNewsItem.picurl = query.FieldByName("IMG").AsString;
                         WMNewsItem.url = query.FieldByName("URL").AsString;
                         list.Add(WMNewsItem);
