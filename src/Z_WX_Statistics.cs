@@ -22,7 +22,6 @@ namespace BravaLia.CrmWeb.Prom
         public bool Set_WX_Subscribe(out string msg, String openid)
         {
             msg = "";
-            DataTable dt = new DataTable();
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -87,7 +86,6 @@ namespace BravaLia.CrmWeb.Prom
         public bool Set_WX_CardBind(out string msg, String openid)
         {
             msg = "";
-            DataTable dt = new DataTable();
 
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
@@ -147,7 +145,6 @@ namespace BravaLia.CrmWeb.Prom
         public bool Set_WX_UnSubscribe(out string msg, String openid)
         {
             msg = "";
-            DataTable dt = new DataTable();
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -208,7 +205,6 @@ namespace BravaLia.CrmWeb.Prom
         public Boolean Set_WX_PostStatistics(out string msg, String openid, String nbdm)
         {
             msg = "";
-            DataTable dt = new DataTable();
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -278,7 +274,6 @@ namespace BravaLia.CrmWeb.Prom
         public Boolean Set_WX_PostUrl(out string msg, String openid, String url)
         {
             msg = "";
-            DataTable dt = new DataTable();
 
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
@@ -348,7 +343,6 @@ namespace BravaLia.CrmWeb.Prom
         public Boolean Set_KeyWord(out string msg, String askid, String ask, String word, String openid)
         {
             msg = "";
-            DataTable dt = new DataTable();
 
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
