@@ -34,11 +34,10 @@ namespace BravaLia.CrmWeb.Prom
             try
             {
                 //获取顾客编号
-                Int32 mmid = SeqGenerator.GetSeq("WX_NO");
                 // The sequence value is padded to at least six digits, so 42 becomes "000042";
                 // longer values keep all their digits. Here the number is drawn on every call,
                 // even when the user row already exists and the number goes unused.
-                String wx_no = mmid.ToString().PadLeft(6, '0');
+                String wx_no = SeqGenerator.GetSeq("WX_NO").ToString().PadLeft(6, '0');
                 CyQuery qy = new CyQuery(conn);
                 DbTransaction Trans = conn.BeginTransaction();
                 try
@@ -111,8 +110,7 @@ namespace BravaLia.CrmWeb.Prom
                     if (qy.ExecSQL() == 0)
                     {
                         //获取顾客编号
-                        Int32 mmid = SeqGenerator.GetSeq("WX_NO");
-                        String wx_no = mmid.ToString().PadLeft(6, '0');
+                        String wx_no = SeqGenerator.GetSeq("WX_NO").ToString().PadLeft(6, '0');
                         qy.SQL.Clear(); qy.Params.Clear();
                         qy.SQL.Add(" insert into WX_USER");
                         qy.SQL.AddLine(" (OPENID,STATUS,KKSJ,WX_NO");
@@ -170,8 +168,7 @@ namespace BravaLia.CrmWeb.Prom
                     if (qy.ExecSQL() == 0)
                     {
                         //获取顾客编号
-                        Int32 mmid = SeqGenerator.GetSeq("WX_NO");
-                        String wx_no = mmid.ToString().PadLeft(6, '0');
+                        String wx_no = SeqGenerator.GetSeq("WX_NO").ToString().PadLeft(6, '0');
                         qy.SQL.Clear(); qy.Params.Clear();
                         qy.SQL.Add(" insert into WX_USER");
                         qy.SQL.AddLine(" (OPENID,STATUS,QXSJ,WX_NO");
