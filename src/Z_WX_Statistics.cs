@@ -437,7 +437,6 @@ namespace BravaLia.CrmWeb.Prom
             String access_token = Access_token.IsExistAccess_Token();
             String url = WX_BaseToken.ApiUrl + "/cgi-bin/user/get?access_token=";
             url = url + access_token + "&next_openid=" + next_openid;
-            HYK_WX_GRXX WX_GR = new HYK_WX_GRXX();
             String outstr = this.SendHttpGetRequest(out msg,url);
             if (msg.Length > 0)
             {
@@ -466,8 +465,8 @@ namespace BravaLia.CrmWeb.Prom
                     // text holding Unix seconds.
                     if (WX_UserInfo.subscribe == 1)
                     {
-                        HYK_WX_GRXX WX_GR1 = new HYK_WX_GRXX();
-                        WX_GR1.Set_WX_GRXX(UserList.data.openid[i], WX_UserInfo.subscribe_time.ToString());
+                        HYK_WX_GRXX WX_GR = new HYK_WX_GRXX();
+                        WX_GR.Set_WX_GRXX(UserList.data.openid[i], WX_UserInfo.subscribe_time.ToString());
                     }
                 }
             }
