@@ -418,7 +418,7 @@ namespace BravaLia.CrmWeb.Prom
                 sr.Close();
                 s.Close();
                 response.Close();
-                return result.ToString();
+                return result;
             }
             catch (Exception ex)
             {
