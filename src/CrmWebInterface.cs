@@ -74,21 +74,21 @@ namespace BravaLia.CrmWeb.Prom
 
         public String Get_Content(String Content, String name, bool combine)
         {
-            String ben = null;
+            String value = null;
             String[] strs = Content.Split('&');
 
             for (int i = 0; i <= strs.Count() - 1; i++)
             {
                 if (strs[i].Split('=')[0] == name)
                 {
-                    ben = (strs[i] + "=").Split('=')[1];
+                    value = (strs[i] + "=").Split('=')[1];
                     continue;
                 }
                 if (combine == true)
                 {
                     if (strs[i].Split('=')[0].StartsWith(name))
                     {
-                        ben += strs[i];
+                        value += strs[i];
                     }
                     continue;
                 }
@@ -96,12 +96,12 @@ namespace BravaLia.CrmWeb.Prom
                 {
                     if (strs[i].Split('=')[0].IndexOf(name) >= 1)
                     {
-                        ben = (strs[i] + "=").Split('=')[1];
+                        value = (strs[i] + "=").Split('=')[1];
                     }
                     continue;
                 }
             }
-            return ben;
+            return value;
         }
         public string InterFace(out string msg, string Content)
         {
