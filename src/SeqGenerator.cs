@@ -21,13 +21,13 @@ namespace BravaLia.CrmWeb.Prom
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             DbCommand comm = conn.CreateCommand();
             StringBuilder sbSql = new StringBuilder();
-            int intRst = 0;
+            int dbId = 0;
             int seqVal = 1;
 
             try
             {
                 conn.Open();
-                intRst = BravaLia.CrmWeb.Prom.WeXin.WXServerPlatform.CurrentDbId;
+                dbId = BravaLia.CrmWeb.Prom.WeXin.WXServerPlatform.CurrentDbId;
 
                 DbDataReader dr = null;
                 DbTransaction tran = conn.BeginTransaction();
@@ -72,7 +72,7 @@ namespace BravaLia.CrmWeb.Prom
             {
                 conn.Close();
             }
-            return (intRst * 100000000) + seqVal;
+            return (dbId * 100000000) + seqVal;
         }
 
         public static int GetSeq2(string tableName, int iStep=1, String sDBConnName = "CRMDB")
@@ -210,13 +210,7 @@ namespace BravaLia.CrmWeb.Prom
         /// <returns></returns>
         public static int GetSeq(string connName, int dbId, string tableName, int step)
         {
-            int kSize = 1;//key 大小
-
-            kSize = step;
-
-            int seqVal = kSize;
-
-            int res = 0;
+            int seqVal = step;
 
             StringBuilder bld = new StringBuilder(200);
             DbConnection conn = CyDbConnManager.GetDbConnection(connName);
@@ -230,16 +224,14 @@ namespace BravaLia.CrmWeb.Prom
                 {
                     comm.Transaction = tran;
 
-                    bld.Append("update BHZT set REC_NUM = REC_NUM+").Append(kSize).Append(" where TBLNAME = '").Append(SqlStr(tableName)).Append("'");
+                    bld.Append("update BHZT set REC_NUM = REC_NUM+").Append(step).Append(" where TBLNAME = '").Append(SqlStr(tableName)).Append("'");
                     comm.CommandText = bld.ToString();
 
-                    res = comm.ExecuteNonQuery();
-
-                    if (res == 0)
+                    if (comm.ExecuteNonQuery() == 0)
                     {
                         bld.Length = 0;
                         bld.Append("insert into BHZT (TBLNAME,REC_NUM) values ('")
-                            .Append(SqlStr(tableName)).Append("', ").Append(kSize).Append(")");
+                            .Append(SqlStr(tableName)).Append("', ").Append(step).Append(")");
 
                         comm.CommandText = bld.ToString();
                         comm.ExecuteNonQuery();

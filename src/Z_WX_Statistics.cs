@@ -22,7 +22,6 @@ namespace BravaLia.CrmWeb.Prom
         public bool Set_WX_Subscribe(out string msg, String openid)
         {
             msg = "";
-            DataTable dt = new DataTable();
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -35,11 +34,10 @@ namespace BravaLia.CrmWeb.Prom
             try
             {
                 //获取顾客编号
-                Int32 mmid = SeqGenerator.GetSeq("WX_NO");
                 // The sequence value is padded to at least six digits, so 42 becomes "000042";
                 // longer values keep all their digits. Here the number is drawn on every call,
                 // even when the user row already exists and the number goes unused.
-                String wx_no = mmid.ToString().PadLeft(6, '0');
+                String wx_no = SeqGenerator.GetSeq("WX_NO").ToString().PadLeft(6, '0');
                 CyQuery qy = new CyQuery(conn);
                 DbTransaction Trans = conn.BeginTransaction();
                 try
@@ -87,7 +85,6 @@ namespace BravaLia.CrmWeb.Prom
         public bool Set_WX_CardBind(out string msg, String openid)
         {
             msg = "";
-            DataTable dt = new DataTable();
 
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
@@ -113,8 +110,7 @@ namespace BravaLia.CrmWeb.Prom
                     if (qy.ExecSQL() == 0)
                     {
                         //获取顾客编号
-                        Int32 mmid = SeqGenerator.GetSeq("WX_NO");
-                        String wx_no = mmid.ToString().PadLeft(6, '0');
+                        String wx_no = SeqGenerator.GetSeq("WX_NO").ToString().PadLeft(6, '0');
                         qy.SQL.Clear(); qy.Params.Clear();
                         qy.SQL.Add(" insert into WX_USER");
                         qy.SQL.AddLine(" (OPENID,STATUS,KKSJ,WX_NO");
@@ -147,7 +143,6 @@ namespace BravaLia.CrmWeb.Prom
         public bool Set_WX_UnSubscribe(out string msg, String openid)
         {
             msg = "";
-            DataTable dt = new DataTable();
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -173,8 +168,7 @@ namespace BravaLia.CrmWeb.Prom
                     if (qy.ExecSQL() == 0)
                     {
                         //获取顾客编号
-                        Int32 mmid = SeqGenerator.GetSeq("WX_NO");
-                        String wx_no = mmid.ToString().PadLeft(6, '0');
+                        String wx_no = SeqGenerator.GetSeq("WX_NO").ToString().PadLeft(6, '0');
                         qy.SQL.Clear(); qy.Params.Clear();
                         qy.SQL.Add(" insert into WX_USER");
                         qy.SQL.AddLine(" (OPENID,STATUS,QXSJ,WX_NO");
@@ -208,7 +202,6 @@ namespace BravaLia.CrmWeb.Prom
         public Boolean Set_WX_PostStatistics(out string msg, String openid, String nbdm)
         {
             msg = "";
-            DataTable dt = new DataTable();
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -278,7 +271,6 @@ namespace BravaLia.CrmWeb.Prom
         public Boolean Set_WX_PostUrl(out string msg, String openid, String url)
         {
             msg = "";
-            DataTable dt = new DataTable();
 
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
@@ -348,7 +340,6 @@ namespace BravaLia.CrmWeb.Prom
         public Boolean Set_KeyWord(out string msg, String askid, String ask, String word, String openid)
         {
             msg = "";
-            DataTable dt = new DataTable();
 
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try
@@ -427,7 +418,7 @@ namespace BravaLia.CrmWeb.Prom
                 sr.Close();
                 s.Close();
                 response.Close();
-                return result.ToString();
+                return result;
             }
             catch (Exception ex)
             {
@@ -446,7 +437,6 @@ namespace BravaLia.CrmWeb.Prom
             String access_token = Access_token.IsExistAccess_Token();
             String url = WX_BaseToken.ApiUrl + "/cgi-bin/user/get?access_token=";
             url = url + access_token + "&next_openid=" + next_openid;
-            HYK_WX_GRXX WX_GR = new HYK_WX_GRXX();
             String outstr = this.SendHttpGetRequest(out msg,url);
             if (msg.Length > 0)
             {
@@ -475,8 +465,8 @@ namespace BravaLia.CrmWeb.Prom
                     // text holding Unix seconds.
                     if (WX_UserInfo.subscribe == 1)
                     {
-                        HYK_WX_GRXX WX_GR1 = new HYK_WX_GRXX();
-                        WX_GR1.Set_WX_GRXX(UserList.data.openid[i], WX_UserInfo.subscribe_time.ToString());
+                        HYK_WX_GRXX WX_GR = new HYK_WX_GRXX();
+                        WX_GR.Set_WX_GRXX(UserList.data.openid[i], WX_UserInfo.subscribe_time.ToString());
                     }
                 }
             }
