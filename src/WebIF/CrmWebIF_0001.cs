@@ -141,17 +141,17 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                 if (!qry.IsEmpty)
                 {
                     msgcode = "1000";
-                    string str1 = "";
+                    string cardNos = "";
                     while (!qry.Eof)
                     {
                         if (qry.FieldByName("HYK_NO").AsString.StartsWith(nzy))
                         {
-                            str1 += "," + qry.FieldByName("HYK_NO").AsString;
+                            cardNos += "," + qry.FieldByName("HYK_NO").AsString;
                         }
                         qry.Next();
                     }
-                    if (str1 != "")
-                        msg = "已有贵宾卡(" + str1.TrimStart(',') + ")请返回选择绑定会员卡！eg:身份证重复";
+                    if (cardNos != "")
+                        msg = "已有贵宾卡(" + cardNos.TrimStart(',') + ")请返回选择绑定会员卡！eg:身份证重复";
                     else
                         msg = "已有贵宾卡请返回选择绑定会员卡！eg:身份证重复";
                     return null;
@@ -166,22 +166,22 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                 if (!qry.IsEmpty)
                 {
                     msgcode = "1000";
-                    string str1 = "";
+                    string cardNos = "";
                     while (!qry.Eof)
                     {
                         if (qry.FieldByName("HYK_NO").AsString.StartsWith(nzy))
                         {
-                            str1 += "," + qry.FieldByName("HYK_NO").AsString;
+                            cardNos += "," + qry.FieldByName("HYK_NO").AsString;
                         }
                         qry.Next();
                     }
-                    if (str1 != "")
-                        msg = "已有贵宾卡(" + str1.TrimStart(',') + ")请选择绑定！eg:手机号码重复";
+                    if (cardNos != "")
+                        msg = "已有贵宾卡(" + cardNos.TrimStart(',') + ")请选择绑定！eg:手机号码重复";
                     else
                         msg = "已有贵宾卡请选择绑定！eg:手机号码重复";
                     return null;
                 }
-                int n = 0;
+                int gzjlbh = 0; //规则记录编号
                 qry.SQL.Clear();
                 qry.Params.Clear();
                 qry.SQL.Add("select JLBH from WX_SIGN_GZ where " + " KSRQ<=:RQ and JSRQ>=:RQ1 and LX=1 and STATUS = 2");
@@ -189,17 +189,17 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                 qry.ParamByName("RQ1").AsDateTime = nowTime.Date;
                 qry.Open();
                 if (!qry.IsEmpty)
-                    n = qry.FieldByName("JLBH").AsInteger;
-                BravaLia.CrmWeb.Prom.WeXin.WeiXinSignRule rule = BravaLia.CrmWeb.Prom.WeXin.PromRuleSearcher.SignRule.GetRule(n, Convert.ToInt32(hyktype));
+                    gzjlbh = qry.FieldByName("JLBH").AsInteger;
+                WeiXinSignRule rule = PromRuleSearcher.SignRule.GetRule(gzjlbh, Convert.ToInt32(hyktype));
 
-                int chengduanmaJM = 0;
+                int bjCdnrJm = 0;
                 qry.SQL.Clear();
                 qry.Params.Clear();
                 qry.SQL.Add("select BJ_CDNRJM from HYKDEF where HYKTYPE=:pHYKTYPE");
                 qry.ParamByName("pHYKTYPE").AsInteger = Convert.ToInt32(hyktype);
                 qry.Open();
                 if (!qry.IsEmpty)
-                    chengduanmaJM = qry.FieldByName("BJ_CDNRJM").AsInteger;
+                    bjCdnrJm = qry.FieldByName("BJ_CDNRJM").AsInteger;
 
                 string trackPrefix = ConfigurationManager.AppSettings["zkey"].ToString();
                 int hyid = SeqGenerator.GetSeq("HYK_HYXX");
@@ -231,17 +231,17 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         qry.ParamByName("pHYKTYPE").AsInteger = Convert.ToInt32(hyktype);
                         qry.ParamByName("pMDID").AsInteger = Convert.ToInt32(mdid);
                         CrmBaseFc base_fc = new CrmBaseFc();
-                        int MAX = base_fc.Get_HYKDEF_HMCD(hyktype);
-                        string str = nzy + cardSeq.ToString().PadLeft(MAX - nzy.Length, '0');
-                        qry.ParamByName("pHYK_NO").AsString = str;
-                        if (chengduanmaJM == 0)
+                        int cardNoLength = base_fc.Get_HYKDEF_HMCD(hyktype);
+                        string cardNo = nzy + cardSeq.ToString().PadLeft(cardNoLength - nzy.Length, '0');
+                        qry.ParamByName("pHYK_NO").AsString = cardNo;
+                        if (bjCdnrJm == 0)
                         {
-                            qry.ParamByName("pCDNR").AsString = str;
+                            qry.ParamByName("pCDNR").AsString = cardNo;
                         }
                         else
                         {
                             qry.ParamByName("pCDNR").AsString = trackPrefix
-                                + EncryptUtils.DesEncryptCardTrack15(str, DesKey);
+                                + EncryptUtils.DesEncryptCardTrack15(cardNo, DesKey);
                         }
                         qry.ParamByName("pYXQ").AsDateTime = base_fc.Get_HYK_YXQ(out msg, hyktype);
                         qry.ParamByName("pBJ_PSW").AsInteger = 0;
