@@ -42,7 +42,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
          public string no = String.Empty; //卡号
          public String viplx = String.Empty;//卡类型名称
          public string type = String.Empty;//卡类型
-         public string cdnr = String.Empty; //储值内容
+         public string cdnr = String.Empty; //磁道内容
       }
 
       //日期转换，转为整数
