@@ -163,8 +163,6 @@ namespace BravaLia.CrmWeb.Prom.WebIF
             BJ_BD = querySql.FieldByName("BJ_BD").AsInteger;
             if (querySql.FieldByName("OPENID").IsNull)
             {
-               int iType = querySql.FieldByName("HYKTYPE").AsInteger;
-
                // not_allow_klx lists the refused types separated by commas, e.g. "12,99"; each
                // entry is compared whole, so type 1 is not refused by "12".
                if (not_allow_klx.Split(',').Contains(querySql.FieldByName("HYKTYPE").AsInteger.ToString()))
@@ -189,7 +187,6 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                {
                   hyid = querySql.FieldByName("HYID").AsInteger;
                   hykType = querySql.FieldByName("HYKTYPE").AsInteger;
-                  decimal wcljf = querySql.FieldByName("WCLJF").AsDecimal;
                }
             }
             else
