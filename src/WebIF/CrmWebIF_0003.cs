@@ -344,7 +344,6 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         public DataTable Get_JFZH(out string msg, decimal hyid)
         {
             msg = "";
-            decimal ihyid = hyid;
             DbConnection DBCnn = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -373,7 +372,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
 
                     QueryX.SQL.Add(" select nvl(WCLJF,0) WCLJF ,nvl(BQJF,0) BQJF,nvl(LJJF,0) LJJF,nvl(BNLJJF,0) BNLJJF ");
                     QueryX.SQL.AddLine(" from HYK_JFZH WHERE HYID=:pHYID ");
-                    QueryX.ParamByName("pHYID").AsDecimal = ihyid;
+                    QueryX.ParamByName("pHYID").AsDecimal = hyid;
 
                     QueryX.Open();
                     if (!QueryX.IsEmpty)
@@ -492,7 +491,6 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         public DataTable Get_YHQZH(out string msg, decimal hyid)
         {
             msg = "";
-            decimal ihyid = hyid;
             DbConnection DBCnn = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -520,7 +518,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
 
                     QueryX.SQL.Add(" select B.YHQMC,A.JSRQ,A.JE,A.HYID from HYK_YHQZH A,YHQDEF B");
                     QueryX.SQL.AddLine(" where A.YHQID=B.YHQID  AND A.HYID=:pHYID ");
-                    QueryX.ParamByName("pHYID").AsDecimal = ihyid;
+                    QueryX.ParamByName("pHYID").AsDecimal = hyid;
 
                     QueryX.Open();
                     while (!QueryX.Eof)
@@ -622,7 +620,6 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         public DataTable Get_HYXFMX(out string msg, decimal hyid, DateTime time1, DateTime time2)
         {
             msg = "";
-            decimal ihyid = hyid;
             DbConnection DBCnn = CyDbConnManager.GetDbConnection("CRMDB");
             try
             {
@@ -686,12 +683,12 @@ namespace BravaLia.CrmWeb.Prom.WebIF
 
                    // 排序按HYXFJL的消费时间排序，由于联合查询后XFSJ列号不变，所以可以直接使用XFSJ
                     QueryX.SQL.AddLine(" ORDER BY XFSJ desc ");
-                    QueryX.ParamByName("pHYID").AsDecimal = ihyid;
+                    QueryX.ParamByName("pHYID").AsDecimal = hyid;
                     QueryX.ParamByName("pXFSJ1").AsDateTime = time1;
                     QueryX.ParamByName("pXFSJ2").AsDateTime = time2;
 
                     //会员在CRM之外的消费记录，表名为HYXFJL,HYXFJL_SP
-                    QueryX.ParamByName("pHYID1").AsDecimal = ihyid;
+                    QueryX.ParamByName("pHYID1").AsDecimal = hyid;
                     QueryX.ParamByName("pXFSJ11").AsDateTime = time1;
                     QueryX.ParamByName("pXFSJ12").AsDateTime = time2;
 
