@@ -77,7 +77,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
             return -1;
         }
         /// <summary>
-        /// Returns the card number (CDNR) for a member id, or "" when the id has no row. Get_TCZHYE
+        /// Returns the track content (CDNR) for a member id, or "" when the id has no row. Get_TCZHYE
         /// relies on "" to mean "no card".
         /// </summary>
         public string Get_CDNR(out string msg, decimal hyid)
