@@ -235,13 +235,13 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                             Q.SQL.AddLine(" ,:popenid)");
                             Q.ParamByName("pHYID").AsInteger = hyid;
                             Q.ParamByName("pHYKTYPE").AsString = hyktype;
-                            Q.ParamByName("pMDID").AsString = mdid; ;
+                            Q.ParamByName("pMDID").AsString = mdid;
                             string cardnoStr = "300" + cardid.ToString().PadLeft(7, '0');
                             Q.ParamByName("pHYK_NO").AsString = cardnoStr;
                             Q.ParamByName("pCDNR").AsString = EncryptUtils.DesEncryptCardTrackSecondly(cardnoStr, DesKey);
-                            CrmBaseFc BaseClass = new CrmBaseFc();
+                            CrmBaseFc basefc = new CrmBaseFc();
 
-                            Q.ParamByName("pYXQ").AsDateTime = BaseClass.Get_HYK_YXQ(out msg, hyktype);
+                            Q.ParamByName("pYXQ").AsDateTime = basefc.Get_HYK_YXQ(out msg, hyktype);
                             Q.ParamByName("pBJ_PSW").AsString = "0";
                             Q.ParamByName("pDJR").AsString = userid;
                             Q.ParamByName("pDJRMC").AsString = username;
