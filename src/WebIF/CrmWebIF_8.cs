@@ -242,9 +242,8 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         cyQuery.Open();
                         if (cyQuery.IsEmpty == false)
                         {
-                            DataTable dt = new DataTable();
-                            dt = cyQuery.GetDataTable();
-                            if8_out.mqlp = System.Uri.UnescapeDataString(dt.Rows[0]["LPMC"].ToString()); ;
+                            DataTable dt = cyQuery.GetDataTable();
+                            if8_out.mqlp = System.Uri.UnescapeDataString(dt.Rows[0]["LPMC"].ToString());
                         }
                     }
                     #endregion
@@ -274,11 +273,10 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                             // xydjf is only set when a gift above the balance exists, otherwise it
                             // stays 0 and Xydlp stays null.
                             if8_out.xydjf = cyQuery.FieldByName("lpjf").AsDecimal;
-                            DataTable dt = new DataTable();
-                            dt = cyQuery.GetDataTable();
+                            DataTable dt = cyQuery.GetDataTable();
                             // Gift names are stored URL-escaped, so they are unescaped before
                             // being returned; only the first row, the highest lpid, is used.
-                            if8_out.Xydlp = System.Uri.UnescapeDataString(dt.Rows[0]["LPMC"].ToString()); ; 
+                            if8_out.Xydlp = System.Uri.UnescapeDataString(dt.Rows[0]["LPMC"].ToString()); 
                         }
                     }
                     #endregion
