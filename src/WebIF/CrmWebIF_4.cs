@@ -50,10 +50,10 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         public string InterFace_4_Post(IF4_In if4in)
         {
             //写日志
-            string xml = "start->";
+            string trace = "start->";
             string weixinip = System.Configuration.ConfigurationManager.AppSettings["WXip"];
             this.SendHttpRequest(weixinip, this.PostContent(if4in));
-            xml = xml + "sendhttp->";
+            trace = trace + "sendhttp->";
 
             if (result != "")
             {
@@ -133,7 +133,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         conn.Close();
                     }
                     //写日志
-                    xml = xml + "ok";
+                    trace = trace + "ok";
                 }
                 else
                 {
@@ -182,22 +182,22 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         conn.Close();
                     }
                     //写日志
-                    xml = xml + "no->" + this.result;
+                    trace = trace + "no->" + this.result;
                 }
             }
-            return xml;
+            return trace;
         }
         #region 微信企业消息发送 BLL
         /// <summary>
         /// Stores the response body in result. It always returns true; a failed request surfaces as
         /// an exception from GetResponse instead.
         /// </summary>
-        public bool SendHttpRequest(string url, string date)
+        public bool SendHttpRequest(string url, string data)
         {
             WebRequest wReq = WebRequest.Create(url);
             wReq.Method = "POST";
 
-            byte[] postData = Encoding.UTF8.GetBytes(date);
+            byte[] postData = Encoding.UTF8.GetBytes(data);
 
             wReq.ContentType = "application/x-www-form-urlencoded";
             // The length must be the UTF-8 byte count, not the character count: "中" is 1 char but
@@ -216,9 +216,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
 
             StreamReader sr = new StreamReader(s);
 
-            string con = sr.ReadToEnd();
-
-            result = con;
+            result = sr.ReadToEnd();
 
             sr.Close();
             s.Close();
