@@ -34,17 +34,17 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         }
 
         /// <summary>
-        /// url地址,date数据。
+        /// url地址,data数据。
         /// </summary>
-        public bool SendHttpRequest(string url, string date)
+        public bool SendHttpRequest(string url, string data)
         {
             WebRequest request = System.Net.WebRequest.Create(url);
             request.Method = "POST";//区分大小写         
-            byte[] aaa = System.Text.Encoding.UTF8.GetBytes(date);
+            byte[] postData = System.Text.Encoding.UTF8.GetBytes(data);
             request.ContentType = "application/x-www-form-urlencoded";
-            request.ContentLength = aaa.Length;
+            request.ContentLength = postData.Length;
             Stream writer = request.GetRequestStream();
-            writer.Write(aaa, 0, aaa.Length);
+            writer.Write(postData, 0, postData.Length);
             writer.Close();
             //接收响应   
             WebResponse response = request.GetResponse();
@@ -100,26 +100,26 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         query.Open();
                         while (!query.Eof)
                         {
-                            CrmWebIF_4.IF4_In aa = new CrmWebIF_4.IF4_In();
+                            CrmWebIF_4.IF4_In if4in = new CrmWebIF_4.IF4_In();
 
-                            aa.JLBH = query.FieldByName("JLBH").AsInteger.ToString();
-                            aa.HYID = query.FieldByName("HYID").AsInteger.ToString();
-                            aa.WEBID = query.FieldByName("WEBID").AsString;
-                            aa.OPENID = query.FieldByName("OPENID").AsString;
-                            aa.USERNAME = query.FieldByName("USERNAME").AsString;
-                            aa.PRODUCTDATE = query.FieldByName("PRODUCTDATE").AsString;
-                            aa.SUM = query.FieldByName("SUM").AsString;
-                            aa.NEXTOPERATE = query.FieldByName("NEXTOPERATE").AsString;
-                            aa.EXCHANGEITEM = query.FieldByName("EXCHANGEITEM").AsString;
-                            aa.OPERATEKW1 = query.FieldByName("OPERATEKW1").AsString;
-                            aa.OPERATEITEMN = query.FieldByName("OPERATEITEMN").AsString;
-                            aa.OPERATEKWN = query.FieldByName("OPERATEKWN").AsString;
-                            aa.SUPPORT = query.FieldByName("SUPPORT").AsString;
-                            aa.DJR = query.FieldByName("DJR").AsInteger.ToString();
-                            aa.DJRMC = query.FieldByName("DJRMC").AsString;
+                            if4in.JLBH = query.FieldByName("JLBH").AsInteger.ToString();
+                            if4in.HYID = query.FieldByName("HYID").AsInteger.ToString();
+                            if4in.WEBID = query.FieldByName("WEBID").AsString;
+                            if4in.OPENID = query.FieldByName("OPENID").AsString;
+                            if4in.USERNAME = query.FieldByName("USERNAME").AsString;
+                            if4in.PRODUCTDATE = query.FieldByName("PRODUCTDATE").AsString;
+                            if4in.SUM = query.FieldByName("SUM").AsString;
+                            if4in.NEXTOPERATE = query.FieldByName("NEXTOPERATE").AsString;
+                            if4in.EXCHANGEITEM = query.FieldByName("EXCHANGEITEM").AsString;
+                            if4in.OPERATEKW1 = query.FieldByName("OPERATEKW1").AsString;
+                            if4in.OPERATEITEMN = query.FieldByName("OPERATEITEMN").AsString;
+                            if4in.OPERATEKWN = query.FieldByName("OPERATEKWN").AsString;
+                            if4in.SUPPORT = query.FieldByName("SUPPORT").AsString;
+                            if4in.DJR = query.FieldByName("DJR").AsInteger.ToString();
+                            if4in.DJRMC = query.FieldByName("DJRMC").AsString;
                             WriteToLog(mydt1.ToString() + "-->eg.3/begin post");
                             CrmWebIF_4 cw = new CrmWebIF_4();
-                            WriteToLog(mydt1.ToString() + "-->eg:" + cw.InterFace_4_Post(aa));
+                            WriteToLog(mydt1.ToString() + "-->eg:" + cw.InterFace_4_Post(if4in));
                             WriteToLog(mydt1.ToString() + "-->eg.3/end post;");
 
                             query.Next();
@@ -146,10 +146,10 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                 DateTime mydt2 = DateTime.Now;
                 // Aims for one pass every 300 seconds: a pass that took 12 s sleeps 288000 ms, and
                 // the sleep is never under 1 s.
-                int s = 300000 - MathUtils.Truncate(mydt2.Subtract(mydt1).TotalMilliseconds);
-                if (s < 1000)
-                    s = 1000;
-                Thread.Sleep(s);
+                int sleepMs = 300000 - MathUtils.Truncate(mydt2.Subtract(mydt1).TotalMilliseconds);
+                if (sleepMs < 1000)
+                    sleepMs = 1000;
+                Thread.Sleep(sleepMs);
                 WriteToLog(mydt1.ToString() + "-->eg.5");
                 WriteToLog(" ");
             }
