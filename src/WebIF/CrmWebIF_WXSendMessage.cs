@@ -43,7 +43,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         {
             respMsg = string.Empty;
             serverMsgID = string.Empty;
-            String storeName = string.Empty;
+            String memberName = string.Empty;
             try
             {
                 DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
@@ -100,7 +100,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         cmd.Parameters.Clear();
 
                         sql.Length = 0;
-                        // The HY_NAME column (member name) goes into storeName, which is used as
+                        // The HY_NAME column (member name) goes into memberName, which is used as
                         // the greeting name in the message; the store's own name comes from MDDY
                         // above.
                         sql.Append("select a.HYKNAME , b.HY_NAME from HYKDEF a,HYK_HYXX b where a.HYKTYPE=b.HYKTYPE");
@@ -110,7 +110,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         reader = cmd.ExecuteReader();
                         if (reader.Read())
                         {
-                            storeName = DbUtils.GetString(reader, 1, V_CrmDbCharSetIsNotChinese, 50);
+                            memberName = DbUtils.GetString(reader, 1, V_CrmDbCharSetIsNotChinese, 50);
                             msgData.vipType = DbUtils.GetString(reader, 0, V_CrmDbCharSetIsNotChinese, 50);
                         }
                         reader.Close();
@@ -207,7 +207,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     // Uses the last 4 characters of CardCode; a card code shorter than 4
                     // characters or null throws here, and the outer catch reports it through
                     // respMsg.
-                    d2.value = "尊敬的" + storeName + "您好！您的尾号为" + (msgData.CardCode.Substring(msgData.CardCode.Length - 4, 4)) + "的" + msgData.vipType + "卡累计积分为" + msgData.ValidCent + "积分，可至会员中心兑换精美礼品或者电子券（抵现金使用），以下为最新交易信息";
+                    d2.value = "尊敬的" + memberName + "您好！您的尾号为" + (msgData.CardCode.Substring(msgData.CardCode.Length - 4, 4)) + "的" + msgData.vipType + "卡累计积分为" + msgData.ValidCent + "积分，可至会员中心兑换精美礼品或者电子券（抵现金使用），以下为最新交易信息";
                     vFirst.first = d2;
 
                     if (vFirst.time == null)
