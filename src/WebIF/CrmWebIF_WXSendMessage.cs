@@ -203,45 +203,45 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         vFirst.first = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d2 = new SendSellMessageDetail();
+                    SendSellMessageDetail firstItem = new SendSellMessageDetail();
                     // Uses the last 4 characters of CardCode; a card code shorter than 4
                     // characters or null throws here, and the outer catch reports it through
                     // respMsg.
-                    d2.value = "尊敬的" + memberName + "您好！您的尾号为" + (msgData.CardCode.Substring(msgData.CardCode.Length - 4, 4)) + "的" + msgData.vipType + "卡累计积分为" + msgData.ValidCent + "积分，可至会员中心兑换精美礼品或者电子券（抵现金使用），以下为最新交易信息";
-                    vFirst.first = d2;
+                    firstItem.value = "尊敬的" + memberName + "您好！您的尾号为" + (msgData.CardCode.Substring(msgData.CardCode.Length - 4, 4)) + "的" + msgData.vipType + "卡累计积分为" + msgData.ValidCent + "积分，可至会员中心兑换精美礼品或者电子券（抵现金使用），以下为最新交易信息";
+                    vFirst.first = firstItem;
 
                     if (vFirst.time == null)
                     {
                         vFirst.time = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d8 = new SendSellMessageDetail();
-                    d8.value = msgData.TimeShopping;
-                    vFirst.time = d8;
+                    SendSellMessageDetail timeItem = new SendSellMessageDetail();
+                    timeItem.value = msgData.TimeShopping;
+                    vFirst.time = timeItem;
 
 
                     if (vFirst.type == null)
                     {
                         vFirst.type = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d3 = new SendSellMessageDetail();
-                    d3.value = "增加";
-                    vFirst.type = d3;
+                    SendSellMessageDetail typeItem = new SendSellMessageDetail();
+                    typeItem.value = "增加";
+                    vFirst.type = typeItem;
 
                     if (vFirst.Point == null)
                     {
                         vFirst.Point = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d5 = new SendSellMessageDetail();
-                    d5.value = msgData.Cent + "分";
-                    vFirst.Point = d5;
+                    SendSellMessageDetail pointItem = new SendSellMessageDetail();
+                    pointItem.value = msgData.Cent + "分";
+                    vFirst.Point = pointItem;
 
                     if (vFirst.From == null)
                     {
                         vFirst.From = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d7 = new SendSellMessageDetail();
-                    d7.value = msgData.StoreName;
-                    vFirst.From = d7;
+                    SendSellMessageDetail fromItem = new SendSellMessageDetail();
+                    fromItem.value = msgData.StoreName;
+                    vFirst.From = fromItem;
 
                     string sphone = System.Configuration.ConfigurationManager.AppSettings["phone"];
                     string sshop = System.Configuration.ConfigurationManager.AppSettings["shop"];
@@ -249,9 +249,9 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         vFirst.remark = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d88 = new SendSellMessageDetail();
-                    d88.value = "兑换积分请咨询4001234567";
-                    vFirst.remark = d88;
+                    SendSellMessageDetail remarkItem = new SendSellMessageDetail();
+                    remarkItem.value = "兑换积分请咨询4001234567";
+                    vFirst.remark = remarkItem;
 
                     sms.data = vFirst;
                     string response_content = "";
@@ -401,35 +401,35 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         vFirst.first = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d1 = new SendSellMessageDetail();
-                    d1.value = "您好，您在积分商城有一笔交易，具体信息如下：";
-                    vFirst.first = d1;
+                    SendSellMessageDetail firstItem = new SendSellMessageDetail();
+                    firstItem.value = "您好，您在积分商城有一笔交易，具体信息如下：";
+                    vFirst.first = firstItem;
 
                     if (vFirst.keyword1 == null)
                     {
                         vFirst.keyword1 = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d2 = new SendSellMessageDetail();
-                    d2.value = (GiftNumber + "个" + giftName);
-                    vFirst.keyword1 = d2;
+                    SendSellMessageDetail keyword1Item = new SendSellMessageDetail();
+                    keyword1Item.value = (GiftNumber + "个" + giftName);
+                    vFirst.keyword1 = keyword1Item;
 
                     if (vFirst.keyword2 == null)
                     {
                         vFirst.keyword2 = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d3 = new SendSellMessageDetail();
-                    d3.value = (point + "积分");
-                    vFirst.keyword2 = d3;
+                    SendSellMessageDetail keyword2Item = new SendSellMessageDetail();
+                    keyword2Item.value = (point + "积分");
+                    vFirst.keyword2 = keyword2Item;
 
                     if (vFirst.keyword3 == null)
                     {
                         vFirst.keyword3 = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d5 = new SendSellMessageDetail();
+                    SendSellMessageDetail keyword3Item = new SendSellMessageDetail();
                     // ExchangeTime.ToString() follows the server's culture, so the date format in
                     // the message depends on the server's settings.
-                    d5.value = ExchangeTime.ToString();
-                    vFirst.keyword3 = d5;
+                    keyword3Item.value = ExchangeTime.ToString();
+                    vFirst.keyword3 = keyword3Item;
 
                     string sphone = System.Configuration.ConfigurationManager.AppSettings["phone"];
                     string sshop = System.Configuration.ConfigurationManager.AppSettings["shop"];
@@ -437,9 +437,9 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         vFirst.remark = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d4 = new SendSellMessageDetail();
-                    d4.value = ("如有疑问请致电海川全国统一客服电话400-123-4567进行咨询");
-                    vFirst.remark = d4;
+                    SendSellMessageDetail remarkItem = new SendSellMessageDetail();
+                    remarkItem.value = ("如有疑问请致电海川全国统一客服电话400-123-4567进行咨询");
+                    vFirst.remark = remarkItem;
 
                     sms.data = vFirst;
                     string response_content = "";
@@ -490,17 +490,17 @@ namespace BravaLia.CrmWeb.Prom.WebIF
             {
                 vFirst.first = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d1 = new SendJoinVipMessageDetail();
-            d1.value = ("您好，您已成为" + msgData.StoreName + "店微信会员");
-            vFirst.first = d1;
+            SendJoinVipMessageDetail firstItem = new SendJoinVipMessageDetail();
+            firstItem.value = ("您好，您已成为" + msgData.StoreName + "店微信会员");
+            vFirst.first = firstItem;
 
             if (vFirst.cardNumber == null)
             {
                 vFirst.cardNumber = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d2 = new SendJoinVipMessageDetail();
-            d2.value = msgData.HYKNumber;
-            vFirst.cardNumber = d2;
+            SendJoinVipMessageDetail cardNumberItem = new SendJoinVipMessageDetail();
+            cardNumberItem.value = msgData.HYKNumber;
+            vFirst.cardNumber = cardNumberItem;
 
             // This checks cardNumber again, which was set just above, so the check never runs; the
             // value below is set on type.
@@ -508,49 +508,49 @@ namespace BravaLia.CrmWeb.Prom.WebIF
             {
                 vFirst.cardNumber = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d3 = new SendJoinVipMessageDetail();
-            d3.value = (msgData.StoreName);
-            vFirst.type = d3;
+            SendJoinVipMessageDetail typeItem = new SendJoinVipMessageDetail();
+            typeItem.value = (msgData.StoreName);
+            vFirst.type = typeItem;
 
             if (vFirst.address == null)
             {
                 vFirst.address = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d4 = new SendJoinVipMessageDetail();
-            d4.value = (msgData.address);
-            vFirst.address = d4;
+            SendJoinVipMessageDetail addressItem = new SendJoinVipMessageDetail();
+            addressItem.value = (msgData.address);
+            vFirst.address = addressItem;
 
             if (vFirst.VIPName == null)
             {
                 vFirst.VIPName = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d5 = new SendJoinVipMessageDetail();
-            d5.value = msgData.HYName;
-            vFirst.VIPName = d5;
+            SendJoinVipMessageDetail vipNameItem = new SendJoinVipMessageDetail();
+            vipNameItem.value = msgData.HYName;
+            vFirst.VIPName = vipNameItem;
 
             if (vFirst.VIPPhone == null)
             {
                 vFirst.VIPPhone = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d6 = new SendJoinVipMessageDetail();
-            d6.value = (msgData.Phone);
-            vFirst.VIPPhone = d6;
+            SendJoinVipMessageDetail vipPhoneItem = new SendJoinVipMessageDetail();
+            vipPhoneItem.value = (msgData.Phone);
+            vFirst.VIPPhone = vipPhoneItem;
 
             if (vFirst.expDate == null)
             {
                 vFirst.expDate = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d7 = new SendJoinVipMessageDetail();
-            d7.value = (msgData.Date);
-            vFirst.expDate = d7;
+            SendJoinVipMessageDetail expDateItem = new SendJoinVipMessageDetail();
+            expDateItem.value = (msgData.Date);
+            vFirst.expDate = expDateItem;
 
             if (vFirst.remark == null)
             {
                 vFirst.remark = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d8 = new SendJoinVipMessageDetail();
-            d8.value = ("如有疑问,请咨询4001234567");
-            vFirst.remark = d8;
+            SendJoinVipMessageDetail remarkItem = new SendJoinVipMessageDetail();
+            remarkItem.value = ("如有疑问,请咨询4001234567");
+            vFirst.remark = remarkItem;
 
             sms.data = vFirst;
             string response_content = "";
