@@ -198,62 +198,62 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         sms.data = new Sendsell();
                     }
-                    Sendsell vFirst = new Sendsell();
-                    if (vFirst.first == null)
+                    Sendsell data = new Sendsell();
+                    if (data.first == null)
                     {
-                        vFirst.first = new SendSellMessageDetail();
+                        data.first = new SendSellMessageDetail();
                     }
                     SendSellMessageDetail firstItem = new SendSellMessageDetail();
                     // Uses the last 4 characters of CardCode; a card code shorter than 4
                     // characters or null throws here, and the outer catch reports it through
                     // respMsg.
                     firstItem.value = "尊敬的" + memberName + "您好！您的尾号为" + (msgData.CardCode.Substring(msgData.CardCode.Length - 4, 4)) + "的" + msgData.vipType + "卡累计积分为" + msgData.ValidCent + "积分，可至会员中心兑换精美礼品或者电子券（抵现金使用），以下为最新交易信息";
-                    vFirst.first = firstItem;
+                    data.first = firstItem;
 
-                    if (vFirst.time == null)
+                    if (data.time == null)
                     {
-                        vFirst.time = new SendSellMessageDetail();
+                        data.time = new SendSellMessageDetail();
                     }
                     SendSellMessageDetail timeItem = new SendSellMessageDetail();
                     timeItem.value = msgData.TimeShopping;
-                    vFirst.time = timeItem;
+                    data.time = timeItem;
 
 
-                    if (vFirst.type == null)
+                    if (data.type == null)
                     {
-                        vFirst.type = new SendSellMessageDetail();
+                        data.type = new SendSellMessageDetail();
                     }
                     SendSellMessageDetail typeItem = new SendSellMessageDetail();
                     typeItem.value = "增加";
-                    vFirst.type = typeItem;
+                    data.type = typeItem;
 
-                    if (vFirst.Point == null)
+                    if (data.Point == null)
                     {
-                        vFirst.Point = new SendSellMessageDetail();
+                        data.Point = new SendSellMessageDetail();
                     }
                     SendSellMessageDetail pointItem = new SendSellMessageDetail();
                     pointItem.value = msgData.Cent + "分";
-                    vFirst.Point = pointItem;
+                    data.Point = pointItem;
 
-                    if (vFirst.From == null)
+                    if (data.From == null)
                     {
-                        vFirst.From = new SendSellMessageDetail();
+                        data.From = new SendSellMessageDetail();
                     }
                     SendSellMessageDetail fromItem = new SendSellMessageDetail();
                     fromItem.value = msgData.StoreName;
-                    vFirst.From = fromItem;
+                    data.From = fromItem;
 
                     string sphone = System.Configuration.ConfigurationManager.AppSettings["phone"];
                     string sshop = System.Configuration.ConfigurationManager.AppSettings["shop"];
-                    if (vFirst.remark == null)
+                    if (data.remark == null)
                     {
-                        vFirst.remark = new SendSellMessageDetail();
+                        data.remark = new SendSellMessageDetail();
                     }
                     SendSellMessageDetail remarkItem = new SendSellMessageDetail();
                     remarkItem.value = "兑换积分请咨询4001234567";
-                    vFirst.remark = remarkItem;
+                    data.remark = remarkItem;
 
-                    sms.data = vFirst;
+                    sms.data = data;
                     string response_content = "";
                     //序列化
                     string postJsonStr = JsonConvert.SerializeObject(sms);
@@ -395,53 +395,53 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         sms.data = new Sendsell();
                     }
-                    Sendsell vFirst = new Sendsell();
+                    Sendsell data = new Sendsell();
 
-                    if (vFirst.first == null)
+                    if (data.first == null)
                     {
-                        vFirst.first = new SendSellMessageDetail();
+                        data.first = new SendSellMessageDetail();
                     }
                     SendSellMessageDetail firstItem = new SendSellMessageDetail();
                     firstItem.value = "您好，您在积分商城有一笔交易，具体信息如下：";
-                    vFirst.first = firstItem;
+                    data.first = firstItem;
 
-                    if (vFirst.keyword1 == null)
+                    if (data.keyword1 == null)
                     {
-                        vFirst.keyword1 = new SendSellMessageDetail();
+                        data.keyword1 = new SendSellMessageDetail();
                     }
                     SendSellMessageDetail keyword1Item = new SendSellMessageDetail();
                     keyword1Item.value = (GiftNumber + "个" + giftName);
-                    vFirst.keyword1 = keyword1Item;
+                    data.keyword1 = keyword1Item;
 
-                    if (vFirst.keyword2 == null)
+                    if (data.keyword2 == null)
                     {
-                        vFirst.keyword2 = new SendSellMessageDetail();
+                        data.keyword2 = new SendSellMessageDetail();
                     }
                     SendSellMessageDetail keyword2Item = new SendSellMessageDetail();
                     keyword2Item.value = (point + "积分");
-                    vFirst.keyword2 = keyword2Item;
+                    data.keyword2 = keyword2Item;
 
-                    if (vFirst.keyword3 == null)
+                    if (data.keyword3 == null)
                     {
-                        vFirst.keyword3 = new SendSellMessageDetail();
+                        data.keyword3 = new SendSellMessageDetail();
                     }
                     SendSellMessageDetail keyword3Item = new SendSellMessageDetail();
                     // ExchangeTime.ToString() follows the server's culture, so the date format in
                     // the message depends on the server's settings.
                     keyword3Item.value = ExchangeTime.ToString();
-                    vFirst.keyword3 = keyword3Item;
+                    data.keyword3 = keyword3Item;
 
                     string sphone = System.Configuration.ConfigurationManager.AppSettings["phone"];
                     string sshop = System.Configuration.ConfigurationManager.AppSettings["shop"];
-                    if (vFirst.remark == null)
+                    if (data.remark == null)
                     {
-                        vFirst.remark = new SendSellMessageDetail();
+                        data.remark = new SendSellMessageDetail();
                     }
                     SendSellMessageDetail remarkItem = new SendSellMessageDetail();
                     remarkItem.value = ("如有疑问请致电海川全国统一客服电话400-123-4567进行咨询");
-                    vFirst.remark = remarkItem;
+                    data.remark = remarkItem;
 
-                    sms.data = vFirst;
+                    sms.data = data;
                     string response_content = "";
                     //序列化
                     string postJsonStr = JsonConvert.SerializeObject(sms);
@@ -484,75 +484,75 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                 sms.data = new SendJoinVip();
             }
 
-            SendJoinVip vFirst = new SendJoinVip();
+            SendJoinVip data = new SendJoinVip();
 
-            if (vFirst.first == null)
+            if (data.first == null)
             {
-                vFirst.first = new SendJoinVipMessageDetail();
+                data.first = new SendJoinVipMessageDetail();
             }
             SendJoinVipMessageDetail firstItem = new SendJoinVipMessageDetail();
             firstItem.value = ("您好，您已成为" + msgData.StoreName + "店微信会员");
-            vFirst.first = firstItem;
+            data.first = firstItem;
 
-            if (vFirst.cardNumber == null)
+            if (data.cardNumber == null)
             {
-                vFirst.cardNumber = new SendJoinVipMessageDetail();
+                data.cardNumber = new SendJoinVipMessageDetail();
             }
             SendJoinVipMessageDetail cardNumberItem = new SendJoinVipMessageDetail();
             cardNumberItem.value = msgData.HYKNumber;
-            vFirst.cardNumber = cardNumberItem;
+            data.cardNumber = cardNumberItem;
 
             // This checks cardNumber again, which was set just above, so the check never runs; the
             // value below is set on type.
-            if (vFirst.cardNumber == null)
+            if (data.cardNumber == null)
             {
-                vFirst.cardNumber = new SendJoinVipMessageDetail();
+                data.cardNumber = new SendJoinVipMessageDetail();
             }
             SendJoinVipMessageDetail typeItem = new SendJoinVipMessageDetail();
             typeItem.value = (msgData.StoreName);
-            vFirst.type = typeItem;
+            data.type = typeItem;
 
-            if (vFirst.address == null)
+            if (data.address == null)
             {
-                vFirst.address = new SendJoinVipMessageDetail();
+                data.address = new SendJoinVipMessageDetail();
             }
             SendJoinVipMessageDetail addressItem = new SendJoinVipMessageDetail();
             addressItem.value = (msgData.address);
-            vFirst.address = addressItem;
+            data.address = addressItem;
 
-            if (vFirst.VIPName == null)
+            if (data.VIPName == null)
             {
-                vFirst.VIPName = new SendJoinVipMessageDetail();
+                data.VIPName = new SendJoinVipMessageDetail();
             }
             SendJoinVipMessageDetail vipNameItem = new SendJoinVipMessageDetail();
             vipNameItem.value = msgData.HYName;
-            vFirst.VIPName = vipNameItem;
+            data.VIPName = vipNameItem;
 
-            if (vFirst.VIPPhone == null)
+            if (data.VIPPhone == null)
             {
-                vFirst.VIPPhone = new SendJoinVipMessageDetail();
+                data.VIPPhone = new SendJoinVipMessageDetail();
             }
             SendJoinVipMessageDetail vipPhoneItem = new SendJoinVipMessageDetail();
             vipPhoneItem.value = (msgData.Phone);
-            vFirst.VIPPhone = vipPhoneItem;
+            data.VIPPhone = vipPhoneItem;
 
-            if (vFirst.expDate == null)
+            if (data.expDate == null)
             {
-                vFirst.expDate = new SendJoinVipMessageDetail();
+                data.expDate = new SendJoinVipMessageDetail();
             }
             SendJoinVipMessageDetail expDateItem = new SendJoinVipMessageDetail();
             expDateItem.value = (msgData.Date);
-            vFirst.expDate = expDateItem;
+            data.expDate = expDateItem;
 
-            if (vFirst.remark == null)
+            if (data.remark == null)
             {
-                vFirst.remark = new SendJoinVipMessageDetail();
+                data.remark = new SendJoinVipMessageDetail();
             }
             SendJoinVipMessageDetail remarkItem = new SendJoinVipMessageDetail();
             remarkItem.value = ("如有疑问,请咨询4001234567");
-            vFirst.remark = remarkItem;
+            data.remark = remarkItem;
 
-            sms.data = vFirst;
+            sms.data = data;
             string response_content = "";
             //序列化
             string postJsonStr = JsonConvert.SerializeObject(sms);
