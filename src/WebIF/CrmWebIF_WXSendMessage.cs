@@ -24,13 +24,13 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         /// Adds a line to the daily "datalog" file in the folder set by log.messagejson; a null
         /// message is written as an empty string.
         /// </summary>
-        public static void writedatalog(string sb)
+        public static void writedatalog(string msg)
         {
             String dirPath = System.Configuration.ConfigurationManager.AppSettings["log.messagejson"];
              
             DateTime nowTime = System.DateTime.Now;
                 DailyLogFileWriter writer = new DailyLogFileWriter(dirPath, "datalog");
-                writer.Write(nowTime.ToString("yyyy-MM-dd"), sb == null ? "" : sb);
+                writer.Write(nowTime.ToString("yyyy-MM-dd"), msg == null ? "" : msg);
                 writer.Close();
         }
 
