@@ -296,7 +296,6 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         /// <returns></returns>
         public static bool SendMessage_Gift(out string respMsg, string openid, DateTime ExchangeTime, double point, int giftId, int GiftNumber)
         {
-            String openId = String.Empty;
             respMsg = string.Empty;
             String giftName = string.Empty;
             try
