@@ -28,8 +28,8 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         }
 
         /// <summary>
-        /// Same parsing rules as the other interfaces: the last match wins, and a key containing
-        /// name after its first character also matches.
+        /// The last match wins, and a key containing name after its first character also matches,
+        /// even when another pair has exactly that key.
         /// </summary>
         public string Get_Content(string Content, string name, bool combine)
         {
