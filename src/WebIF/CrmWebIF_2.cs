@@ -170,7 +170,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
             public string vipid = string.Empty;
             public string no = string.Empty;
             public string viplx = string.Empty;    //会员类型
-            public string type = string.Empty;    //会员类型ip            
+            public string type = string.Empty;    //会员类型id            
         }
 
         #region 前提：检查，以免插入时数据违反唯一性约束，无法插入。
