@@ -24,13 +24,13 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         /// Adds a line to the daily "datalog" file in the folder set by log.messagejson; a null
         /// message is written as an empty string.
         /// </summary>
-        public static void writedatalog(string sb)
+        public static void writedatalog(string msg)
         {
             String dirPath = System.Configuration.ConfigurationManager.AppSettings["log.messagejson"];
              
             DateTime nowTime = System.DateTime.Now;
                 DailyLogFileWriter writer = new DailyLogFileWriter(dirPath, "datalog");
-                writer.Write(nowTime.ToString("yyyy-MM-dd"), sb == null ? "" : sb);
+                writer.Write(nowTime.ToString("yyyy-MM-dd"), msg == null ? "" : msg);
                 writer.Close();
         }
 
@@ -43,7 +43,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         {
             respMsg = string.Empty;
             serverMsgID = string.Empty;
-            String storeName = string.Empty;
+            String memberName = string.Empty;
             try
             {
                 DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
@@ -100,7 +100,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         cmd.Parameters.Clear();
 
                         sql.Length = 0;
-                        // The HY_NAME column (member name) goes into storeName, which is used as
+                        // The HY_NAME column (member name) goes into memberName, which is used as
                         // the greeting name in the message; the store's own name comes from MDDY
                         // above.
                         sql.Append("select a.HYKNAME , b.HY_NAME from HYKDEF a,HYK_HYXX b where a.HYKTYPE=b.HYKTYPE");
@@ -110,7 +110,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                         reader = cmd.ExecuteReader();
                         if (reader.Read())
                         {
-                            storeName = DbUtils.GetString(reader, 1, V_CrmDbCharSetIsNotChinese, 50);
+                            memberName = DbUtils.GetString(reader, 1, V_CrmDbCharSetIsNotChinese, 50);
                             msgData.vipType = DbUtils.GetString(reader, 0, V_CrmDbCharSetIsNotChinese, 50);
                         }
                         reader.Close();
@@ -198,62 +198,62 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         sms.data = new Sendsell();
                     }
-                    Sendsell vFirst = new Sendsell();
-                    if (vFirst.first == null)
+                    Sendsell data = new Sendsell();
+                    if (data.first == null)
                     {
-                        vFirst.first = new SendSellMessageDetail();
+                        data.first = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d2 = new SendSellMessageDetail();
+                    SendSellMessageDetail firstItem = new SendSellMessageDetail();
                     // Uses the last 4 characters of CardCode; a card code shorter than 4
                     // characters or null throws here, and the outer catch reports it through
                     // respMsg.
-                    d2.value = "尊敬的" + storeName + "您好！您的尾号为" + (msgData.CardCode.Substring(msgData.CardCode.Length - 4, 4)) + "的" + msgData.vipType + "卡累计积分为" + msgData.ValidCent + "积分，可至会员中心兑换精美礼品或者电子券（抵现金使用），以下为最新交易信息";
-                    vFirst.first = d2;
+                    firstItem.value = "尊敬的" + memberName + "您好！您的尾号为" + (msgData.CardCode.Substring(msgData.CardCode.Length - 4, 4)) + "的" + msgData.vipType + "卡累计积分为" + msgData.ValidCent + "积分，可至会员中心兑换精美礼品或者电子券（抵现金使用），以下为最新交易信息";
+                    data.first = firstItem;
 
-                    if (vFirst.time == null)
+                    if (data.time == null)
                     {
-                        vFirst.time = new SendSellMessageDetail();
+                        data.time = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d8 = new SendSellMessageDetail();
-                    d8.value = msgData.TimeShopping;
-                    vFirst.time = d8;
+                    SendSellMessageDetail timeItem = new SendSellMessageDetail();
+                    timeItem.value = msgData.TimeShopping;
+                    data.time = timeItem;
 
 
-                    if (vFirst.type == null)
+                    if (data.type == null)
                     {
-                        vFirst.type = new SendSellMessageDetail();
+                        data.type = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d3 = new SendSellMessageDetail();
-                    d3.value = "增加";
-                    vFirst.type = d3;
+                    SendSellMessageDetail typeItem = new SendSellMessageDetail();
+                    typeItem.value = "增加";
+                    data.type = typeItem;
 
-                    if (vFirst.Point == null)
+                    if (data.Point == null)
                     {
-                        vFirst.Point = new SendSellMessageDetail();
+                        data.Point = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d5 = new SendSellMessageDetail();
-                    d5.value = msgData.Cent + "分";
-                    vFirst.Point = d5;
+                    SendSellMessageDetail pointItem = new SendSellMessageDetail();
+                    pointItem.value = msgData.Cent + "分";
+                    data.Point = pointItem;
 
-                    if (vFirst.From == null)
+                    if (data.From == null)
                     {
-                        vFirst.From = new SendSellMessageDetail();
+                        data.From = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d7 = new SendSellMessageDetail();
-                    d7.value = msgData.StoreName;
-                    vFirst.From = d7;
+                    SendSellMessageDetail fromItem = new SendSellMessageDetail();
+                    fromItem.value = msgData.StoreName;
+                    data.From = fromItem;
 
                     string sphone = System.Configuration.ConfigurationManager.AppSettings["phone"];
                     string sshop = System.Configuration.ConfigurationManager.AppSettings["shop"];
-                    if (vFirst.remark == null)
+                    if (data.remark == null)
                     {
-                        vFirst.remark = new SendSellMessageDetail();
+                        data.remark = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d88 = new SendSellMessageDetail();
-                    d88.value = "兑换积分请咨询4001234567";
-                    vFirst.remark = d88;
+                    SendSellMessageDetail remarkItem = new SendSellMessageDetail();
+                    remarkItem.value = "兑换积分请咨询4001234567";
+                    data.remark = remarkItem;
 
-                    sms.data = vFirst;
+                    sms.data = data;
                     string response_content = "";
                     //序列化
                     string postJsonStr = JsonConvert.SerializeObject(sms);
@@ -296,7 +296,6 @@ namespace BravaLia.CrmWeb.Prom.WebIF
         /// <returns></returns>
         public static bool SendMessage_Gift(out string respMsg, string openid, DateTime ExchangeTime, double point, int giftId, int GiftNumber)
         {
-            String openId = String.Empty;
             respMsg = string.Empty;
             String giftName = string.Empty;
             try
@@ -395,53 +394,53 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                     {
                         sms.data = new Sendsell();
                     }
-                    Sendsell vFirst = new Sendsell();
+                    Sendsell data = new Sendsell();
 
-                    if (vFirst.first == null)
+                    if (data.first == null)
                     {
-                        vFirst.first = new SendSellMessageDetail();
+                        data.first = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d1 = new SendSellMessageDetail();
-                    d1.value = "您好，您在积分商城有一笔交易，具体信息如下：";
-                    vFirst.first = d1;
+                    SendSellMessageDetail firstItem = new SendSellMessageDetail();
+                    firstItem.value = "您好，您在积分商城有一笔交易，具体信息如下：";
+                    data.first = firstItem;
 
-                    if (vFirst.keyword1 == null)
+                    if (data.keyword1 == null)
                     {
-                        vFirst.keyword1 = new SendSellMessageDetail();
+                        data.keyword1 = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d2 = new SendSellMessageDetail();
-                    d2.value = (GiftNumber + "个" + giftName);
-                    vFirst.keyword1 = d2;
+                    SendSellMessageDetail keyword1Item = new SendSellMessageDetail();
+                    keyword1Item.value = (GiftNumber + "个" + giftName);
+                    data.keyword1 = keyword1Item;
 
-                    if (vFirst.keyword2 == null)
+                    if (data.keyword2 == null)
                     {
-                        vFirst.keyword2 = new SendSellMessageDetail();
+                        data.keyword2 = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d3 = new SendSellMessageDetail();
-                    d3.value = (point + "积分");
-                    vFirst.keyword2 = d3;
+                    SendSellMessageDetail keyword2Item = new SendSellMessageDetail();
+                    keyword2Item.value = (point + "积分");
+                    data.keyword2 = keyword2Item;
 
-                    if (vFirst.keyword3 == null)
+                    if (data.keyword3 == null)
                     {
-                        vFirst.keyword3 = new SendSellMessageDetail();
+                        data.keyword3 = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d5 = new SendSellMessageDetail();
+                    SendSellMessageDetail keyword3Item = new SendSellMessageDetail();
                     // ExchangeTime.ToString() follows the server's culture, so the date format in
                     // the message depends on the server's settings.
-                    d5.value = ExchangeTime.ToString();
-                    vFirst.keyword3 = d5;
+                    keyword3Item.value = ExchangeTime.ToString();
+                    data.keyword3 = keyword3Item;
 
                     string sphone = System.Configuration.ConfigurationManager.AppSettings["phone"];
                     string sshop = System.Configuration.ConfigurationManager.AppSettings["shop"];
-                    if (vFirst.remark == null)
+                    if (data.remark == null)
                     {
-                        vFirst.remark = new SendSellMessageDetail();
+                        data.remark = new SendSellMessageDetail();
                     }
-                    SendSellMessageDetail d4 = new SendSellMessageDetail();
-                    d4.value = ("如有疑问请致电海川全国统一客服电话400-123-4567进行咨询");
-                    vFirst.remark = d4;
+                    SendSellMessageDetail remarkItem = new SendSellMessageDetail();
+                    remarkItem.value = ("如有疑问请致电海川全国统一客服电话400-123-4567进行咨询");
+                    data.remark = remarkItem;
 
-                    sms.data = vFirst;
+                    sms.data = data;
                     string response_content = "";
                     //序列化
                     string postJsonStr = JsonConvert.SerializeObject(sms);
@@ -484,75 +483,75 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                 sms.data = new SendJoinVip();
             }
 
-            SendJoinVip vFirst = new SendJoinVip();
+            SendJoinVip data = new SendJoinVip();
 
-            if (vFirst.first == null)
+            if (data.first == null)
             {
-                vFirst.first = new SendJoinVipMessageDetail();
+                data.first = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d1 = new SendJoinVipMessageDetail();
-            d1.value = ("您好，您已成为" + msgData.StoreName + "店微信会员");
-            vFirst.first = d1;
+            SendJoinVipMessageDetail firstItem = new SendJoinVipMessageDetail();
+            firstItem.value = ("您好，您已成为" + msgData.StoreName + "店微信会员");
+            data.first = firstItem;
 
-            if (vFirst.cardNumber == null)
+            if (data.cardNumber == null)
             {
-                vFirst.cardNumber = new SendJoinVipMessageDetail();
+                data.cardNumber = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d2 = new SendJoinVipMessageDetail();
-            d2.value = msgData.HYKNumber;
-            vFirst.cardNumber = d2;
+            SendJoinVipMessageDetail cardNumberItem = new SendJoinVipMessageDetail();
+            cardNumberItem.value = msgData.HYKNumber;
+            data.cardNumber = cardNumberItem;
 
             // This checks cardNumber again, which was set just above, so the check never runs; the
             // value below is set on type.
-            if (vFirst.cardNumber == null)
+            if (data.cardNumber == null)
             {
-                vFirst.cardNumber = new SendJoinVipMessageDetail();
+                data.cardNumber = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d3 = new SendJoinVipMessageDetail();
-            d3.value = (msgData.StoreName);
-            vFirst.type = d3;
+            SendJoinVipMessageDetail typeItem = new SendJoinVipMessageDetail();
+            typeItem.value = (msgData.StoreName);
+            data.type = typeItem;
 
-            if (vFirst.address == null)
+            if (data.address == null)
             {
-                vFirst.address = new SendJoinVipMessageDetail();
+                data.address = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d4 = new SendJoinVipMessageDetail();
-            d4.value = (msgData.address);
-            vFirst.address = d4;
+            SendJoinVipMessageDetail addressItem = new SendJoinVipMessageDetail();
+            addressItem.value = (msgData.address);
+            data.address = addressItem;
 
-            if (vFirst.VIPName == null)
+            if (data.VIPName == null)
             {
-                vFirst.VIPName = new SendJoinVipMessageDetail();
+                data.VIPName = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d5 = new SendJoinVipMessageDetail();
-            d5.value = msgData.HYName;
-            vFirst.VIPName = d5;
+            SendJoinVipMessageDetail vipNameItem = new SendJoinVipMessageDetail();
+            vipNameItem.value = msgData.HYName;
+            data.VIPName = vipNameItem;
 
-            if (vFirst.VIPPhone == null)
+            if (data.VIPPhone == null)
             {
-                vFirst.VIPPhone = new SendJoinVipMessageDetail();
+                data.VIPPhone = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d6 = new SendJoinVipMessageDetail();
-            d6.value = (msgData.Phone);
-            vFirst.VIPPhone = d6;
+            SendJoinVipMessageDetail vipPhoneItem = new SendJoinVipMessageDetail();
+            vipPhoneItem.value = (msgData.Phone);
+            data.VIPPhone = vipPhoneItem;
 
-            if (vFirst.expDate == null)
+            if (data.expDate == null)
             {
-                vFirst.expDate = new SendJoinVipMessageDetail();
+                data.expDate = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d7 = new SendJoinVipMessageDetail();
-            d7.value = (msgData.Date);
-            vFirst.expDate = d7;
+            SendJoinVipMessageDetail expDateItem = new SendJoinVipMessageDetail();
+            expDateItem.value = (msgData.Date);
+            data.expDate = expDateItem;
 
-            if (vFirst.remark == null)
+            if (data.remark == null)
             {
-                vFirst.remark = new SendJoinVipMessageDetail();
+                data.remark = new SendJoinVipMessageDetail();
             }
-            SendJoinVipMessageDetail d8 = new SendJoinVipMessageDetail();
-            d8.value = ("如有疑问,请咨询4001234567");
-            vFirst.remark = d8;
+            SendJoinVipMessageDetail remarkItem = new SendJoinVipMessageDetail();
+            remarkItem.value = ("如有疑问,请咨询4001234567");
+            data.remark = remarkItem;
 
-            sms.data = vFirst;
+            sms.data = data;
             string response_content = "";
             //序列化
             string postJsonStr = JsonConvert.SerializeObject(sms);
