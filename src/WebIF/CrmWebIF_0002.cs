@@ -278,7 +278,7 @@ namespace BravaLia.CrmWeb.Prom.WebIF
                   // binding back.
                   if (BDJF > 0)
                      WeiXinBase_Proc.ProcPointExchangeBill(out msg, 0, mdid, querySql.Command, hyid, hykType, Convert.ToDouble(BDJF),
-                        "微信绑卡送积分", jfbddJlbh, jfbdjlmxJybh, 32, 5, if2_in.cardno, V_DbServerTime);
+                        "微信绑卡送积分", jfbddJlbh, jfbdjlmxJybh, Global_Variables.PointCLLX_JFBDD, Global_Variables.PointBJ_BindCard, if2_in.cardno, V_DbServerTime);
                }
                // The commit happens only when no message was set. A zero-row update rolls back,
                // although execution still continues to the read below.
