@@ -36,17 +36,17 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                         return hxpage;
                     }
                 }
-                WeiXinHTMLList rezt = CreateMenu(PageId);
-                if (rezt != null)
+                WeiXinHTMLList page = CreateHtml(PageId);
+                if (page != null)
                 {
-                    HtmlList.Add(rezt);
+                    HtmlList.Add(page);
                 }
-                return rezt;
+                return page;
             }
         }
-        private WeiXinHTMLList CreateMenu(int PageId)
+        private WeiXinHTMLList CreateHtml(int PageId)
         {
-            WeiXinHTMLList menulist = null;
+            WeiXinHTMLList page = null;
 
             // Opening is done outside the finally block, so a failed open never reaches
             // conn.Close().
@@ -73,40 +73,40 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                     query.Open();
                     if (!query.IsEmpty)
                     {
-                        menulist = new WeiXinHTMLList();
-                        menulist.PageId = query.FieldByName("PAGEID").AsInteger;
+                        page = new WeiXinHTMLList();
+                        page.PageId = query.FieldByName("PAGEID").AsInteger;
                         // The description is read by position (column 1) so it goes through the
                         // charset conversion; IMG is read by name without it.
-                        menulist.describe = DbUtils.GetString(query.DataReader, 1, V_CrmDbCharSetIsNotChinese, 40);
-                        menulist.img = query.FieldByName("IMG").AsString;
+                        page.describe = DbUtils.GetString(query.DataReader, 1, V_CrmDbCharSetIsNotChinese, 40);
+                        page.img = query.FieldByName("IMG").AsString;
                     }
                     else
                     {
-                        // No header row means no menu; null goes back uncached.
-                        query.Close(); return menulist;
+                        // No header row means no page; null goes back uncached.
+                        query.Close(); return page;
                     }
-                    if (menulist.item == null)
+                    if (page.item == null)
                     {
-                        menulist.item = new List<WeiXinHTMLListitem>();
+                        page.item = new List<WeiXinHTMLListitem>();
                     }
                     query.SQL.Clear(); query.Params.Clear();
-                    // Items are ordered by XH so the menu shows in its configured sequence.
+                    // Items are ordered by XH so the page shows them in their configured sequence.
                     query.SQL.Add(" select NAME,DESCRIBE,URL,IMG from WX_HTMLITEM where PAGEID=:PAGEID  order by XH");
                     query.ParamByName("PAGEID").AsInteger = PageId;
                     query.Open();
                     while (!query.Eof)
                     {
-                        WeiXinHTMLListitem hxpage = new WeiXinHTMLListitem();
-                        menulist.item.Add(hxpage);
-                        hxpage.name = DbUtils.GetString(query.DataReader, 0, V_CrmDbCharSetIsNotChinese, 40);
-                        hxpage.describe = DbUtils.GetString(query.DataReader, 1, V_CrmDbCharSetIsNotChinese, 40);
-                        hxpage.img = query.FieldByName("IMG").AsString;
-                        hxpage.url = query.FieldByName("URL").AsString;
+                        WeiXinHTMLListitem item = new WeiXinHTMLListitem();
+                        page.item.Add(item);
+                        item.name = DbUtils.GetString(query.DataReader, 0, V_CrmDbCharSetIsNotChinese, 40);
+                        item.describe = DbUtils.GetString(query.DataReader, 1, V_CrmDbCharSetIsNotChinese, 40);
+                        item.img = query.FieldByName("IMG").AsString;
+                        item.url = query.FieldByName("URL").AsString;
                         query.Next();
                     }
                     query.Close();
 
-                    return menulist;
+                    return page;
 
                 }
                 catch (Exception msg)
