@@ -67,7 +67,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
 
         private WeiXinMenu CreateMenu_Event(string nbdm)
         {
-            WeiXinMenu PromRule = null;
+            WeiXinMenu menu = null;
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try { conn.Open(); }
             catch (Exception E) { throw new MyDbException(E.Message, true); }
@@ -82,18 +82,18 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                     Qy.Open();
                     if (!Qy.IsEmpty)
                     {
-                        PromRule = new WeiXinMenu();
-                        PromRule.dm = Qy.FieldByName("DM").AsString;
-                        PromRule.type = Qy.FieldByName("TYPE").AsInteger;
+                        menu = new WeiXinMenu();
+                        menu.dm = Qy.FieldByName("DM").AsString;
+                        menu.type = Qy.FieldByName("TYPE").AsInteger;
                         // Reads NAME by position 2 through the raw reader, because the charset
                         // conversion needs it. Reordering the SELECT columns would break this.
-                        PromRule.name = DbUtils.GetString(Qy.DataReader, 2, V_CrmDbCharSetIsNotChinese, 100);
-                        PromRule.nbdm = Qy.FieldByName("NBDM").AsString;
-                        PromRule.url = Qy.FieldByName("URL").AsString;
+                        menu.name = DbUtils.GetString(Qy.DataReader, 2, V_CrmDbCharSetIsNotChinese, 100);
+                        menu.nbdm = Qy.FieldByName("NBDM").AsString;
+                        menu.url = Qy.FieldByName("URL").AsString;
                     }
                     Qy.Close();
                     // Returns null when no row matches, and the caller then skips caching.
-                    return PromRule;
+                    return menu;
                 }
                 catch (Exception E)
                 {
@@ -112,7 +112,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
 
         private WeiXinMenu CreateMenu_View(string url)
         {
-            WeiXinMenu PromRule = null;
+            WeiXinMenu menu = null;
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             try { conn.Open(); }
             catch (Exception E) { throw new MyDbException(E.Message, true); }
@@ -127,17 +127,17 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                     Qy.Open();
                     if (!Qy.IsEmpty)
                     {
-                        PromRule = new WeiXinMenu();
-                        PromRule.dm = Qy.FieldByName("DM").AsString;
-                        PromRule.type = Qy.FieldByName("TYPE").AsInteger;
+                        menu = new WeiXinMenu();
+                        menu.dm = Qy.FieldByName("DM").AsString;
+                        menu.type = Qy.FieldByName("TYPE").AsInteger;
                         // Same positional read as in CreateMenu_Event, so the column order must be
                         // kept.
-                        PromRule.name = DbUtils.GetString(Qy.DataReader, 2, V_CrmDbCharSetIsNotChinese, 100);
-                        PromRule.nbdm = Qy.FieldByName("NBDM").AsString;
-                        PromRule.url = Qy.FieldByName("URL").AsString;
+                        menu.name = DbUtils.GetString(Qy.DataReader, 2, V_CrmDbCharSetIsNotChinese, 100);
+                        menu.nbdm = Qy.FieldByName("NBDM").AsString;
+                        menu.url = Qy.FieldByName("URL").AsString;
                     }
                     Qy.Close();
-                    return PromRule;
+                    return menu;
                 }
                 catch (Exception E)
                 {
