@@ -76,11 +76,11 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                 {
                     con.Open();
                 }
-                catch (Exception msg)
+                catch (Exception e)
                 {
                     // Open failures are wrapped with the flag form of MyDbException rather than
                     // the SQL-text form used for query failures.
-                    throw new MyDbException(msg.Message, true);
+                    throw new MyDbException(e.Message, true);
                 }
                 try
                 {                   

@@ -65,9 +65,9 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                 {
                     con.Open();
                 }
-                catch (Exception msg)
+                catch (Exception e)
                 {
-                    throw new MyDbException(msg.Message, true);
+                    throw new MyDbException(e.Message, true);
                 }
                 try
                 {

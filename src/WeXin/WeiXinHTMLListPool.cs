@@ -55,9 +55,9 @@ namespace BravaLia.CrmWeb.Prom.WeXin
             {
                 conn.Open();
             }
-            catch (Exception msg)
+            catch (Exception e)
             {
-                throw new BravaLia.Pub.MyDbException(msg.Message, true);
+                throw new BravaLia.Pub.MyDbException(e.Message, true);
             }
 
             try
@@ -109,16 +109,16 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                     return page;
 
                 }
-                catch (Exception msg)
+                catch (Exception e)
                 {
-                    if (msg is MyDbException)
+                    if (e is MyDbException)
                     {
-                        throw msg;
+                        throw e;
                     }
                     else
                     {
                         // Unwrapped errors are wrapped with the query's current SQL text.
-                        throw new MyDbException(msg.Message, query.SqlText);
+                        throw new MyDbException(e.Message, query.SqlText);
                     }
                 }
             }
