@@ -4,7 +4,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
     public class SynchronizedCounter
     {
         private int count;
-        private object obj = new object();
+        private object sync = new object();
 
         public int GetCount()
         {
@@ -19,7 +19,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
         /// </summary>
         public int Inc(int num = 1)
         {
-            lock (obj)
+            lock (sync)
             {
                 count += num;
                 return count;
@@ -28,7 +28,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
 
         public int Dec(int num = 1)
         {
-            lock (obj)
+            lock (sync)
             {
                 // Nothing stops the count from going below zero.
                 count -= num;
