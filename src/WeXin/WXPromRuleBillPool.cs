@@ -51,10 +51,10 @@ namespace BravaLia.CrmWeb.Prom.WeXin
 
                 // The database load runs while the lock is held, so concurrent callers wait
                 // instead of loading the same bill twice.
-                WXPromBill bill1 = CreateRuleBill(billId);
-                if (bill1 != null)
-                    billList.Add(bill1);
-                return bill1;
+                WXPromBill newBill = CreateRuleBill(billId);
+                if (newBill != null)
+                    billList.Add(newBill);
+                return newBill;
             }
         }
 
