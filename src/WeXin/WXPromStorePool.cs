@@ -235,11 +235,11 @@ namespace BravaLia.CrmWeb.Prom.WeXin
 
                     while (dr.Read())
                     {
-                        CityDetailList newLogItem = new CityDetailList();
-                        CityList.CityDetailList.Add(newLogItem);
+                        CityDetailList city = new CityDetailList();
+                        CityList.CityDetailList.Add(city);
 
-                        newLogItem.ID = DbUtils.GetInt(dr, 0);
-                        newLogItem.NAME = DbUtils.GetString(dr, 1, V_CrmDbCharSetIsNotChinese, 200);
+                        city.ID = DbUtils.GetInt(dr, 0);
+                        city.NAME = DbUtils.GetString(dr, 1, V_CrmDbCharSetIsNotChinese, 200);
                     }
                     dr.Close();
                 }
@@ -273,7 +273,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
             msg = String.Empty;
             ErrorMsg = String.Empty;
             CityMDList = new CityMDList();
-            int CityIds=int.Parse(CITYID);
+            int cityId=int.Parse(CITYID);
             System.Data.Common.DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             System.Data.Common.DbCommand comm = conn.CreateCommand();
             StringBuilder strSql = new StringBuilder();
@@ -303,9 +303,9 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                     // The inner join keeps only stores whose CITYID matches a row in CITY; stores
                     // with no city are left out even when all cities are asked for.
                     strSql.Append(" select A.WX_MDID,A.MDMC,A.IMG,A.ADDRESS,A.SUBWAY,A.DRIVE,A.BUS,A.TIME,A.PHONE,A.PARK,A.YHXX,A.PAY,A.IP,A.MDNR,A.LAT,A.LEN,A.TITLE,A.CONTENT,B.NAME as CSMC from WX_MDDY A,CITY B where A.CITYID=B.ID");
-                    if (CityIds != -1)
+                    if (cityId != -1)
                     {
-                        strSql.Append(" and A.CITYID=").Append(CityIds);
+                        strSql.Append(" and A.CITYID=").Append(cityId);
                     }
                     strSql.Append(" order by A.WX_MDID");
 
@@ -314,29 +314,29 @@ namespace BravaLia.CrmWeb.Prom.WeXin
 
                     while (dr.Read())
                     {
-                        CityMDDetailList newLogItem = new CityMDDetailList();
-                        CityMDList.CityMDDetailList.Add(newLogItem);
+                        CityMDDetailList store = new CityMDDetailList();
+                        CityMDList.CityMDDetailList.Add(store);
 
-                        newLogItem.StoreId = DbUtils.GetInt(dr, 0);
-                        newLogItem.StoreName = DbUtils.GetString(dr, 1, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.Picture = DbUtils.GetString(dr, 2);
-                        newLogItem.Address = DbUtils.GetString(dr, 3, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.Subway = DbUtils.GetString(dr, 4, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.Drive = DbUtils.GetString(dr, 5, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.Bus = DbUtils.GetString(dr, 6, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.Times = DbUtils.GetString(dr, 7, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.Phone = DbUtils.GetString(dr, 8, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.Park = DbUtils.GetString(dr, 9, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.Yhxx = DbUtils.GetString(dr, 10, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.Pay = DbUtils.GetString(dr, 11, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.Ip = DbUtils.GetString(dr, 12);
-                        newLogItem.Content = DbUtils.GetString(dr, 13, V_CrmDbCharSetIsNotChinese, 400);
-                        newLogItem.MapLat = DbUtils.GetDouble(dr, 14);
-                        newLogItem.MapLen = DbUtils.GetDouble(dr, 15);
+                        store.StoreId = DbUtils.GetInt(dr, 0);
+                        store.StoreName = DbUtils.GetString(dr, 1, V_CrmDbCharSetIsNotChinese, 200);
+                        store.Picture = DbUtils.GetString(dr, 2);
+                        store.Address = DbUtils.GetString(dr, 3, V_CrmDbCharSetIsNotChinese, 200);
+                        store.Subway = DbUtils.GetString(dr, 4, V_CrmDbCharSetIsNotChinese, 200);
+                        store.Drive = DbUtils.GetString(dr, 5, V_CrmDbCharSetIsNotChinese, 200);
+                        store.Bus = DbUtils.GetString(dr, 6, V_CrmDbCharSetIsNotChinese, 200);
+                        store.Times = DbUtils.GetString(dr, 7, V_CrmDbCharSetIsNotChinese, 200);
+                        store.Phone = DbUtils.GetString(dr, 8, V_CrmDbCharSetIsNotChinese, 200);
+                        store.Park = DbUtils.GetString(dr, 9, V_CrmDbCharSetIsNotChinese, 200);
+                        store.Yhxx = DbUtils.GetString(dr, 10, V_CrmDbCharSetIsNotChinese, 200);
+                        store.Pay = DbUtils.GetString(dr, 11, V_CrmDbCharSetIsNotChinese, 200);
+                        store.Ip = DbUtils.GetString(dr, 12);
+                        store.Content = DbUtils.GetString(dr, 13, V_CrmDbCharSetIsNotChinese, 400);
+                        store.MapLat = DbUtils.GetDouble(dr, 14);
+                        store.MapLen = DbUtils.GetDouble(dr, 15);
                         // As in CreateStoreList, TITLE goes to MapTitle and CONTENT to MapContent.
-                        newLogItem.MapTitle = DbUtils.GetString(dr, 16, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.MapContent = DbUtils.GetString(dr, 17, V_CrmDbCharSetIsNotChinese, 200);
-                        newLogItem.CSMC = DbUtils.GetString(dr, 18, V_CrmDbCharSetIsNotChinese, 200);
+                        store.MapTitle = DbUtils.GetString(dr, 16, V_CrmDbCharSetIsNotChinese, 200);
+                        store.MapContent = DbUtils.GetString(dr, 17, V_CrmDbCharSetIsNotChinese, 200);
+                        store.CSMC = DbUtils.GetString(dr, 18, V_CrmDbCharSetIsNotChinese, 200);
                     }
                     dr.Close();
                 }
