@@ -29,7 +29,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
             msg = String.Empty;
             ErrorMsg = String.Empty;
             menuList = new List<WXCaiPin>();
-            int CTIDs = int.Parse(CTID);
+            int ctId = int.Parse(CTID);
             System.Data.Common.DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
             System.Data.Common.DbCommand comm = conn.CreateCommand();
             StringBuilder strSql = new StringBuilder();
@@ -54,9 +54,9 @@ namespace BravaLia.CrmWeb.Prom.WeXin
 
                     // The join with CY_CTXXDY keeps only categories whose CTID exists there.
                     strSql.Append(" select A.CPLXID,A.CPLXNAME,A.CTID from CY_CTXXDY B,CY_CPLXDY A where A.CTID=B.CTID ");
-                    if (CTIDs != -1)
+                    if (ctId != -1)
                     {
-                        strSql.Append(" and A.CTID=").Append(CTIDs);
+                        strSql.Append(" and A.CTID=").Append(ctId);
                     }
                     strSql.Append(" order by A.CPLXID");
                     comm.CommandText = strSql.ToString();
