@@ -237,7 +237,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
         public static bool LookupPromCouponRule(out string msg, out WeiXinCouponRule PromBill,
             DbCommand cmd, int vipType, int billId, DateTime serverTime)
         {
-            msg = string.Empty; ;
+            msg = string.Empty;
             StringBuilder SqlText = new StringBuilder();
             PromBill = null;
             cmd.Parameters.Clear();

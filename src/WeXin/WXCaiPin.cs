@@ -50,7 +50,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
             {
                 try
                 {
-                    strSql.Length = 0; ;
+                    strSql.Length = 0;
 
                     // The join with CY_CTXXDY keeps only categories whose CTID exists there.
                     strSql.Append(" select A.CPLXID,A.CPLXNAME,A.CTID from CY_CTXXDY B,CY_CPLXDY A where A.CTID=B.CTID ");
