@@ -165,7 +165,6 @@ namespace BravaLia.CrmWeb.Prom.WeXin
             msg = string.Empty;
             ErrorMsg = string.Empty;
             HYQYList = new WXPromHyQyPool.HYQYList();
-            WXPromHyQyPool.QYList QYLists = new WXPromHyQyPool.QYList();
             DbConnection conn = CyDbConnManager.GetDbConnection("CRMDB");
 
             DbCommand Cmd = conn.CreateCommand();
