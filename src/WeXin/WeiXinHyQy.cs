@@ -19,7 +19,7 @@ namespace BravaLia.CrmWeb.Prom.WeXin
         public string Img = string.Empty;
         public string LittleImg = string.Empty;        
         /// <summary>
-        /// Entries are filled by code outside these files; nothing here sorts them by Xh.
+        /// Filled by WXPromHyQyPool.CreateQyList in Xh order (the query sorts by XH).
         /// </summary>
         public List<WeiXinHyQyItem> item;//列表
     }
