@@ -79,7 +79,6 @@ namespace BravaLia.CrmWeb.Prom.WeXin
                     // finally, so the connection is closed.
                     if (ruleID == 0)
                     {
-                        // Return here still goes through finally and closes the connection.
                         return newRule;
                     }
                     query.SQL.Clear();
