@@ -112,8 +112,7 @@ namespace BravaLia.CrmWeb.Prom
 
                 WriteToLog("begin:" + Content);
                 string ErrCode = "";
-                IF_Content jsonobject = new IF_Content();
-                jsonobject = JsonConvert.DeserializeObject<IF_Content>(Content);
+                IF_Content jsonobject = JsonConvert.DeserializeObject<IF_Content>(Content);
 
                 String not_allow_klxs = ConfigurationManager.AppSettings["not_allow_klx"];
                 String upscore = ConfigurationManager.AppSettings["upscore"];
@@ -378,9 +377,8 @@ namespace BravaLia.CrmWeb.Prom
         public string InterFace_Out(out string msg, string Content)
         {
             msg = "";
-            InterFace_In jsonobject = new InterFace_In();
 
-            jsonobject = JsonConvert.DeserializeObject<InterFace_In>(Content);
+            InterFace_In jsonobject = JsonConvert.DeserializeObject<InterFace_In>(Content);
             string hyktype = ConfigurationManager.AppSettings["hyktype"];
             string userid = ConfigurationManager.AppSettings["userid"];
             string username = ConfigurationManager.AppSettings["username"];

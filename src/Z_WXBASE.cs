@@ -180,9 +180,8 @@ namespace BravaLia.CrmWeb.Prom
                     sendContent += " </xml>";
                     break;
                 case "news":
-                    Z_WX_Class.WX_ResponseType_News wmNews = new Z_WX_Class.WX_ResponseType_News();
                     // Articles are loaded by the menu's DM rather than by nbdm.
-                    wmNews = Get_WX_MenuItem_News(out msg, menu_out.dm);
+                    Z_WX_Class.WX_ResponseType_News wmNews = Get_WX_MenuItem_News(out msg, menu_out.dm);
                     if (wmNews.Articles.Count <= 0)
                     {
                         return null;

@@ -459,8 +459,7 @@ namespace BravaLia.CrmWeb.Prom
                         msg = msg1;
                         continue;
                     }
-                    WX_GRXX_JSON WX_UserInfo = new WX_GRXX_JSON();
-                    WX_UserInfo = JsonConvert.DeserializeObject<WX_GRXX_JSON>(outstr1);//反序列化 
+                    WX_GRXX_JSON WX_UserInfo = JsonConvert.DeserializeObject<WX_GRXX_JSON>(outstr1);//反序列化 
                     // Only users still subscribed are stored, and subscribe_time is passed on as
                     // text holding Unix seconds.
                     if (WX_UserInfo.subscribe == 1)
