@@ -250,7 +250,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                 // The extra condition makes the increment and the limit check a single statement,
                 // so concurrent requests cannot pass the limit. With limit 5, a row at 4 becomes 5
                 // and a row at 5 is left unchanged.
-                sql.Append("update WX_SHARE_ZX set YFFSL = YFFSL + 1 where JLBH=").Append(wxRulePromBill.BillId); ;
+                sql.Append("update WX_SHARE_ZX set YFFSL = YFFSL + 1 where JLBH=").Append(wxRulePromBill.BillId);
                 sql.Append(" and YFFSL + 1 <= ").Append(wxRulePromBill.LimitNumberOfOnePromotion);
                 cmd.CommandText = sql.ToString();
                 if (cmd.ExecuteNonQuery() == 0)
@@ -258,7 +258,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                     sql.Length = 0;
                     // This no-op update only tells "row exists but is full" (1 row affected) apart
                     // from "no row yet" (0 rows), which gets a new row starting at 1.
-                    sql.Append("update WX_SHARE_ZX set YFFSL = YFFSL where JLBH=").Append(wxRulePromBill.BillId); ;
+                    sql.Append("update WX_SHARE_ZX set YFFSL = YFFSL where JLBH=").Append(wxRulePromBill.BillId);
                     cmd.CommandText = sql.ToString();
                     if (cmd.ExecuteNonQuery() == 0)
                     {
