@@ -590,6 +590,7 @@ namespace BravaLia.CrmWeb.Prom.WXWEB
                         detail.DESCRIBE = DbUtils.GetString(reader, 4, V_CrmDbCharSetIsNotChinese, 200);
                         detail.KSRQ = DbUtils.GetDateTime(reader, 5);
                         detail.JSRQ = DbUtils.GetDateTime(reader, 6);
+                        detail.hdstatus = 0;//the query lists only sign-ups with STATUS 0
                         ActivityDetailList.Add(detail);
                     }
                     reader.Close();

@@ -179,6 +179,7 @@ namespace BravaLia.CrmWeb.Prom.Tests
             Assert.Equal("进行中", mine[0].ACTNAME);
             Assert.Equal(today.AddDays(2), mine[0].JSRQ);
             Assert.Equal(1, mine[0].scrs);
+            Assert.Equal(0, mine[0].hdstatus);
             Assert.True(WXPromNewActivityProcNew.GetNewActivityDetail(out msg, out err, out detail, "7601", "h7-f6"), err);
             Assert.Equal("nr", detail.HDNR);
             Assert.Equal(7103, Assert.Single(detail.itemSTORE).MDID);
